@@ -1,0 +1,9 @@
+namespace ModularEngineer.Common
+{
+    public class VersionLanguageDto
+    {
+        public string LanguageCode { get; set; }
+
+        public string Content { get; set; }
+    }
+}

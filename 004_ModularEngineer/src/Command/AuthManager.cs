@@ -1,0 +1,14 @@
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using ModularEngineer.Common.WPF;
+using System.Security.Cryptography.X509Certificates;
+
+namespace ModularEngineer.Command
+{
+    /// <summary>
+    /// Holds no members; nothing in this file depends on the imported namespaces.
+    /// </summary>
+    public class AuthManager
+    {
+    }
+}
