@@ -30,4 +30,58 @@ public class CommonToolsTests
         ZipFile.Open(empty, ZipArchiveMode.Create).Dispose();
         Assert.Equal(-1, Tools.ExtractZip(empty).code);
     }
+
+    [Theory]
+    [InlineData("RVT", 1)]
+    [InlineData("nwd", 10)]
+    [InlineData("dgn", 3)]
+    [InlineData("db1", 2)]
+    [InlineData("gim", 20)]
+    [InlineData("dwg", 5)]
+    [InlineData(".dwg", 1)]
+    [InlineData(null, 1)]
+    public void GetOptCapacityMultiplier_WeighsTheSuffixWithoutDot(string suffix, double multiplier)
+    {
+        Assert.Equal(multiplier, Tools.GetOptCapacityMultiplier(suffix));
+    }
+
+    [Theory]
+    [InlineData(".RVT", ConvertType.eRvt)]
+    [InlineData(".gl", ConvertType.eCatiaV6)]
+    [InlineData(".catproduct", ConvertType.eCatproduct)]
+    [InlineData(".e57", ConvertType.eLas)]
+    [InlineData(".abc", ConvertType.eGlzip)]
+    [InlineData("rvt", ConvertType.eGlzip)]
+    public void FileSuffixToConvertType_MapsTheDottedSuffix(string suffix, ConvertType type)
+    {
+        Assert.Equal(type, Tools.FileSuffixToConvertType(suffix));
+    }
+
+    [Theory]
+    [InlineData("dir/metadata.xml", "GIS")]
+    [InlineData("a.DWG", "CAD")]
+    [InlineData("a.e57", "GIS")]
+    [InlineData("a.nwd", "BIM")]
+    [InlineData("a", "BIM")]
+    public void FileSuffixToDistinguishCategories_SortsImportsIntoBimCadGis(string path, string category)
+    {
+        Assert.Equal(category, Tools.FileSuffixToDistinguishCategories(path));
+    }
+
+    [Fact]
+    public void FileSizeConvert_ConvertsThroughBinaryUnits_AndRejectsNegativeSizes()
+    {
+        Assert.Equal(1.5, Tools.FileSizeConvert(1536, "kb", "MB"));
+        Assert.Throws<ArgumentOutOfRangeException>(() => Tools.FileSizeConvert(-1, "B", "MB"));
+    }
+
+    [Fact]
+    public void Des_LicenceRoundTrips_AndConverterArgumentsNeedNoQuotes()
+    {
+        string licence = "{\"Zbt3C7\":\"硬件 code\",\"Gy4rF9\":1}";
+        Assert.Equal(licence, DES.LisenceDecrypt_A(DES.LisenceEncrypt_A(licence)));
+
+        string argument = DES.EncryptDES("--input||a b.rvt||--output||C:\\out \"x\"");
+        Assert.DoesNotContain(argument, c => char.IsWhiteSpace(c) || c == '"');
+    }
 }
