@@ -25,10 +25,16 @@ public static class DES
 
     public static string LisenceEncrypt_P(string plain) => System.Convert.ToBase64String(Encrypt(plain, RequestKey, RequestIV));
 
+    /// <summary>Inverse of LisenceEncrypt_P, for the stand-in server that reads the envelope.</summary>
+    public static string LisenceDecrypt_P(string cipher) => Decrypt(System.Convert.FromBase64String(cipher), RequestKey, RequestIV);
+
     public static string APIEncrypt(string plain) => System.Convert.ToBase64String(Encrypt(plain, ApiKey, ApiIV));
 
     /// <summary>Hex, so that it goes unquoted into a command line.</summary>
     public static string EncryptDES(string plain) => System.Convert.ToHexString(Encrypt(plain, ArgumentKey, ArgumentIV));
+
+    /// <summary>Inverse of EncryptDES, for the stand-in converter that reads its arguments.</summary>
+    public static string DecryptDES(string cipher) => Decrypt(System.Convert.FromHexString(cipher), ArgumentKey, ArgumentIV);
 
     public static string MD5Encrypt(string text, string encodingName)
     {
