@@ -60,6 +60,9 @@ public enum ConvertType
     eDb1,
     e3dm,
     eOpt,
+
+    // A .ply conversion that produced a root.json tileset (Transcoding.ConvertRoutineAsync)
+    eOcean,
 }
 
 /// <summary>
@@ -126,4 +129,14 @@ public enum OutputType
 
     // opt
     eOutOpt,
+
+    // The lightweight (normal mode) conversion whose output the viewer loads; it keeps the
+    // schedule folder
+    eGlzip,
+
+    // Export that strips the conversion metadata from the tiles (Transcoding.ProcessObj)
+    eOcean,
+
+    // The format conversion FormatConvertDialog queues (DAT to 3DXML)
+    DAT_TO_3DXML,
 }

@@ -4,7 +4,6 @@ using CommunityToolkit.Mvvm.Messaging;
 using ModularEngineer.Common;
 using ModularEngineer.Controls;
 using ModularEngineer.Data;
-using ModularEngineer.Data.DataHandling;
 using ModularEngineer.Data.Entity;
 using ModularEngineer.Data.SqlSugar;
 using ModularEngineer.Services;
@@ -593,7 +592,7 @@ namespace ModularEngineer
         {
             Transcoding.DbQueue = new DbUpdateQueue();
 
-            _scanService = new ModelScanService(batchSize: 3);
+            _scanService = new ModelScanService(maxConcurrency: 3);
             _refreshService = new LightweightStatusRefreshService(refreshIntervalSeconds: 30);
 
 

@@ -4,7 +4,6 @@ using CefSharp.Wpf;
 using Microsoft.Win32;
 using ModularEngineer.Common;
 using ModularEngineer.Common.Auth;
-using ModularEngineer.Data.Api;
 using ModularEngineer.Services;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

@@ -1,6 +1,5 @@
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using ModularEngineer.Common.WPF;
 using System.Security.Cryptography.X509Certificates;
 
 namespace ModularEngineer.Command

@@ -6,8 +6,6 @@ using System.Windows;
 using CefSharp;
 using CefSharp.Wpf;
 using ModularEngineer.Common;
-using ModularEngineer.Common.Log;
-using ModularEngineer.Common.WPF;
 using ModularEngineer.Controls;
 using Newtonsoft.Json.Linq;
 

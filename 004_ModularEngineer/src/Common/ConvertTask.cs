@@ -31,7 +31,7 @@ public record ConvertTask
     /// <summary>
     /// 轻量化类型
     /// </summary>
-    public OutputType ExportType { get; set; }=   OutputType.普通模式;
+    public OutputType ExportType { get; set; }=   OutputType.eGlzip;
     /// <summary>
     /// 是否加密
     /// </summary>

@@ -75,13 +75,14 @@ public class DbUpdateQueue : IDisposable
                 if (type == "updateprogress")
                 {
                     // 非普通模式时更新ModelExport表进度为status
-                    if (!Equals(outputType, OutputType.普通模式))
+                    if (!Equals(outputType, OutputType.eGlzip))
                     {
                         var modelExport = _exportRepository.GetById(modelId);
                         if (modelExport == null) continue;
                         // In the export table, a row with LightweightType 2 takes progress only
-                        // from 专注模式. Other non-normal modes are skipped.
-                        if (modelExport.LightweightType==2&&outputType!= OutputType.专注模式) continue;
+                        // from eOutOpt, the one export of such rows that runs here. Other exports
+                        // are skipped.
+                        if (modelExport.LightweightType==2&&outputType!= OutputType.eOutOpt) continue;
 
                         modelExport.Status = status;
                         await _exportRepository.UpdateAsync(modelExport);
@@ -106,11 +107,11 @@ public class DbUpdateQueue : IDisposable
                 if (type == "updatestatus")
                 {
                     // 非普通模式时更新ModelExport表状态为status
-                    if (!Equals(outputType, OutputType.普通模式))
+                    if (!Equals(outputType, OutputType.eGlzip))
                     {
                         var modelExport = _exportRepository.GetById(modelId);
                         if (modelExport == null) continue;
-                        if (modelExport.LightweightType==2&&outputType!=OutputType.专注模式) continue;
+                        if (modelExport.LightweightType==2&&outputType!=OutputType.eOutOpt) continue;
 
                         modelExport.Status = status;
                         // An empty msg leaves any earlier ErrMsg in place instead of clearing it.

@@ -40,7 +40,7 @@ namespace ModularEngineer.Common
         /// <summary>
         /// Trigger model processing task
         /// </summary>
-        public static Task StartTrans(int projectId, int modelId, string filePath, string convertPath, ConvertType type = ConvertType.eGlzip, OutputType exportType = OutputType.eGlzip, bool bEncrypt = false, UnitType unit = UnitType.eMillimeter, double outputFileSize = 300)
+        public static Task StartTrans(int projectId, int modelId, string filePath, string convertPath, ConvertType type = ConvertType.eGlzip, OutputType exportType = OutputType.eGlzip, bool bEncrypt = false, UnitType unit = UnitType.eMM, double outputFileSize = 300)
         {
             // Unit is accepted but not stored on the task, so it has no effect on the conversion
             // started here.
@@ -376,21 +376,21 @@ namespace ModularEngineer.Common
         {
             switch (unitType)
             {
-                case UnitType.eMillimeter:
+                case UnitType.eMM:
                     return 1;
-                case UnitType.eCentimeter:
+                case UnitType.eCM:
                     return 0.1;
-                case UnitType.eDecimeter:
+                case UnitType.eDM:
                     return 0.01;
-                case UnitType.eMeter:
+                case UnitType.eM:
                     return 0.001;
-                case UnitType.eInch:
+                case UnitType.eIN:
                     return 0.0393701;
-                case UnitType.eFoot:
+                case UnitType.eFT:
                     return 0.0032808;
-                case UnitType.eYard:
+                case UnitType.eYD:
                     return 0.0010936;
-                case UnitType.eMile:
+                case UnitType.eMI:
                     return 6.2137e-07;
                 default:
                     return 1;
@@ -475,7 +475,7 @@ namespace ModularEngineer.Common
             bool bResult;
             // An eOpt export re-packages an earlier output and ignores the source Type; every
             // other export dispatches on the source format.
-            if (param.ExportType == OutputType.eOpt)
+            if (param.ExportType == OutputType.eOutOpt)
             {
                 bResult = ProcessOpt(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize);
             }
@@ -494,7 +494,7 @@ namespace ModularEngineer.Common
                     ConvertType.e3dxml => Process3dxml(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
                     ConvertType.eIfc => ProcessIfc(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
                     ConvertType.eFbx => ProcessFbx(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
-                    ConvertType.eSTL => ProcessStl(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
+                    ConvertType.eStl => ProcessStl(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
                     ConvertType.eIges => ProcessIges(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
                     ConvertType.eIgs => ProcessIgs(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
                     ConvertType.eGim => ProcessGim(param.projectId, param.modelId, param.FilePath, param.ConvertPath, param.ExportType, param.OutputFileSize),
@@ -546,7 +546,7 @@ namespace ModularEngineer.Common
                 GlobalSettings.Logger.Info($"Conversion routine succeeded: ProjectID={param.projectId}, ModelID={param.modelId}, Type={param.Type}");
                 // Both branches write progress 100 before status 100, so a reader polling progress
                 // never sees a finished status paired with an older progress value.
-                if (param.ExportType == OutputType.eOpt)
+                if (param.ExportType == OutputType.eOutOpt)
                 {
                     DbQueue.Enqueue("updateprogress", param.modelId, 100, param.Type, param.ExportType);
                     DbQueue.Enqueue("updatestatus", param.modelId, 100, param.Type, param.ExportType);
@@ -1040,7 +1040,7 @@ namespace ModularEngineer.Common
         /// <param name="convertPath">Conversion tool path</param>
         /// <param name="filePath">opt file path</param>
         /// <returns></returns>
-        public static bool ProcessOpt(int projectId, int modelId, string filePath, string convertPath, OutputType exportType = OutputType.eOpt, double outputFileSize = 0)
+        public static bool ProcessOpt(int projectId, int modelId, string filePath, string convertPath, OutputType exportType = OutputType.eOutOpt, double outputFileSize = 0)
         {
             string fileName = Path.GetFileNameWithoutExtension(filePath);
             string errorLog = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "errorLog.error");
@@ -1282,12 +1282,12 @@ namespace ModularEngineer.Common
             string cmd = "\"" + convertPath + "\\Su2Obj\\stlToObj.exe\" -arguments " + DES.EncryptDES(str);
             ExecuteShellAsync(fileName, cmd).Wait();
 
-            if (CheckError(modelId, fileName, errorLog, ConvertType.eSTL, exportType))
+            if (CheckError(modelId, fileName, errorLog, ConvertType.eStl, exportType))
             {
                 return false;
             }
 
-            return ProcessObj(projectId, modelId, fileName, convertPath, ConvertType.eSTL, exportType, outputFileSize);
+            return ProcessObj(projectId, modelId, fileName, convertPath, ConvertType.eStl, exportType, outputFileSize);
         }
 
 

@@ -1,6 +1,5 @@
 using ModularEngineer.Command;
 using ModularEngineer.Data;
-using ModularEngineer.Data.Base.Constant;
 using ModularEngineer.Data.Entity;
 using ModularEngineer.Data.Models;
 using ModularEngineer.Data.SqlSugar;
@@ -19,7 +18,6 @@ using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using Application = System.Windows.Application;
 using TabControl = System.Windows.Controls.TabControl;
-using DataFormat = ModularEngineer.Command.DataFormat;
 using Button = System.Windows.Controls.Button;
 using MouseEventArgs = System.Windows.Input.MouseEventArgs;
 using System.Windows.Controls.Primitives;

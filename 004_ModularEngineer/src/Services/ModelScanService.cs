@@ -379,7 +379,7 @@ namespace ModularEngineer.Services
                         model.OriginalFilePath,
                         GlobalSettings.ConvertPath,
                         convertType, // 模型轻量化：导出模型格式
-                        OutputType.lightWeight, // 模型体积大小转换结果：轻量化
+                        OutputType.eGlzip, // 模型体积大小转换结果：轻量化
                         false,
                         default,
                         300
@@ -402,7 +402,7 @@ namespace ModularEngineer.Services
                 {
                     // eout 类型导出任务没有完成时，异常报警信息存放在
                     string filePath = Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalFilePath), "errorLog.error");
-                    TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.Export;
+                    TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.FormatConversion;
                     if (File.Exists(filePath))
                     {
                         var jsonArray = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorLogModel>(File.ReadAllText(filePath));
@@ -428,7 +428,7 @@ namespace ModularEngineer.Services
                     {
                         GlobalSettings.Logger.Task("Model lightweight processing", $"Model conversion completed successfully", $"Model_{model.Id}");
                     }
-                    TaskType taskType = exportRecord == null ?  TaskType.Lightweight : TaskType.Export;
+                    TaskType taskType = exportRecord == null ?  TaskType.Lightweight : TaskType.FormatConversion;
                     NotificationManager.Instance.AddTaskCompletedNotification(model, taskType);
                 }
 
@@ -447,7 +447,7 @@ namespace ModularEngineer.Services
                 // 触发轻量化任务失败事件
                 OnLightweightFailed?.Invoke(model, ex);
 
-                TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.Export;  
+                TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.FormatConversion;  
                 NotificationManager.Instance.AddTaskFailedNotification(model, ex, taskType); // 与 Done事件 不同的是，这里返回具体的异常信息
             }
             finally

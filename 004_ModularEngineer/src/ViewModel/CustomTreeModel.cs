@@ -74,6 +74,31 @@ namespace ModularEngineer.ViewModel
     }
 
     /// <summary>
+    /// A property set or a "set -- property" entry in the custom tree dialog's check lists; a
+    /// checked property becomes a tree node with the same Name, PName and DataType. IsChecked is
+    /// bound two-way and also reset from code, so it raises a change notice.
+    /// </summary>
+    public class CustomClassifyModel : CustomTreeModel
+    {
+        private bool _isChecked;
+
+        public string Content { get; set; }
+
+        public bool IsChecked
+        {
+            get { return _isChecked; }
+            set
+            {
+                if (_isChecked != value)
+                {
+                    _isChecked = value;
+                    OnPropertyChanged(nameof(IsChecked));
+                }
+            }
+        }
+    }
+
+    /// <summary>
     /// Children starts as null, so code walking this tree must check for null before iterating.
     /// </summary>
     public class DrawingFolderTree

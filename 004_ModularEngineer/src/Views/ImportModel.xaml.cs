@@ -243,13 +243,13 @@ namespace ModularEngineer.Views
                 // plugin upload popup. Entries are lowercase because the comparison below
                 // lowercases the extension first.
                 string[] exts = new string[] { ".db1", ".3dm", ".iam", ".ipt", ".sldasm", ".sldprt", ".catpart", ".catproduct", ".asm", ".prt", ".prt", ".rvm", ".vue" };
-                if (convertType == ConvertType.rvt || convertType == ConvertType.fod)
+                if (convertType == ConvertType.eRvt || convertType == ConvertType.eRfa)
                 {
                     string errorMessage = string.Empty;
                     // CheckSoftWare reports through errorMessage. When that message is empty, only
                     // a general tip is shown. When it is not, the message text is used to pick the
                     // prompt and is shown to the user.
-                    if (!Transcoding.CheckSoftWare(openFileDialog.FileName, GlobalSettings.ConvertPath, convertType, out errorMessage))
+                    if (!Transcoding.CheckSoftWare(openFileDialog.FileName, GlobalSettings.ConvertPath, convertType, ref errorMessage))
                     {
                         string url = @"https://www.plugin-vendor.example/3d-bim-plugin";
                         var tip = string.Empty;
@@ -289,13 +289,13 @@ namespace ModularEngineer.Views
                     }
 
                 }
-                else if (convertType == ConvertType.dgn || convertType == ConvertType.cel)
+                else if (convertType == ConvertType.eDgn || convertType == ConvertType.eCel)
                 {
                     string errorMessage = string.Empty;
                     // The check is passed the file's folder rather than the file path. The popup
                     // appears only when the check fails and also returns a message. A failure with
                     // an empty message falls through to the normal import path.
-                    if (!Transcoding.CheckSoftWare(Path.GetDirectoryName(openFileDialog.FileName), GlobalSettings.ConvertPath, convertType, out errorMessage) && !string.IsNullOrEmpty(errorMessage))
+                    if (!Transcoding.CheckSoftWare(Path.GetDirectoryName(openFileDialog.FileName), GlobalSettings.ConvertPath, convertType, ref errorMessage) && !string.IsNullOrEmpty(errorMessage))
                     {
 
                         var tip = Application.Current.TryFindResource("Language.Tip40").ToString();
@@ -313,7 +313,7 @@ namespace ModularEngineer.Views
                     }
 
                 }
-                else if (convertType == ConvertType.nwd || convertType == ConvertType.nwc)
+                else if (convertType == ConvertType.eNwd || convertType == ConvertType.eNwc)
                 {
                     bool isNav2017 = Tools.CheckIsNavVersion("Autodesk Navisworks Manage 2017");
                     bool isNav2018 = Tools.CheckIsNavVersion("Autodesk Navisworks Manage 2018");

@@ -1,6 +1,5 @@
 using Microsoft.IdentityModel.Tokens;
 using Microsoft.Win32;
-using ModularEngineer.Commands;
 using ModularEngineer.Common;
 using ModularEngineer.Data;
 using ModularEngineer.Data.Entity;
@@ -340,12 +339,12 @@ namespace ModularEngineer.Views.Popups
             }
         }
 
-        private List<CustomTreeDto> GetTreeName(ObservableCollection<CustomTreeModel> list)
+        private List<CustomTreeModel> GetTreeName(ObservableCollection<CustomTreeModel> list)
         {
-            var obj = new List<CustomTreeDto>();
+            var obj = new List<CustomTreeModel>();
             foreach (var item in list)
             {
-                obj.Add(new CustomTreeDto()
+                obj.Add(new CustomTreeModel()
                 {
                     Name = item.Name,
                     PName = item.PName,
@@ -364,7 +363,7 @@ namespace ModularEngineer.Views.Popups
         /// writes through the project repository. The root gets its Id first, because each child
         /// stores ParentId.
         /// </summary>
-        public async Task CreateCustomizeTree(ProjectModelDto model, List<CustomTreeDto> propertyNames)
+        public async Task CreateCustomizeTree(ProjectModelDto model, List<CustomTreeModel> propertyNames)
         {
             string modelName = Path.GetFileNameWithoutExtension(model.OriginalName);
             ModelRepository Repository = new ModelRepository(System.IO.Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), modelName, modelName + ".db"));
@@ -390,7 +389,7 @@ namespace ModularEngineer.Views.Popups
         /// propertyNames[parent.Level + 1]. A null or empty ids means no element filter, so the
         /// first level looks at every element.
         /// </summary>
-        private async Task InsertTreeAsync(CustomTreeEntity parent, List<string> ids, List<CustomTreeDto> propertyNames, List<ModelPropertyListDto> allPropertys, int projectId)
+        private async Task InsertTreeAsync(CustomTreeEntity parent, List<string> ids, List<CustomTreeModel> propertyNames, List<ModelPropertyListDto> allPropertys, int projectId)
         {
             var level = parent.Level + 1;
             var entity = propertyNames[level];

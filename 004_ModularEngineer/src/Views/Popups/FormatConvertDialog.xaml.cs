@@ -52,7 +52,7 @@ namespace ModularEngineer.Views.Popups
           jsonObj["schedule"] = 0;
           jsonObj["maxDepth"] = 1;
           // ConvertType is dereferenced here, so a null value throws and shows the error toast.
-          if (_model.ConvertType.ToLower() == "ifc")
+          if (_model.ConvertType.ToLower() == "eifc")
           {
             jsonObj["combineTexture"] = 0;
             jsonObj["isInstance"] = 0;

@@ -2,7 +2,6 @@ using Dm;
 using ModularEngineer.Data;
 using ModularEngineer.Data.Models;
 using ModularEngineer.Data.SqlSugar;
-using ModularEngineer.Windows;
 using NPOI.SS.UserModel;
 using NPOI.XSSF.UserModel;
 using System.Diagnostics;

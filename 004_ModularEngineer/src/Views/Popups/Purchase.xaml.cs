@@ -1,10 +1,8 @@
 using Microsoft.Win32;
 using ModularEngineer.Common;
 using ModularEngineer.Common.Auth;
-using ModularEngineer.Common.WPF;
 using ModularEngineer.Data.Entity;
 using ModularEngineer.Data.SqlSugar;
-using ModularEngineer.Utilities;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using NPOI.HSSF.Record;

@@ -16,6 +16,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Shapes;
+using Path = System.IO.Path;
 
 namespace ModularEngineer.Views.Popups
 {
@@ -50,7 +51,7 @@ namespace ModularEngineer.Views.Popups
             // For INI conversion a linked file is required, so the yes/no choice is hidden and
             // linkType is fixed at 1. textName1 is shown and then hidden again, so it ends
             // collapsed.
-            if (convertType== ConvertType.ConvertINI)
+            if (convertType== ConvertType.eDb1)
             {
                 //需，弹出是否建立关系，并展示选择文件的功能  ini
                 linkType = 1;
@@ -61,7 +62,7 @@ namespace ModularEngineer.Views.Popups
                 textName2.Visibility = Visibility.Collapsed;
                 textName3.Visibility = Visibility.Visible;//建立关系的文字提示
             }
-            else if (convertType == ConvertType.ConvertNwc || convertType == ConvertType.ConvertNwd)
+            else if (convertType == ConvertType.eNwc || convertType == ConvertType.eNwd)
             {
                 //默认，2个都是默认文件
                 linkType = 0;
@@ -69,7 +70,7 @@ namespace ModularEngineer.Views.Popups
                 textName1.Visibility = Visibility.Collapsed;
                 textName2.Visibility = Visibility.Collapsed;
             }
-            else if (convertType == ConvertType.CatiaGlxml || convertType == ConvertType.CatiaGlzip)
+            else if (convertType == ConvertType.eCatpart || convertType == ConvertType.eCatproduct)
             {
                 //默认，2个都是默认文件
                 CatiaTipBorder.Visibility = Visibility.Visible;
@@ -81,28 +82,28 @@ namespace ModularEngineer.Views.Popups
             // CATIA types, falls back to "3dm".
             switch (convertType)
             {
-                case ConvertType.ConvertRVT:
+                case ConvertType.eRvt:
                     Suffix = "rvt";
                     break;
-                case ConvertType.ConvertRFA:
+                case ConvertType.eRfa:
                     Suffix = "rfa";
                     break;
-                case ConvertType.ConvertDGN:
+                case ConvertType.eDgn:
                     Suffix = "dgn";
                     break;
-                case ConvertType.ConvertCEL:
+                case ConvertType.eCel:
                     Suffix = "cel";
                     break;
-                case ConvertType.ConvertNwc:
+                case ConvertType.eNwc:
                     Suffix = "nwc";
                     break;
-                case ConvertType.ConvertNwd:
+                case ConvertType.eNwd:
                     Suffix = "nwd";
                     break;
-                case ConvertType.ConvertINI:
+                case ConvertType.eDb1:
                     Suffix = "db1";
                     break;
-                case ConvertType.ConvertRhino:
+                case ConvertType.e3dm:
                     Suffix = "3dm";
                     break;
                 default:

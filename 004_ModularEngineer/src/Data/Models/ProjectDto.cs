@@ -1,0 +1,9 @@
+namespace ModularEngineer.Data.Models
+{
+    /// <summary>
+    /// A project row of ProjectListViewModel; no member of it is read yet.
+    /// </summary>
+    public class ProjectDto
+    {
+    }
+}
