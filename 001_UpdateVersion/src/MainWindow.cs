@@ -40,43 +40,43 @@ public partial class MainWindow : Window
         {
             case "zh":
                 culture = new CultureInfo("zh-CN");
-                languageFile = "/Resources\u200C/Language/zh-CN.xaml";
+                languageFile = "/Resources/Language/zh-CN.xaml";
                 break;
             case "ar":
                 culture = new CultureInfo("ar-SA");
-                languageFile = "/Resources\u200C/Language/ar-SA.xaml";
+                languageFile = "/Resources/Language/ar-SA.xaml";
                 break;
             case "es":
                 culture = new CultureInfo("es-ES");
-                languageFile = "/Resources\u200C/Language/es-ES.xaml";
+                languageFile = "/Resources/Language/es-ES.xaml";
                 break;
             case "fr":
                 culture = new CultureInfo("fr-FR");
-                languageFile = "/Resources\u200C/Language/fr-FR.xaml";
+                languageFile = "/Resources/Language/fr-FR.xaml";
                 break;
             case "pt":
                 culture = new CultureInfo("pt-PT");
-                languageFile = "/Resources\u200C/Language/pt-PT.xaml";
+                languageFile = "/Resources/Language/pt-PT.xaml";
                 break;
             case "ru":
                 culture = new CultureInfo("ru-RU");
-                languageFile = "/Resources\u200C/Language/ru-RU.xaml";
+                languageFile = "/Resources/Language/ru-RU.xaml";
                 break;
             case "ja":
                 culture = new CultureInfo("ja-JP");
-                languageFile = "/Resources\u200C/Language/ja-JP.xaml";
+                languageFile = "/Resources/Language/ja-JP.xaml";
                 break;
             case "de":
                 culture = new CultureInfo("de-DE");
-                languageFile = "/Resources\u200C/Language/de-DE.xaml";
+                languageFile = "/Resources/Language/de-DE.xaml";
                 break;
             case "tw":
                 culture = new CultureInfo("zh-TW");
-                languageFile = "/Resources\u200C/Language/zh-TW.xaml";
+                languageFile = "/Resources/Language/zh-TW.xaml";
                 break;
             default:
                 culture = new CultureInfo("en-US");
-                languageFile = "/Resources\u200C/Language/en-US.xaml";
+                languageFile = "/Resources/Language/en-US.xaml";
                 break;
         }
 
