@@ -571,7 +571,7 @@ namespace ModularEngineer
             try
             {
                 var db = scope.GetConnection("master");
-                var remoteAddress = "https://convertserverapi.example:38082/";
+                var remoteAddress = parameters.TryGetValue("station", out var station) ? station : "https://convertserverapi.example:38082/";
                 var config = db.Queryable<SystemConfiguration>().Where(c => c.Key == "StationAddress").First();
                 if (config != null)
                 {
