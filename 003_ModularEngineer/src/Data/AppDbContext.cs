@@ -15,7 +15,15 @@ namespace ModularEngineer.Data
         public bool EnableInitDb { get; set; } = true;
         public bool EnableInitSeed { get; set; } = true;
     }
-   
+
+    /// <summary>
+    /// Global access point to the database: App.InitDB sets the scope once at startup, and the
+    /// repositories read it.
+    /// </summary>
+    public static class AppDbContext
+    {
+        public static SqlSugarScope Scope { get; set; }
+    }
 }
 
 namespace ModularEngineer.Data.Models

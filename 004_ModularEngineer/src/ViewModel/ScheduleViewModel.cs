@@ -1,9 +1,10 @@
 namespace ModularEngineer.ViewModel
 {
     /// <summary>
-    /// Plain data holder that raises no change notices.
+    /// A schedule of a converted model (a row of its database); plain data holder that raises no
+    /// change notices.
     /// </summary>
-    public class ScheduleViewModel
+    public class ModelScheduleDto
     {
         public int id { get; set; }
         public string name { get; set; }
