@@ -48,7 +48,7 @@ public class DataLayerTests
             .ToDictionary(x => x.Key, x => x.Value ?? string.Empty, StringComparer.OrdinalIgnoreCase);
 
     [Fact]
-    public void InitDatabase_SeedsTheRowsAppReads_AndASecondSetupKeepsRowsAlreadyThere()
+    public async Task InitDatabase_SeedsTheRowsAppReads_AndASecondSetupKeepsRowsAlreadyThere()
     {
         InitDB();
         var config = GetConfiguration();
@@ -66,7 +66,7 @@ public class DataLayerTests
         language.Value = "de";
         repository.Update(language);
         var accuracy = repository.GetList().Single(c => c.Key == "Accuracy");
-        repository.DeleteByIdAsync(accuracy.Id).Wait();
+        await repository.DeleteByIdAsync(accuracy.Id);
 
         InitDB();
         config = GetConfiguration();

@@ -1,9 +1,6 @@
 using SqlSugar;
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Linq.Expressions;
-using System.Reflection;
 using System.Threading.Tasks;
 
 namespace ModularEngineer.Data.SqlSugar
@@ -27,13 +24,7 @@ namespace ModularEngineer.Data.SqlSugar
         /// <summary>
         /// The row whose primary key is id, or null.
         /// </summary>
-        public T GetById(int id)
-        {
-            var key = typeof(T).GetProperties().First(p => p.GetCustomAttribute<SugarColumn>()?.IsPrimaryKey == true);
-            var it = Expression.Parameter(typeof(T), "it");
-            var equal = Expression.Lambda<Func<T, bool>>(Expression.Equal(Expression.Property(it, key), Expression.Constant(id)), it);
-            return Context.Queryable<T>().Where(equal).First();
-        }
+        public T GetById(int id) => Context.Queryable<T>().InSingle(id);
 
         public bool Insert(T entity) => Context.Insertable(entity).ExecuteCommand() > 0;
 
