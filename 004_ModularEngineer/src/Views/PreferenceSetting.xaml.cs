@@ -2,6 +2,7 @@ using ModularEngineer.Common;
 using ModularEngineer.Data.Entity;
 using ModularEngineer.Data.SqlSugar;
 using System;
+using System.Linq;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
@@ -45,6 +46,10 @@ namespace ModularEngineer.Views
         /// </summary>
         private void PreferenceSetting_Loaded(object sender, RoutedEventArgs e)
         {
+            // 选中当前语言与主题（App 启动时读取的值，未知语言按英文）
+            LanguageBox.SelectedItem = LanguageBox.Items.OfType<ComboBoxItem>().FirstOrDefault(p => (string)p.Tag == GlobalSettings.Configuration["Language"]) ?? English;
+            ThemeBox.SelectedItem = GlobalSettings.Configuration["Theme"] == "light" ? LightTheme : DarkTheme;
+
             // 标记初始化完成
             _isInitializing = false;
 
@@ -88,6 +93,7 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ResetAllMenuStyles()
         {
+            btnHome.Style = (Style)FindResource("MenuItemStyle");
             btnExportFileSetting.Style = (Style)FindResource("MenuItemStyle");
         }
 
@@ -97,6 +103,7 @@ namespace ModularEngineer.Views
         private void ShowHomeContent()
         {
             ExportFileSettingContent.Visibility = Visibility.Collapsed;
+            HomeContent.Visibility = Visibility.Visible;
         }
 
         /// <summary>
@@ -104,6 +111,7 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ShowExportFileSettingContent()
         {
+            HomeContent.Visibility = Visibility.Collapsed;
             ExportFileSettingContent.Visibility = Visibility.Visible;
 
             // 初始化精度设置
@@ -157,7 +165,10 @@ namespace ModularEngineer.Views
         /// </summary>
         private void LanguageBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-
+            if (!_isInitializing && LanguageBox.SelectedItem is ComboBoxItem item)
+            {
+                Tools.SwitchLanguage(item.Tag.ToString());
+            }
         }
 
         /// <summary>
@@ -165,6 +176,10 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ThemeBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
+            if (!_isInitializing && ThemeBox.SelectedItem is ComboBoxItem item)
+            {
+                Tools.SwitchTheme(item.Tag.ToString());
+            }
         }
 
         /// <summary>
@@ -235,6 +250,17 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ChangeLanguage()
         {
+            if (LanguageBox.SelectedItem is ComboBoxItem item && GlobalSettings.ConfigurationKeyIdMap.ContainsKey("Language"))
+            {
+                int id = GlobalSettings.ConfigurationKeyIdMap["Language"];
+                var config = configurationRepository.GetById(id);
+                if (config != null)
+                {
+                    config.Value = item.Tag.ToString();
+                    configurationRepository.Update(config);
+                    GlobalSettings.Configuration["Language"] = config.Value;
+                }
+            }
         }
 
         /// <summary>
@@ -242,6 +268,17 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ChangeTheme()
         {
+            if (ThemeBox.SelectedItem is ComboBoxItem item && GlobalSettings.ConfigurationKeyIdMap.ContainsKey("Theme"))
+            {
+                int id = GlobalSettings.ConfigurationKeyIdMap["Theme"];
+                var config = configurationRepository.GetById(id);
+                if (config != null)
+                {
+                    config.Value = item.Tag.ToString();
+                    configurationRepository.Update(config);
+                    GlobalSettings.Configuration["Theme"] = config.Value;
+                }
+            }
         }
 
         /// <summary>
