@@ -9,13 +9,11 @@ namespace ModularEngineer.Data.Models
     /// ModelRepository.GetPropertyList. IsChecked is bound two-way and set from code on other
     /// nodes, so it raises a change notice.
     /// </summary>
-    public class PropertyTreeDto : INotifyPropertyChanged
+    public class PropertyTreeDto : GroupPropertyDto, INotifyPropertyChanged
     {
         private bool _isChecked;
 
         public string DisplayName { get; set; }
-        public string propertySetName { get; set; }
-        public string propertyname { get; set; }
         public bool IsSelected { get; set; }
 
         public bool IsChecked
