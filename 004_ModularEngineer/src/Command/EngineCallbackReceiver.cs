@@ -78,6 +78,14 @@ namespace ModularEngineer.Command
                 GlobalSettings.Instance.OnPropertyChanged("SceneModelTag");
             });
         }
+        /// <summary>
+        /// Called by the script of EngineCommand.AddSceneModel once a scene's model has loaded;
+        /// the model is restored like any other, without a viewpoint.
+        /// </summary>
+        public void LoadSceneModelCallBack(string sceneId, string modelTag)
+        {
+            LoadModelCallBack(modelTag, "");
+        }
         public async Task GetByEventCallBack(object jsonData, string businessType)
         {
             var resultStr = jsonData?.ToString() ?? "";
