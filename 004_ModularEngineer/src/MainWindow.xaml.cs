@@ -41,7 +41,7 @@ namespace ModularEngineer
 
             // The engine page is served by the live-server App started; the engine calls back
             // through window.callbackHandler with camelCase method names.
-            browser.JavascriptObjectRepository.Register("callbackHandler", new EngineCallbackReceiver(), isAsync: true, options: BindingOptions.DefaultBinder);
+            browser.JavascriptObjectRepository.Register("callbackHandler", new EngineCallbackReceiver(), isAsync: true);
             browser.Address = $"http://localhost:{GlobalSettings.ClientWebPagePort}/";
 
             _toastManager = new ToastManager(ToastPanel);
