@@ -133,9 +133,9 @@ public class DbUpdateQueue : IDisposable
                         await _modelRepository.UpdateAsync(model);
                         // 属于当前项目的模型需更新map
                         if (GlobalSettings.ProjectId==model.ProjectId)
-                            GlobalSettings.ModelOutputModelPathMap.Add(model.Id.ToString(),
+                            GlobalSettings.ModelOutputModelPathMap[model.Id.ToString()] =
                                             Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(),
-                                                Path.GetFileNameWithoutExtension(model.OriginalName)));
+                                                Path.GetFileNameWithoutExtension(model.OriginalName));
 
                         // Raised only after the database write, so handlers read the status
                         // already stored.

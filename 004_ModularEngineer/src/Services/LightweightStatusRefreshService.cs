@@ -242,8 +242,8 @@ public class LightweightStatusRefreshService : IDisposable
                             {
                                 // The map is filled only for the open project, matching the toast
                                 // condition above.
-                                GlobalSettings.ModelOutputModelPathMap.Add(modelEntity.Id.ToString(), System.IO.Path.Combine(GlobalSettings.ModelOutputPath,
-                                modelEntity.ProjectId.ToString(), System.IO.Path.GetFileNameWithoutExtension(modelEntity.OriginalName)));
+                                GlobalSettings.ModelOutputModelPathMap[modelEntity.Id.ToString()] = System.IO.Path.Combine(GlobalSettings.ModelOutputPath,
+                                modelEntity.ProjectId.ToString(), System.IO.Path.GetFileNameWithoutExtension(modelEntity.OriginalName));
                             }
 
                         }
