@@ -6,6 +6,7 @@
 // errorLog.error into the working folder instead.
 using System.IO.Compression;
 using System.Text.Json;
+using Microsoft.Data.Sqlite;
 using ModularEngineer;
 
 namespace StandIns;
@@ -70,7 +71,7 @@ public static class Converter
                 else
                     WriteObj(objFile ?? Path.Combine(work, name + ".obj"), input);
                 if (tool == "client")
-                    File.WriteAllBytes(Path.Combine(work, name + ".db"), Array.Empty<byte>()); // the feature database, empty
+                    WriteFeatureDb(Path.Combine(work, name + ".db"));
                 return 0;
             }
             case "convertscene":
@@ -187,6 +188,20 @@ public static class Converter
 
     private static void WriteObj(string path, string source) =>
         File.WriteAllText(path, $"# placeholder from the converter stand-in for {Path.GetFileName(source)}\n");
+
+    /// <summary>The feature database with the tables ModelRepository reads, and no rows.</summary>
+    private static void WriteFeatureDb(string path)
+    {
+        File.Delete(path);
+        using var db = new SqliteConnection(new SqliteConnectionStringBuilder { DataSource = path, Pooling = false }.ToString());
+        db.Open();
+        using var create = db.CreateCommand();
+        create.CommandText = "CREATE TABLE ModelTree (glid TEXT, pGlid TEXT, name TEXT, externalId TEXT);"
+            + "CREATE TABLE ModelType (glid TEXT, pGlid TEXT, name TEXT, externalId TEXT);"
+            + "CREATE TABLE ModelProperty (externalId TEXT, propertySetName TEXT, propertyname TEXT, value TEXT);"
+            + "CREATE TABLE ModelSchedule (id INTEGER, name TEXT, fileName TEXT);";
+        create.ExecuteNonQuery();
+    }
 
     private static long FolderSize(string folder) =>
         Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Sum(f => new FileInfo(f).Length);
