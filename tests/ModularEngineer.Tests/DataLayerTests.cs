@@ -149,6 +149,8 @@ public class DataLayerTests
 
         Assert.Equal(new[] { newer, older }, repository.GetByProjectId(1).Select(m => m.Id));
         Assert.Equal(new[] { older, elsewhere }, repository.GetByStatus([0]).Select(m => m.Id).Order());
+        // The waiting local models ModelScanService converts: a row added without a type, as ImportModel adds it.
+        Assert.Equal(new[] { elsewhere }, repository.GetByStatus([0]).Where(m => m.LightweightType == 1).Select(m => m.Id));
         Assert.Equal(new[] { older }, repository.GetEqualToOriginalNameData("A.rvt", 1).Select(m => m.Id));
         Assert.Equal(3, repository.GetAll().Count);
 

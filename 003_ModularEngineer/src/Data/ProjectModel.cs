@@ -112,10 +112,11 @@ namespace ModularEngineer
         public string LightweightName { get; set; } = string.Empty;
 
         /// <summary>
-        /// 轻量化类型：1 本地转换，2 上传到转换站
+        /// 轻量化类型：1 本地转换，2 上传到转换站. A row starts local: ImportModel leaves it
+        /// unset, and ModelScanService converts only waiting rows of type 1.
         /// </summary>
         [SugarColumn(ColumnDescription = "轻量化类型")]
-        public int LightweightType { get; set; }
+        public int LightweightType { get; set; } = 1;
 
         /// <summary>
         /// 是否已付费
