@@ -282,7 +282,7 @@ namespace SqlSugar
 
     /// <summary>
     /// Turns a lambda body into SQL: the row's properties are columns; comparisons, &&, ||, !,
-    /// string.Contains (LIKE), list.Contains (IN), ToString (CAST AS TEXT), ToLower/ToUpper and
+    /// string.Contains (LIKE), list.Contains (IN json_each), ToString (CAST AS TEXT), ToLower/ToUpper and
     /// string.IsNullOrEmpty are translated; comparing with null gives IS [NOT] NULL.
     /// </summary>
     internal static class SugarExpression
@@ -342,8 +342,9 @@ namespace SqlSugar
                             return $"({Sql(call.Object, args)} LIKE {Parameter(pattern, args)} ESCAPE '\\')";
                         case "Contains" when call.Object == null ? !ReadsRow(call.Arguments[0]) : !ReadsRow(call.Object):
                             var (list, item) = call.Object == null ? (call.Arguments[0], call.Arguments[1]) : (call.Object, call.Arguments[0]);
-                            var values = ((IEnumerable)Evaluate(list)).Cast<object>().Select(v => Parameter(v, args));
-                            return $"({Sql(item, args)} IN ({string.Join(", ", values)}))";
+                            // One JSON array parameter: a list longer than SQLite's 32766 variables still binds.
+                            var values = ((IEnumerable)Evaluate(list)).Cast<object>().Select(v => v == null ? null : EntityInfo.ToDb(v));
+                            return $"({Sql(item, args)} IN (SELECT value FROM json_each({Parameter(System.Text.Json.JsonSerializer.Serialize(values), args)})))";
                     }
                     break;
             }
