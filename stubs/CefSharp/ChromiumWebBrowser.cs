@@ -43,10 +43,6 @@ public class ChromiumWebBrowser : ContentControl
 
     public Task<JavascriptResponse> EvaluateScriptAsync(string script)
     {
-        return Task.FromResult(new JavascriptResponse
-        {
-            Success = false,
-            Message = "No page ran the script: the embedded browser is a stand-in."
-        });
+        return Task.FromResult(new JavascriptResponse { Success = false });
     }
 }

@@ -7,6 +7,4 @@ public class JavascriptResponse
     public bool Success { get; set; }
 
     public object Result { get; set; }
-
-    public string Message { get; set; }
 }

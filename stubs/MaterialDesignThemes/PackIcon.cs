@@ -29,15 +29,12 @@ public class PackIcon : Control
         set => SetValue(KindProperty, value);
     }
 
-    private static readonly Dictionary<PackIconKind, Geometry> Paths = new Dictionary<PackIconKind, Geometry>
-    {
-        [PackIconKind.ChevronDown] = Geometry.Parse("M6,9 L12,15 L18,9 L16.6,7.6 L12,12.2 L7.4,7.6 Z")
-    };
+    private static readonly Geometry ChevronDown = Geometry.Parse("M6,9 L12,15 L18,9 L16.6,7.6 L12,12.2 L7.4,7.6 Z");
 
     protected override void OnRender(DrawingContext drawingContext)
     {
         drawingContext.PushTransform(new ScaleTransform(ActualWidth / 24, ActualHeight / 24));
-        drawingContext.DrawGeometry(Foreground, null, Paths[Kind]);
+        drawingContext.DrawGeometry(Foreground, null, ChevronDown);
         drawingContext.Pop();
     }
 }
