@@ -14,8 +14,8 @@ namespace SqlSugar
 {
     /// <summary>
     /// Reads and writes the tables of one database. Entities are classes with a parameterless
-    /// constructor whose public settable properties of a simple type (numbers, bool, string,
-    /// DateTime, enums, and their nullable forms) are the columns.
+    /// constructor whose public settable properties of a simple type (int, double, bool, string,
+    /// DateTime, and their nullable forms) are the columns.
     /// </summary>
     public interface ISqlSugarClient
     {
@@ -119,7 +119,7 @@ namespace SqlSugar
         {
             var command = connection.CreateCommand();
             command.CommandText = sql;
-            foreach (var value in args) command.Parameters.AddWithValue("@p" + command.Parameters.Count, EntityInfo.ToDb(value));
+            foreach (var value in args) command.Parameters.AddWithValue("@p" + command.Parameters.Count, value ?? DBNull.Value);
             return command;
         }
 
@@ -155,12 +155,11 @@ namespace SqlSugar
     }
 
     /// <summary>
-    /// Several databases, each fetched by its ConfigId; used directly it is the first one.
+    /// Several databases, each fetched by its ConfigId.
     /// </summary>
-    public class SqlSugarScope : ISqlSugarClient
+    public class SqlSugarScope
     {
         private readonly Dictionary<string, SqlSugarClient> _clients = new();
-        private readonly SqlSugarClient _first;
 
         /// <param name="configAction">Called once with each database's client.</param>
         public SqlSugarScope(List<ConnectionConfig> configs, Action<SqlSugarClient> configAction = null)
@@ -170,19 +169,10 @@ namespace SqlSugar
                 var client = new SqlSugarClient(config);
                 configAction?.Invoke(client);
                 _clients[Convert.ToString(config.ConfigId, CultureInfo.InvariantCulture)] = client;
-                _first ??= client;
             }
         }
 
         public SqlSugarClient GetConnection(object configId) => _clients[Convert.ToString(configId, CultureInfo.InvariantCulture)];
-
-        public ICodeFirst CodeFirst => _first.CodeFirst;
-        public ISugarQueryable<T> Queryable<T>() where T : class, new() => _first.Queryable<T>();
-        public IInsertable<T> Insertable<T>(T insertObj) where T : class, new() => _first.Insertable(insertObj);
-        public IInsertable<T> Insertable<T>(List<T> insertObjs) where T : class, new() => _first.Insertable(insertObjs);
-        public IUpdateable<T> Updateable<T>(T updateObj) where T : class, new() => _first.Updateable(updateObj);
-        public IUpdateable<T> Updateable<T>() where T : class, new() => _first.Updateable<T>();
-        public IDeleteable<T> Deleteable<T>(object primaryKeyValue) where T : class, new() => _first.Deleteable<T>(primaryKeyValue);
     }
 
     /// <summary>
@@ -226,13 +216,10 @@ namespace SqlSugar
         public static string SqlType(Type type)
         {
             type = Nullable.GetUnderlyingType(type) ?? type;
-            if (type.IsEnum) return "INTEGER";
             return Type.GetTypeCode(type) switch
             {
-                TypeCode.Boolean or TypeCode.Byte or TypeCode.SByte or TypeCode.Int16 or TypeCode.UInt16
-                    or TypeCode.Int32 or TypeCode.UInt32 or TypeCode.Int64 => "INTEGER",
-                TypeCode.Single or TypeCode.Double => "REAL",
-                TypeCode.Decimal => "DECIMAL",
+                TypeCode.Boolean or TypeCode.Int32 => "INTEGER",
+                TypeCode.Double => "REAL",
                 TypeCode.DateTime => "DATETIME",
                 TypeCode.String => "TEXT",
                 _ => null
@@ -241,22 +228,10 @@ namespace SqlSugar
 
         public static bool IsSimple(Type type) => SqlType(type) != null;
 
-        /// <summary>
-        /// The value as bound to a command: enums as their number, decimals as double.
-        /// </summary>
-        public static object ToDb(object value) => value switch
-        {
-            null => DBNull.Value,
-            Enum e => Convert.ToInt64(e, CultureInfo.InvariantCulture),
-            decimal d => (double)d,
-            _ => value
-        };
-
         public static object FromDb(object value, Type type)
         {
             var target = Nullable.GetUnderlyingType(type) ?? type;
             if (value is null or DBNull) return type.IsValueType && target == type ? Activator.CreateInstance(type) : null;
-            if (target.IsEnum) return Enum.ToObject(target, Convert.ToInt64(value, CultureInfo.InvariantCulture));
             if (target == typeof(bool)) return Convert.ToInt64(value, CultureInfo.InvariantCulture) != 0;
             if (target == typeof(DateTime) && value is string text) return DateTime.Parse(text, CultureInfo.InvariantCulture);
             return Convert.ChangeType(value, target, CultureInfo.InvariantCulture);

@@ -15,8 +15,8 @@ namespace SqlSugar
         ISugarQueryable<T> Where(Expression<Func<T, bool>> expression);
         ISugarQueryable<T> OrderBy(Expression<Func<T, object>> expression, OrderByType type = OrderByType.Asc);
         /// <summary>
-        /// Groups by one column or by the columns of <c>x => new { x.A, x.B }</c>; each group gives
-        /// one row, with SQLite's values for the other columns.
+        /// Groups by the columns of <c>x => new { x.A, x.B }</c>; each group gives one row, with
+        /// SQLite's values for the other columns.
         /// </summary>
         ISugarQueryable<T> GroupBy(Expression<Func<T, object>> expression);
         /// <summary>
@@ -35,7 +35,6 @@ namespace SqlSugar
         /// The first row, or null when there is none.
         /// </summary>
         T First();
-        T First(Expression<Func<T, bool>> expression);
         Task<T> FirstAsync();
         Task<T> FirstAsync(Expression<Func<T, bool>> expression);
         List<T> ToList();
@@ -48,7 +47,6 @@ namespace SqlSugar
         int ExecuteCommand();
         Task<int> ExecuteCommandAsync();
         /// <returns>The identity of the (last) inserted row; the entity itself is not changed.</returns>
-        int ExecuteReturnIdentity();
         Task<int> ExecuteReturnIdentityAsync();
     }
 
@@ -63,17 +61,12 @@ namespace SqlSugar
         int ExecuteCommand();
         Task<int> ExecuteCommandAsync();
         /// <returns>Whether any row changed.</returns>
-        bool ExecuteCommandHasChange();
         Task<bool> ExecuteCommandHasChangeAsync();
     }
 
     public interface IDeleteable<T>
     {
-        /// <returns>The number of rows deleted.</returns>
-        int ExecuteCommand();
-        Task<int> ExecuteCommandAsync();
         /// <returns>Whether any row was deleted.</returns>
-        bool ExecuteCommandHasChange();
         Task<bool> ExecuteCommandHasChangeAsync();
     }
 
@@ -108,10 +101,7 @@ namespace SqlSugar
 
         public ISugarQueryable<T> GroupBy(Expression<Func<T, object>> expression)
         {
-            var body = expression.Body is UnaryExpression { NodeType: ExpressionType.Convert } u ? u.Operand : expression.Body;
-            _groupBy = body is NewExpression columns
-                ? string.Join(", ", columns.Arguments.Select(a => SugarExpression.Sql(a, _args)))
-                : SugarExpression.Sql(body, _args);
+            _groupBy = string.Join(", ", ((NewExpression)expression.Body).Arguments.Select(a => SugarExpression.Sql(a, _args)));
             return this;
         }
 
@@ -129,8 +119,6 @@ namespace SqlSugar
         }
 
         public T First() => Prepare(true)().FirstOrDefault();
-
-        public T First(Expression<Func<T, bool>> expression) => Where(expression).First();
 
         public Task<T> FirstAsync()
         {
@@ -168,7 +156,6 @@ namespace SqlSugar
 
         public int ExecuteCommand() => Prepare(false)();
         public Task<int> ExecuteCommandAsync() => Task.Run(Prepare(false));
-        public int ExecuteReturnIdentity() => Prepare(true)();
         public Task<int> ExecuteReturnIdentityAsync() => Task.Run(Prepare(true));
 
         private Func<int> Prepare(bool returnIdentity)
@@ -228,7 +215,6 @@ namespace SqlSugar
 
         public int ExecuteCommand() => Prepare()();
         public Task<int> ExecuteCommandAsync() => Task.Run(Prepare());
-        public bool ExecuteCommandHasChange() => ExecuteCommand() > 0;
         public async Task<bool> ExecuteCommandHasChangeAsync() => await ExecuteCommandAsync().ConfigureAwait(false) > 0;
 
         private Func<int> Prepare()
@@ -266,10 +252,7 @@ namespace SqlSugar
             (_db, _key) = (db, key);
         }
 
-        public int ExecuteCommand() => Prepare()();
-        public Task<int> ExecuteCommandAsync() => Task.Run(Prepare());
-        public bool ExecuteCommandHasChange() => ExecuteCommand() > 0;
-        public async Task<bool> ExecuteCommandHasChangeAsync() => await ExecuteCommandAsync().ConfigureAwait(false) > 0;
+        public async Task<bool> ExecuteCommandHasChangeAsync() => await Task.Run(Prepare()).ConfigureAwait(false) > 0;
 
         private Func<int> Prepare()
         {
@@ -281,9 +264,9 @@ namespace SqlSugar
     }
 
     /// <summary>
-    /// Turns a lambda body into SQL: the row's properties are columns; comparisons, &&, ||, !,
-    /// string.Contains (LIKE), list.Contains (IN json_each), ToString (CAST AS TEXT), ToLower/ToUpper and
-    /// string.IsNullOrEmpty are translated; comparing with null gives IS [NOT] NULL.
+    /// Turns a lambda body into SQL: the row's properties are columns; comparisons, &&, ||,
+    /// string.Contains (LIKE), list.Contains (IN json_each), ToString (CAST AS TEXT) and ToLower are
+    /// translated; comparing with null gives IS [NOT] NULL.
     /// </summary>
     internal static class SugarExpression
     {
@@ -294,8 +277,6 @@ namespace SqlSugar
             [ExpressionType.Equal] = "=",
             [ExpressionType.NotEqual] = "<>",
             [ExpressionType.LessThan] = "<",
-            [ExpressionType.LessThanOrEqual] = "<=",
-            [ExpressionType.GreaterThan] = ">",
             [ExpressionType.GreaterThanOrEqual] = ">=",
         };
 
@@ -311,10 +292,8 @@ namespace SqlSugar
             }
             switch (e)
             {
-                case UnaryExpression { NodeType: ExpressionType.Convert or ExpressionType.ConvertChecked } convert:
+                case UnaryExpression { NodeType: ExpressionType.Convert } convert:
                     return Sql(convert.Operand, args);
-                case UnaryExpression { NodeType: ExpressionType.Not } not:
-                    return $"(NOT {Sql(not.Operand, args)})";
                 case MemberExpression { Expression: ParameterExpression } column:
                     return SqlSugarClient.Quote(column.Member.Name);
                 case BinaryExpression binary when Operators.TryGetValue(binary.NodeType, out var op):
@@ -327,15 +306,10 @@ namespace SqlSugar
                 case MethodCallExpression call:
                     switch (call.Method.Name)
                     {
-                        case "ToLower" or "ToLowerInvariant" when call.Arguments.Count == 0:
+                        case "ToLower" when call.Arguments.Count == 0:
                             return $"LOWER({Sql(call.Object, args)})";
-                        case "ToUpper" or "ToUpperInvariant" when call.Arguments.Count == 0:
-                            return $"UPPER({Sql(call.Object, args)})";
                         case "ToString" when call.Arguments.Count == 0:
                             return $"CAST({Sql(call.Object, args)} AS TEXT)";
-                        case "IsNullOrEmpty" when call.Object == null:
-                            var text = Sql(call.Arguments[0], args);
-                            return $"({text} IS NULL OR {text} = '')";
                         case "Contains" when call.Object?.Type == typeof(string) && !ReadsRow(call.Arguments[0]):
                             var part = (string)Evaluate(call.Arguments[0]);
                             var pattern = "%" + part.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_") + "%";
@@ -343,7 +317,7 @@ namespace SqlSugar
                         case "Contains" when call.Object == null ? !ReadsRow(call.Arguments[0]) : !ReadsRow(call.Object):
                             var (list, item) = call.Object == null ? (call.Arguments[0], call.Arguments[1]) : (call.Object, call.Arguments[0]);
                             // One JSON array parameter: a list longer than SQLite's 32766 variables still binds.
-                            var values = ((IEnumerable)Evaluate(list)).Cast<object>().Select(v => v == null ? null : EntityInfo.ToDb(v));
+                            var values = ((IEnumerable)Evaluate(list)).Cast<object>();
                             return $"({Sql(item, args)} IN (SELECT value FROM json_each({Parameter(System.Text.Json.JsonSerializer.Serialize(values), args)})))";
                     }
                     break;
