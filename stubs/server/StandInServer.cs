@@ -92,9 +92,7 @@ public class StandInServer
         _app.MapPost(customer + "register", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", null)));
         _app.MapPost(customer + "price", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", Catalogue)));
         _app.MapPost(customer + "order", (JsonObject body) => Envelope(body, PlaceOrder));
-        _app.MapPost(customer + "cloud-order", (JsonObject body) => Envelope(body, PlaceOrder));
         _app.MapPost(customer + "order-info", (JsonObject body) => Envelope(body, OrderInfo));
-        _app.MapPost(customer + "cloud-order-info", (JsonObject body) => Envelope(body, OrderInfo));
         _app.MapPost(customer + "trial-modules", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", Array.Empty<string>())));
         _app.MapGet(customer + "version-by-number", () => Answer(200, "ok", new
         {
@@ -227,10 +225,8 @@ public class StandInServer
         {
             var info = new
             {
-                LightweightName = upload.Name,
                 status = upload.FilePath != null ? 100 : 0,
-                progress = 100.0 * upload.Received.Count / upload.Chunks,
-                transcodingInfo = ""
+                progress = 100.0 * upload.Received.Count / upload.Chunks
             };
             return Results.Json(new { code = StationSuccess, codeMsg = "ok", datas = new[] { info } }, Plain);
         }
