@@ -92,7 +92,9 @@ public class StandInServer
         _app.MapPost(customer + "register", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", null)));
         _app.MapPost(customer + "price", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", Catalogue)));
         _app.MapPost(customer + "order", (JsonObject body) => Envelope(body, PlaceOrder));
+        _app.MapPost(customer + "cloud-order", (JsonObject body) => Envelope(body, PlaceOrder));
         _app.MapPost(customer + "order-info", (JsonObject body) => Envelope(body, OrderInfo));
+        _app.MapPost(customer + "cloud-order-info", (JsonObject body) => Envelope(body, OrderInfo));
         _app.MapPost(customer + "trial-modules", (JsonObject body) => Envelope(body, _ => Answer(200, "ok", Array.Empty<string>())));
         _app.MapGet(customer + "version-by-number", () => Answer(200, "ok", new
         {
