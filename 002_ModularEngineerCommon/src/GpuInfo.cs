@@ -49,7 +49,7 @@ namespace ModularEngineer.Common
             }
             catch
             {
-                // 静默失败，返回已读到的部分
+                // WMI unavailable: return what was read so far
             }
             return list;
         }
