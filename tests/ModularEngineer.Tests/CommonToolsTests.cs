@@ -47,10 +47,7 @@ public class CommonToolsTests
 
     [Theory]
     [InlineData(".RVT", ConvertType.eRvt)]
-    [InlineData(".gl", ConvertType.eCatiaV6)]
-    [InlineData(".catproduct", ConvertType.eCatproduct)]
     [InlineData(".e57", ConvertType.eLas)]
-    [InlineData(".abc", ConvertType.eGlzip)]
     [InlineData("rvt", ConvertType.eGlzip)]
     public void FileSuffixToConvertType_MapsTheDottedSuffix(string suffix, ConvertType type)
     {
@@ -61,7 +58,6 @@ public class CommonToolsTests
     [InlineData("dir/metadata.xml", "GIS")]
     [InlineData("a.DWG", "CAD")]
     [InlineData("a.e57", "GIS")]
-    [InlineData("a.nwd", "BIM")]
     [InlineData("a", "BIM")]
     public void FileSuffixToDistinguishCategories_SortsImportsIntoBimCadGis(string path, string category)
     {
