@@ -42,6 +42,18 @@ public class DataLayerTests
         return sqlSugarScope;
     }
 
+    /// <summary>A converted model's own database (Tower.db) made by the given SQL.</summary>
+    private string ModelDatabase(string sql)
+    {
+        string dbPath = Path.Combine(_dir, "Tower.db");
+        using var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False");
+        connection.Open();
+        using var command = connection.CreateCommand();
+        command.CommandText = sql;
+        command.ExecuteNonQuery();
+        return dbPath;
+    }
+
     /// <summary>App.GetConfiguration's dictionary (it throws on a duplicate key).</summary>
     private static Dictionary<string, string> GetConfiguration() =>
         new SqlSugarRepository<SystemConfiguration>().GetList()
@@ -178,12 +190,7 @@ public class DataLayerTests
     public async Task ModelRepository_ReadsTheTreesPropertiesAndSchedulesOfAModelDatabase()
     {
         InitDB();
-        string dbPath = Path.Combine(_dir, "Tower.db");
-        using (var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = """
+        string dbPath = ModelDatabase("""
                 CREATE TABLE ModelTree (glid TEXT, pGlid TEXT, name TEXT, externalId TEXT);
                 CREATE TABLE ModelType (glid TEXT, pGlid TEXT, name TEXT, externalId TEXT);
                 CREATE TABLE ModelProperty (externalId TEXT, propertySetName TEXT, propertyname TEXT, value TEXT);
@@ -192,9 +199,7 @@ public class DataLayerTests
                 INSERT INTO ModelType VALUES ('1','0','Walls','0'), ('2','1','Wall','E2');
                 INSERT INTO ModelProperty VALUES ('E1','Pset','Material','Concrete'), ('E2','Pset','Material','Steel'), ('E2','Pset','Width','20');
                 INSERT INTO ModelSchedule VALUES (1,'Doors','doors.csv');
-                """;
-            command.ExecuteNonQuery();
-        }
+                """);
         var custom = new SqlSugarRepository<ModelCustomProperty>();
         await custom.InsertAsync(new ModelCustomProperty { ModelId = 7, externalId = "E1", propertyTypeName = "properties", propertySetName = "Install", propertyname = "Year", value = "2024" });
         await custom.InsertAsync(new ModelCustomProperty { ModelId = 8, externalId = "E2", propertyTypeName = "properties", propertySetName = "Install", propertyname = "Year", value = "2024" });
@@ -229,18 +234,11 @@ public class DataLayerTests
     public async Task ModelRepository_CustomTreeNodeHoldsTheComponentsOfItsValueWithinItsAncestors()
     {
         InitDB();
-        string dbPath = Path.Combine(_dir, "Tower.db");
-        using (var connection = new SqliteConnection($"Data Source={dbPath};Pooling=False"))
-        {
-            connection.Open();
-            using var command = connection.CreateCommand();
-            command.CommandText = """
+        string dbPath = ModelDatabase("""
                 CREATE TABLE ModelProperty (externalId TEXT, propertySetName TEXT, propertyname TEXT, value TEXT);
                 INSERT INTO ModelProperty VALUES ('E1','Pset','Level','1'), ('E1','Pset','Material','Steel'),
                     ('E2','Pset','Level','2'), ('E2','Pset','Material','Steel'), ('E3','Pset','Level','1');
-                """;
-            command.ExecuteNonQuery();
-        }
+                """);
         var trees = new SqlSugarRepository<CustomTreeEntity>();
         int root = await trees.InsertReturnIdentityAsync(new CustomTreeEntity { ParentId = 0, ProjectModelId = 7, Type = 1 });
         int level1 = await trees.InsertReturnIdentityAsync(new CustomTreeEntity { ParentId = root, Level = 1, ProjectModelId = 7, Type = 1, PropertyName = "Level", PropertyValue = "1" });
