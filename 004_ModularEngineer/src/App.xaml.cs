@@ -590,6 +590,9 @@ namespace ModularEngineer
 
         public void BackendTask()
         {
+            // NotificationManager keeps the dispatcher of its first user: the services below may
+            // raise a notice from a worker thread before the main window's bell exists.
+            _ = NotificationManager.Instance;
             Transcoding.DbQueue = new DbUpdateQueue();
 
             _scanService = new ModelScanService(maxConcurrency: 3);
