@@ -229,7 +229,25 @@ namespace ModularEngineer.Views
                 Timestamp = Tools.GetTimestamp10()
             };
             string json = JsonConvert.SerializeObject(model);
-            await _request.SyncAuth(json);
+            // The answer only signs the user in; the licence still comes from the Purchase poll.
+            var response = await _request.SyncAuth(json);
+            if (response != null && response.Success)
+            {
+                var result = JsonConvert.DeserializeObject<ResultModel>(response.RawText);
+                if (result.code == 200)
+                {
+                    _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Success").ToString());
+                    _mainWindow.ClearMainFrameNavigation(true);
+                }
+                else
+                {
+                    _mainWindow.ShowToast(string.IsNullOrEmpty(result.msg) ? Application.Current.TryFindResource("Language.Failed").ToString() : result.msg, 5000);
+                }
+            }
+            else
+            {
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Tip7").ToString());
+            }
         }
         #endregion
 

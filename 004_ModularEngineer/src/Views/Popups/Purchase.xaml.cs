@@ -352,12 +352,12 @@ namespace ModularEngineer.Views.Popups
         {
             string currencySymbol = string.Empty;
             string currencyCode = string.Empty;
-            string itemId = _purchaseViewModel.SelectedPlan.Id;
+            string itemId = isModule ? _purchaseViewModel.SelectedModule.Id : _purchaseViewModel.SelectedPlan.Id;
             int quantity = 1;
-            Dictionary<string, JObject> objectMap = priceObjectMap;
-            TextBlock priceText = txt_ActualPrice;
-            currencySymbol = _purchaseViewModel.SelectedPlan.CurrencySymbol;
-            currencyCode = _purchaseViewModel.SelectedPlan.CurrencyCode;
+            Dictionary<string, JObject> objectMap = isModule ? moduleObjectMap : priceObjectMap;
+            TextBlock priceText = isModule ? txt_ModuleActualPrice : txt_ActualPrice;
+            currencySymbol = isModule ? _purchaseViewModel.SelectedModule.CurrencySymbol : _purchaseViewModel.SelectedPlan.CurrencySymbol;
+            currencyCode = isModule ? _purchaseViewModel.SelectedModule.CurrencyCode : _purchaseViewModel.SelectedPlan.CurrencyCode;
 
             var obj = new
             {

@@ -5,7 +5,7 @@ namespace ModularEngineer.Views.Popups
 {
     /// <summary>
     /// Purchase screen state: the plans (type 0) and modules (type 1) from the price list, and the
-    /// chosen one of each. Purchase.xaml binds Plans and SelectedPlan.
+    /// chosen one of each. Purchase.xaml binds Plans/SelectedPlan and Modules/SelectedModule.
     /// </summary>
     public class PurchaseViewModel : INotifyPropertyChanged
     {
