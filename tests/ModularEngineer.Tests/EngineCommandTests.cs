@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text.Json;
 using Jint;
 using ModularEngineer.Command;
@@ -83,5 +84,23 @@ var window = rec('window'); var api = window.api; var console = { log: function 
         Assert.True(calls[3].Args[0].GetProperty("visible").GetBoolean());
         Assert.Equal(1, calls[4].Args[0].GetProperty("alpha").GetDouble());
         Assert.Equal("rgb(255, 255, 255)", calls[5].Args[0].GetProperty("color").GetString());
+    }
+
+    [Fact]
+    public void AlphaScripts_UnderFrenchCulture_StillRun()
+    {
+        var culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("fr-FR");
+        try
+        {
+            var calls = Run(EngineCommand.SetModelAlpha(Tag, 0.5), EngineCommand.FeatureSetAlpha(Tag, 0.25));
+
+            Assert.Equal(0.5, calls[0].Args[0].GetProperty("alpha").GetDouble());
+            Assert.Equal(0.25, calls[1].Args[0].GetProperty("alpha").GetDouble());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
     }
 }

@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text;
 using System.Web;
@@ -84,7 +85,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string SetModelAlpha(string modelTag, double alpha)
     {
-        return $@"window.api.Model.setAlpha({{ tag: '{JsString(modelTag)}', alpha: {alpha.ToString()} }});";
+        return $@"window.api.Model.setAlpha({{ tag: '{JsString(modelTag)}', alpha: {alpha.ToString(CultureInfo.InvariantCulture)} }});";
     }
     
     /// <summary>
@@ -180,7 +181,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string ModelOffset(string modelTag,double x,double y,double z)
     {
-        return $@"api.Model.offset({{ tag: '{JsString(modelTag)}', offset: [{x.ToString()}, {y.ToString()}, {z.ToString()}] }});";
+        return $@"api.Model.offset({{ tag: '{JsString(modelTag)}', offset: [{x.ToString(CultureInfo.InvariantCulture)}, {y.ToString(CultureInfo.InvariantCulture)}, {z.ToString(CultureInfo.InvariantCulture)}] }});";
     }
 
     /// <summary>
@@ -193,7 +194,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string ModelRotate(string modelTag, double x, double y, double z)
     {
-        return $@"api.Model.rotate({{ tag: '{JsString(modelTag)}', rotate: [{x.ToString()}, {y.ToString()}, {z.ToString()}] }});";
+        return $@"api.Model.rotate({{ tag: '{JsString(modelTag)}', rotate: [{x.ToString(CultureInfo.InvariantCulture)}, {y.ToString(CultureInfo.InvariantCulture)}, {z.ToString(CultureInfo.InvariantCulture)}] }});";
     }
 
     /// <summary>
@@ -307,7 +308,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string FeatureSetColor(string featureIds,string color = "rgb(255, 255, 255)",int type=0)
     {
-        return $@"window.api.Feature.setColor({{featureIds: ""{JsString(featureIds)}"",color: ""{JsString(color)}"",type: ""{type.ToString()}"",}});";
+        return $@"window.api.Feature.setColor({{featureIds: ""{JsString(featureIds)}"",color: ""{JsString(color)}"",type: ""{type.ToString(CultureInfo.InvariantCulture)}"",}});";
     }
 
     /// <summary>
@@ -318,7 +319,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string FeatureSetAlpha(string featureIds,double alpha)
     {
-        return @$"window.api.Feature.setAlpha({{ featureIds: ""{JsString(featureIds)}"",alpha: {alpha.ToString()},}});";
+        return @$"window.api.Feature.setAlpha({{ featureIds: ""{JsString(featureIds)}"",alpha: {alpha.ToString(CultureInfo.InvariantCulture)},}});";
     }
 
     /// <summary>
@@ -380,7 +381,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string AddAxisHelper(string id,string origin= "[0,0,0]",double length = 20,bool isRemove = false)
     {
-        return $@"window.api.Public.addAxisHelper({{id:""{JsString(id)}"",origin:{origin},length:{length.ToString()},isRemove: {isRemove.ToString().ToLower()},}});";
+        return $@"window.api.Public.addAxisHelper({{id:""{JsString(id)}"",origin:{origin},length:{length.ToString(CultureInfo.InvariantCulture)},isRemove: {isRemove.ToString().ToLower()},}});";
     }
     
     #endregion
@@ -394,7 +395,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string PickupCoordinate(string businessType, int coordinateType)
     {
-        return $@"api.Public.event({{event:'LEFT_CLICK',callback:(res)=>{{  api.Public.pickupCoordinate({{     position: res.position,     coordinateType:{coordinateType.ToString()} }}).then(position => {{     if (position && position.position) {{         console.log(position.position);         window.callbackHandler.pickupCoordinateCallBack('{JsString(businessType)}',position.position.join(','))     }} }}); }}}});";
+        return $@"api.Public.event({{event:'LEFT_CLICK',callback:(res)=>{{  api.Public.pickupCoordinate({{     position: res.position,     coordinateType:{coordinateType.ToString(CultureInfo.InvariantCulture)} }}).then(position => {{     if (position && position.position) {{         console.log(position.position);         window.callbackHandler.pickupCoordinateCallBack('{JsString(businessType)}',position.position.join(','))     }} }}); }}}});";
     }
     
     
@@ -418,7 +419,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string DrawPoint(string id, List<double> points,bool top=false,double scale=1,string color= "#ffff00")
     {
-        return $@"api.Public.drawPoint({{   id:""{JsString(id)}"",   positions:[{string.Join(",", points)}],   scale:{scale.ToString()},   color: ""{JsString(color)}"",   top: {top.ToString().ToLower()}}});";
+        return $@"api.Public.drawPoint({{   id:""{JsString(id)}"",   positions:[{string.Join(",", points.Select(p => p.ToString(CultureInfo.InvariantCulture)))}],   scale:{scale.ToString(CultureInfo.InvariantCulture)},   color: ""{JsString(color)}"",   top: {top.ToString().ToLower()}}});";
     }
     
     /// <summary>
@@ -654,7 +655,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string setClippingBoxSpeed(string callbackId, double speed)
     {
-        return @$"(async () => {{try {{window.api.Plugin.setClippingBoxSpeed({{functionID: ""{JsString(callbackId)}"",speed: {speed.ToString()},   }});}} catch (error) {{    console.error(error)}}}})();";
+        return @$"(async () => {{try {{window.api.Plugin.setClippingBoxSpeed({{functionID: ""{JsString(callbackId)}"",speed: {speed.ToString(CultureInfo.InvariantCulture)},   }});}} catch (error) {{    console.error(error)}}}})();";
     }
     
     /// <summary>
@@ -673,7 +674,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string Clip(string modelTag,string type,double value)
     {
-        return $@"window.api.Model.clip({{ tag: ""{JsString(modelTag)}"", type: ""{JsString(type)}"", value: {value.ToString()} }});";
+        return $@"window.api.Model.clip({{ tag: ""{JsString(modelTag)}"", type: ""{JsString(type)}"", value: {value.ToString(CultureInfo.InvariantCulture)} }});";
     }
     
     /// <summary>
@@ -752,7 +753,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string SetBackgroundConfig(double backgroundIntensity,double environmentIntensity)
     {
-        return $@"window.api.Effect.setBackgroundConfig({{backgroundIntensity: {backgroundIntensity.ToString()},environmentIntensity: {environmentIntensity.ToString()},mappingMode: 3,backgroundBlurriness: 0}})";
+        return $@"window.api.Effect.setBackgroundConfig({{backgroundIntensity: {backgroundIntensity.ToString(CultureInfo.InvariantCulture)},environmentIntensity: {environmentIntensity.ToString(CultureInfo.InvariantCulture)},mappingMode: 3,backgroundBlurriness: 0}})";
     }
     #endregion
 
@@ -763,7 +764,7 @@ public class EngineCommand
     /// </summary>
     public static string AddWallEffect(string id, List<double> points, string color, double height, bool close)
     {
-        return $@"api.Effect.addWallEffect({{     id: ""{JsString(id)}"",      points: [{string.Join(",", points)}],      color: ""{JsString(color)}"",     height: {height.ToString()},     close: {close.ToString().ToLower()},   }});";
+        return $@"api.Effect.addWallEffect({{     id: ""{JsString(id)}"",      points: [{string.Join(",", points.Select(p => p.ToString(CultureInfo.InvariantCulture)))}],      color: ""{JsString(color)}"",     height: {height.ToString(CultureInfo.InvariantCulture)},     close: {close.ToString().ToLower()},   }});";
     }   
     
     /// <summary>
@@ -785,7 +786,7 @@ public class EngineCommand
      /// <returns></returns>
      public static string AddRipplesPoint(string id, List<double> centerPoint, string color, double size, double speed)
     {
-        return $@"api.Effect.addRipplesPoint({{     id: ""{JsString(id)}"",      point: [{string.Join(",", centerPoint)}],      color: ""{JsString(color)}"",     size: {size.ToString()},     speed : {speed.ToString()},   }});";
+        return $@"api.Effect.addRipplesPoint({{     id: ""{JsString(id)}"",      point: [{string.Join(",", centerPoint.Select(p => p.ToString(CultureInfo.InvariantCulture)))}],      color: ""{JsString(color)}"",     size: {size.ToString(CultureInfo.InvariantCulture)},     speed : {speed.ToString(CultureInfo.InvariantCulture)},   }});";
     }   
     
     /// <summary>
@@ -993,7 +994,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string AddHtmlLabel(string id,string html, string position, string offset, double maxDistance = 0)
     {
-        return $@"api.Label.addHtmlLabel({{        id: '{JsString(id)}',        position: [{position}],        offset: [{offset}],        maxDistance: {maxDistance.ToString()},        innerHTML: ""{JsString(html)}"",      }});";
+        return $@"api.Label.addHtmlLabel({{        id: '{JsString(id)}',        position: [{position}],        offset: [{offset}],        maxDistance: {maxDistance.ToString(CultureInfo.InvariantCulture)},        innerHTML: ""{JsString(html)}"",      }});";
     }
     
     

@@ -197,7 +197,7 @@ namespace ModularEngineer.Controls
 
         private void AttributeTabControl_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var tabControl = sender as TabControl;
+            var tabControl = AttributeTabControl; // a row selection in CustomAttributes runs this too
 
             // The indices follow the TabItem order in the XAML: 0 is the built-in properties and 1
             // is the custom properties.

@@ -1464,12 +1464,17 @@ public partial class ProfessionalStructure : UserControl
         SetMoreButtonPopup.IsOpen = false;
     }
 
+    private void ModelTransparency_Click(object sender, RoutedEventArgs e)
+    {
+        OpenSubmenuPopup(sender, SetTransparencyPopup);
+    }
+
     /// <summary>
     /// The submenu opens at the bottom-left of the clicked menu item, 5 units higher. It is
     /// deferred at Input priority so the current click finishes before one popup closes and the
     /// other opens; otherwise the closing StaysOpen=False popup could swallow the opening.
     /// </summary>
-    private void ModelTransparency_Click(object sender, RoutedEventArgs e)
+    private void OpenSubmenuPopup(object sender, Popup popup)
     {
         Point popupPosition = new Point(0, 0);
         bool hasValidPosition = false;
@@ -1485,13 +1490,13 @@ public partial class ProfessionalStructure : UserControl
         {
             if (hasValidPosition)
             {
-                // 在当前菜单项位置弹出模型透明度菜单
-                SetTransparencyPopup.HorizontalOffset = popupPosition.X;
-                SetTransparencyPopup.VerticalOffset = popupPosition.Y - 5;                
+                // 在当前菜单项位置弹出子菜单
+                popup.HorizontalOffset = popupPosition.X;
+                popup.VerticalOffset = popupPosition.Y - 5;                
             }
 
             SetMoreButtonPopup.IsOpen = false;
-            SetTransparencyPopup.IsOpen = true;
+            popup.IsOpen = true;
         }), System.Windows.Threading.DispatcherPriority.Input);
     }
 
@@ -1667,7 +1672,7 @@ public partial class ProfessionalStructure : UserControl
                     featureId = tree.CachedFeatureIds;
                 }
 
-                _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelAlpha(featureId, 1));
+                _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetAlpha(featureId, 1));
                 // Stored alpha entries whose key appears inside the id string are removed, which
                 // covers every part of a cached group.
                 GlobalSettings.Instance.FeatureAlpha.Where(kvp => featureId.Contains(kvp.Key))
@@ -1901,6 +1906,15 @@ public partial class ProfessionalStructure : UserControl
 
     private void SetColor_Click(object sender, RoutedEventArgs e)
     {
+        OpenSubmenuPopup(sender, SetColorPopup);
+    }
+
+    /// <summary>
+    /// The chosen colour, the item's Tag, is sent for the node's parts and kept in FeatureColor,
+    /// which ClickTreeItem replays after its reset.
+    /// </summary>
+    private void Color_Click(object sender, RoutedEventArgs e)
+    {
         var tree = ProfessionalStructureViewModel.Instance.SelectTree;
         if (tree != null && tree.Id != "-1" )
         {
@@ -1917,15 +1931,12 @@ public partial class ProfessionalStructure : UserControl
                     featureId = tree.ModelId + "^" + tree.ExternalId;
                 }
 
-                // Group nodes are added to HideNode here even though nothing is hidden in the
-                // scene. lastFeatureId and lastModelId are cleared so the next click does not
-                // reset this node.
-                if (tree.ExternalId == "0")
-                {
-                    GlobalSettings.Instance.HideNode.Add(tree.Id);
-                    tree.UpdateHideStatus();
-                }
+                string color = ((MenuItem)sender).Tag.ToString();
+                _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(featureId, color, 0));
+                GlobalSettings.Instance.FeatureColor[featureId] = color;
 
+                // lastFeatureId and lastModelId are cleared so the next click does not reset this
+                // node.
                 lastFeatureId = string.Empty;
                 lastModelId = string.Empty;
                 GlobalSettings.Instance.CurrentFeatureObj = null;
@@ -1933,7 +1944,7 @@ public partial class ProfessionalStructure : UserControl
             }
         }
 
-        SetMoreButtonPopup.IsOpen = false;
+        SetColorPopup.IsOpen = false;
     }
 
     /// <summary>
