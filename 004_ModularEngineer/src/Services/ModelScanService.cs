@@ -28,10 +28,9 @@ namespace ModularEngineer.Services
         private readonly ConcurrentQueue<ModelExportTask> _pendingModels = new ConcurrentQueue<ModelExportTask>();
         /// <summary>
         /// Models queued or running; this stops the next poll from enqueuing the same record again.
-        /// Matching depends on ProjectModelDto's equality, which by default means instance
-        /// identity.
+        /// Matched by Id, as every poll builds new ProjectModelDto objects.
         /// </summary>
-        private readonly HashSet<ProjectModelDto> _exists = new();
+        private readonly HashSet<ProjectModelDto> _exists = new(EqualityComparer<ProjectModelDto>.Create((a, b) => a.Id == b.Id, m => m.Id));
         private readonly object _lock = new();
         private readonly SemaphoreSlim _concurrencyLimiter;
 
@@ -134,9 +133,7 @@ namespace ModularEngineer.Services
                     var waitingModelExports = modelExports.Where(e =>
                         e.ProjectId == GlobalSettings.ProjectId && (e.LightweightType != 2 || e.ExportType == "eOutOpt")).ToList();
                     var waitingModelIds = waitingModelExports.Select(e => e.ModelId).ToHashSet();
-                    // ToDictionary throws on two waiting exports for the same model, which aborts
-                    // this whole poll until the next cycle.
-                    var modelExportMap = waitingModelExports.ToDictionary(e => e.ModelId);
+                    var modelExportMap = waitingModelExports.DistinctBy(e => e.ModelId).ToDictionary(e => e.ModelId);
 
 
                     // 导出状态等于等待，并且模型的轻量化状态等于完成
