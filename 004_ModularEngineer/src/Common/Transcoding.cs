@@ -633,6 +633,7 @@ namespace ModularEngineer.Common
         public static bool ProcessGlzip(int projectId, int modelId, string filePath, string convertPath, OutputType exportType = OutputType.eGlzip, double outputFileSize = 0)
         {
             string fileName = Path.GetFileNameWithoutExtension(filePath);
+            string glzipPath = filePath;
             string errorLog = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "errorLog.error");
 
             if (!File.Exists(filePath))
@@ -673,14 +674,14 @@ namespace ModularEngineer.Common
                 if (File.Exists(filePath))
                 {
                     GlobalSettings.Logger.Info($"Skp file detected, will use Skp processing flow: {fileName}");
-                    return ProcessGlzip_Skp(projectId, modelId, filePath, convertPath, exportType, outputFileSize);
+                    return ProcessGlzip_Skp(projectId, modelId, glzipPath, convertPath, exportType, outputFileSize);
                 }
 
                 filePath = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "glzipfile_catiav6.json");
                 if (File.Exists(filePath))
                 {
                     GlobalSettings.Logger.Info($"CatiaV6 file detected, will use CatiaV6 processing flow: {fileName}");
-                    return ProcessCatiaV6(projectId, modelId, filePath, convertPath, exportType, outputFileSize);
+                    return ProcessCatiaV6(projectId, modelId, glzipPath, convertPath, exportType, outputFileSize);
                 }
 
                 filePath = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "glzipfile_autocad.json");
