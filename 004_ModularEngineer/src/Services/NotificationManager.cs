@@ -75,7 +75,7 @@ namespace ModularEngineer.Services
                 Id = Guid.NewGuid(),
                 Model = model, // 新增：存储模型信息
                 Message = model.ModelName, // 修改：只显示文件名
-                ErrorMessage = ex != null ? ex.Message : "",
+                ErrorMessage = ex != null ? ex.Message : "Unknown error",
                 Timestamp = DateTime.Now,
                 IsRead = false,
                 TaskType = taskType // 新增：任务类型
@@ -84,7 +84,7 @@ namespace ModularEngineer.Services
             // 记录失败通知添加
             if (GlobalSettings.IsLoggingEnabled)
             {
-                var errorMsg = ex != null ? ex.Message : "Unknown error";
+                var errorMsg = notification.ErrorMessage;
                 GlobalSettings.Logger.Warning($"Added task failure notification: {model.ModelName} (ID: {model.Id}), TaskType: {taskType}, Error: {errorMsg}");
             }
 
