@@ -158,6 +158,21 @@ namespace ModularEngineer.Views
         /// </summary>
         private void ResetSetting_Click(object sender, RoutedEventArgs e)
         {
+            // 本页的设置取回种子值：选中时由选择改变事件应用语言与主题，再按“修改”的路径保存
+            var seed = SqlSugarSetup.Seed.ToDictionary(s => s.Key, s => s.Value);
+            LanguageBox.SelectedItem = LanguageBox.Items.OfType<ComboBoxItem>().FirstOrDefault(p => (string)p.Tag == seed["Language"]) ?? English;
+            ThemeBox.SelectedItem = seed["Theme"] == "light" ? LightTheme : DarkTheme;
+            Precisions.Value = int.Parse(seed["Accuracy"]);
+            PositioningMethod.SelectedItem = int.Parse(seed["LocationType"]) switch
+            {
+                (int)ExportFileLocationTypeEnum.OriginToOrigin => OriginToOrigin,
+                (int)ExportFileLocationTypeEnum.CommonOriginCoordinate => SharedCoordinates,
+                _ => BasePointToBasePoint
+            };
+            ChangeLanguage();
+            ChangeTheme();
+            ChangePrecisions();
+            ChangePositioning();
         }
 
         /// <summary>

@@ -26,7 +26,7 @@ namespace ModularEngineer.Data.SqlSugar
         /// from --language (or en); both addresses point at this machine, where the conversion
         /// station and interface stand-ins listen.
         /// </summary>
-        private static readonly (string Key, string Value)[] Seed =
+        public static readonly (string Key, string Value)[] Seed =
         {
             ("Theme", "dark"),
             ("Language", ""),
