@@ -216,7 +216,7 @@ public  class HttpResponse
             case JsonValueKind.String:
                 return el.GetString();
             case JsonValueKind.Number:
-                return el.TryGetInt64(out long l) ? l : el.GetDouble();
+                return el.TryGetInt64(out long l) ? (object)l : el.GetDouble();
             case JsonValueKind.True:
                 return true;
             case JsonValueKind.False:

@@ -1006,10 +1006,9 @@ namespace ModularEngineer.Common
         }
 
         /// <summary>
-        /// async void means callers cannot await completion or catch failures. Exceptions raised
-        /// after the first await surface on the captured synchronization context.
+        /// Returns a Task, so callers can await completion and catch a failed download or extraction.
         /// </summary>
-        public static async void DownloadAndCopy(string downloadUrl, string saveFilePath, string copyFolder)
+        public static async Task DownloadAndCopy(string downloadUrl, string saveFilePath, string copyFolder)
         {
             await DownloadFileAsync(downloadUrl, saveFilePath);
 
@@ -1914,8 +1913,8 @@ namespace ModularEngineer.Common
                 }
                 foreach (var subDir in Directory.GetDirectories(path))
                 {
-                    // A subfolder that fails returns -1, which is added into the total.
-                    size += GetDirectorySize(subDir);
+                    // A subfolder that fails returns -1 and, like an unreadable file, adds nothing.
+                    size += Math.Max(0, GetDirectorySize(subDir));
                 }
             }
             catch

@@ -193,7 +193,7 @@ public class WebServiceManager
         }
     }
 
-    public static void SaveServiceInfo(ServiceInfo info, string basePath)
+    public static bool SaveServiceInfo(ServiceInfo info, string basePath)
     {
         try
         {
@@ -201,9 +201,11 @@ public class WebServiceManager
             string json = JsonConvert.SerializeObject(info, Formatting.Indented);
             File.WriteAllText(infoFile, json, System.Text.Encoding.UTF8);
             UpdateConfigBaseUrl(basePath, info.ApiPort);
+            return true;
         }
         catch (Exception ex)
         {
+            return false;
         }
     }
 
@@ -256,7 +258,7 @@ public class WebServiceManager
     {
         try
         {
-            Process process = new Process
+            using Process process = new Process
             {
                 StartInfo = new ProcessStartInfo
                 {
@@ -276,7 +278,7 @@ public class WebServiceManager
             string[] lines = output.Split('\n');
             foreach (string line in lines)
             {
-                if (line.Contains($" :{port} ") && line.Contains("LISTENING"))
+                if (line.Contains($":{port} ") && line.Contains("LISTENING"))
                 {
                     string[] parts = line.Trim().Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries);
                     if (parts.Length >= 5 && int.TryParse(parts[parts.Length - 1], out int pid))

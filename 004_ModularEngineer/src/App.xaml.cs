@@ -110,6 +110,9 @@ namespace ModularEngineer
                 // 同步操作：解析参数、初始化数据库
                 parameters = ParseArguments(e.Args);
                 InitDB();
+                // InitDB has told the user and shut down when the database could not be set up.
+                if (AppDbContext.Scope == null)
+                    return;
                 conRepository = new SqlSugarRepository<SystemConfiguration>();
                 InitSettings();
 
@@ -228,7 +231,6 @@ namespace ModularEngineer
                 var settings = new CefSettings();
                 string cachePath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "cache");
                 settings.CachePath = cachePath;
-                settings.CefCommandLineArgs.Add("disable-web-security", "1");
                 Cef.Initialize(settings);
 
                 splashScreen.UpdateStatus(Application.Current.TryFindResource("Language.SplashStartServices")?.ToString() ?? "正在启动后台服务...", 40);

@@ -34,28 +34,47 @@ namespace ModularEngineer
 
         public static string GetEnableBy(DependencyObject o) => (string)o.GetValue(EnableByProperty);
 
+        // The control's one handler on the singleton, kept so that it can be removed again.
+        private static readonly DependencyProperty HandlerProperty =
+            DependencyProperty.RegisterAttached("EnableByHandler", typeof(PropertyChangedEventHandler), typeof(GlobalBinder));
+
         private static void OnEnableByChanged(DependencyObject d, DependencyPropertyChangedEventArgs e)
         {
             if (d is not FrameworkElement fe) return;
 
-            string propName = (string)e.NewValue;
-            // The handler re-checks the setting on every property change of the singleton,
-            // whatever its name, so the control follows its setting without knowing which property
-            // changed. Each new EnableBy value adds one more subscription.
-            GlobalSettings.Instance.PropertyChanged += (s, args) => UpdateEnabled(fe, propName);
+            // The handler re-checks the control's current setting on every property change of the
+            // singleton, whatever its name, so the control follows its setting without knowing
+            // which property changed. It listens only while loaded, so a closed window is freed.
+            fe.Loaded -= Subscribe;
+            fe.Loaded += Subscribe;
+            fe.Unloaded -= Unsubscribe;
+            fe.Unloaded += Unsubscribe;
 
             // 初始化状态
             if (fe.IsLoaded)
-                UpdateEnabled(fe, propName);
-            else
-                fe.Loaded += (s, a) => UpdateEnabled(fe, propName);
+                Subscribe(fe, null);
+        }
+
+        private static void Subscribe(object sender, RoutedEventArgs e)
+        {
+            var fe = (FrameworkElement)sender;
+            Unsubscribe(fe, e);
+            PropertyChangedEventHandler handler = (s, args) => UpdateEnabled(fe, GetEnableBy(fe));
+            fe.SetValue(HandlerProperty, handler);
+            GlobalSettings.Instance.PropertyChanged += handler;
+            UpdateEnabled(fe, GetEnableBy(fe));
+        }
+
+        private static void Unsubscribe(object sender, RoutedEventArgs e)
+        {
+            GlobalSettings.Instance.PropertyChanged -= (PropertyChangedEventHandler)((FrameworkElement)sender).GetValue(HandlerProperty);
         }
 
         private static void UpdateEnabled(FrameworkElement fe, string propName)
         {
             // The setting is looked up by name on GlobalSettings with reflection, so the EnableBy
             // string must match a public property name exactly.
-            var prop = typeof(GlobalSettings)
+            var prop = propName == null ? null : typeof(GlobalSettings)
                 .GetProperty(propName);
 
             // An unknown name, a null name or a null value leaves the control disabled. The

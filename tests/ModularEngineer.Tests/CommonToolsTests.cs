@@ -1,4 +1,7 @@
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
 using ModularEngineer.Common;
 using Xunit;
 
@@ -79,5 +82,27 @@ public class CommonToolsTests
 
         string argument = DES.EncryptDES("--input||a b.rvt||--output||C:\\out \"x\"");
         Assert.DoesNotContain(argument, c => char.IsWhiteSpace(c) || c == '"');
+    }
+
+    [Fact]
+    public void HttpResponseData_KeepsIntegersAsLong()
+    {
+        HttpResponse response = new HttpResponse { Json = JsonDocument.Parse("{\"id\": 9007199254740993, \"rate\": 0.5}").RootElement };
+        dynamic data = response.Data;
+        Assert.Equal((object)9007199254740993L, (object)data.id);
+        Assert.Equal((object)0.5, (object)data.rate);
+    }
+
+    [Fact]
+    public async Task DownloadAndCopy_LetsTheCallerAwaitAFailedDownload()
+    {
+        TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        string dir = Directory.CreateTempSubdirectory().FullName;
+
+        await Assert.ThrowsAsync<HttpRequestException>(() =>
+            Tools.DownloadAndCopy($"http://127.0.0.1:{port}/update.zip", Path.Combine(dir, "update.zip"), dir));
     }
 }

@@ -87,6 +87,16 @@ var window = rec('window'); var api = window.api; var console = { log: function 
     }
 
     [Fact]
+    public void SetGisState_CarriesTheTerrainFlag()
+    {
+        var calls = Run(EngineCommand.SetGisState(true, true));
+
+        Assert.Equal("window.api.Public.setGisState", calls.Single().Path);
+        Assert.True(calls[0].Args[0].GetProperty("openEarth").GetBoolean());
+        Assert.True(calls[0].Args[0].GetProperty("openTerrain").GetBoolean());
+    }
+
+    [Fact]
     public void AlphaScripts_UnderFrenchCulture_StillRun()
     {
         var culture = CultureInfo.CurrentCulture;

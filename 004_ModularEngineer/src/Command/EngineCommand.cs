@@ -910,7 +910,7 @@ public class EngineCommand
     /// <returns></returns>
     public static string SetGisState(bool openEarth = false,bool openTerrain=false)
     {
-        return $@"api.Public.setGisState({{ openEarth: {openEarth.ToString().ToLower()} }});";
+        return $@"api.Public.setGisState({{ openEarth: {openEarth.ToString().ToLower()}, openTerrain: {openTerrain.ToString().ToLower()} }});";
     }
 
     /// <summary>

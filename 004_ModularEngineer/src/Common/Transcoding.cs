@@ -273,6 +273,12 @@ namespace ModularEngineer.Common
                 // The readers are awaited after exit so that both redirected streams reach end of
                 // file before the process is disposed by the using declaration.
                 await Task.WhenAll(outTask, errTask);
+                // Detached before the using declaration disposes it, so a later StopConvert does
+                // not call Kill on a disposed process.
+                if (task != null)
+                {
+                    task.ConvertProcess = null;
+                }
 
                 return process.ExitCode == 0;
             }
@@ -1522,6 +1528,7 @@ namespace ModularEngineer.Common
 
                         if (!ProcessObj(projectId, modelId, folder, convertPath, ConvertType.eDwg, exportType, outputFileSize))
                         {
+                            _taskMap.TryRemove(folder, out _);
                             return false;
                         }
 
@@ -1533,12 +1540,13 @@ namespace ModularEngineer.Common
 
                         //Processing complete, clean up cache
                         Tools.RemoveDir(convertPath + "\\input\\" + projectId.ToString() + "\\" + folder);
+                        _taskMap.TryRemove(folder, out _);
                     }
                 }
 
-                // The parent working directory, including every tiled subfolder, is removed after
-                // the loop.
-                Tools.RemoveDir(convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName);
+                // The parent working directory holds every tiled subfolder and is the output that
+                // ConvertRoutineAsync moves.
+                return true;
             }
             else if (File.Exists(engineByGisJsonFile))
             {
@@ -1631,16 +1639,18 @@ namespace ModularEngineer.Common
 
                         if (!ProcessObj(projectId, modelId, folder, convertPath, ConvertType.eDxf, exportType, outputFileSize))
                         {
+                            _taskMap.TryRemove(folder, out _);
                             return false;
                         }
 
                         var targetPath = dirs[i];
                         Tools.CopyDir(convertPath + "\\input\\" + projectId.ToString() + "\\" + folder, targetPath);
                         Tools.RemoveDir(convertPath + "\\input\\" + projectId.ToString() + "\\" + folder);
+                        _taskMap.TryRemove(folder, out _);
                     }
                 }
 
-                Tools.RemoveDir(convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName);
+                return true;
             }
             // Processed at outer layer
             else if (File.Exists(engineByGisJsonFile))
@@ -1807,6 +1817,9 @@ namespace ModularEngineer.Common
 
             GlobalSettings.Logger.Info($"Starting ObjModel file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
+            // A temp folder left by an earlier failed run is removed first, because Directory.Move
+            // fails when the target exists.
+            Tools.RemoveDir(Path.Combine(convertPath, "input", projectId.ToString(), tempPath));
             // For convenience of obj copying file operations
             Directory.Move(Path.Combine(convertPath, "input", projectId.ToString(), fileName), Path.Combine(convertPath, "input", projectId.ToString(), tempPath));
 
@@ -2050,8 +2063,7 @@ namespace ModularEngineer.Common
 
                         string content = File.ReadAllText(path);
                         JObject jObject = JsonConvert.DeserializeObject<JObject>(content);
-                        // This case sets info only when the result is not 1, and it leaves through
-                        // break to the final return false either way.
+                        // This case sets info only when the result is not 1.
                         if (jObject.TryGetValue("result", StringComparison.OrdinalIgnoreCase, out JToken? value))
                         {
                             if (value.ToString() != "1")
@@ -2062,7 +2074,8 @@ namespace ModularEngineer.Common
                                 }
                             }
                         }
-                        break;
+                        File.Delete(path);
+                        return value?.ToString() == "1";
                     }
             }
             return false;

@@ -182,7 +182,8 @@ namespace ModularEngineer.Controls
                         Name = projectModel.ModelName,
                         DbPath = dbPath,
                         IsLoadChildren = false,
-                        TreeType = 1,
+                        // The type chosen while the query ran is used, since that change was dropped.
+                        TreeType = (ComboBoxType.SelectedItem as ExportComboBoxOption)?.Type ?? 1,
                         ModelId = projectModel.Id
                     };
                     treeData.UpdateSceneLoadStatus();
@@ -196,9 +197,9 @@ namespace ModularEngineer.Controls
                     exportTreeDto.UpdateIsolationStatus();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                GlobalSettings.Logger.Exception(ex, "Load export tree failed");
             }
             finally
             {
@@ -540,10 +541,10 @@ namespace ModularEngineer.Controls
                 {
                     // A double-click on a part node zooms to it. A double-click on a group node
                     // (ExternalId "0") goes to the model-level branch, which is the else-if below.
-                    if (e.ClickCount == 2 && treeOption.ExternalId != "0")
+                    if (e.ClickCount == 2)
                     {
                         // 双击
-                        if (GlobalSettings.Instance.IsolationFeature.Count() == 0)
+                        if (GlobalSettings.Instance.IsolationFeature.Count() == 0 && treeOption.ExternalId != "0")
                         {
                             if (GlobalSettings.Instance.CurrentFeatureObj != null &&
                                 GlobalSettings.Instance.CurrentFeatureObj.TryGetValue("id",
@@ -963,8 +964,8 @@ namespace ModularEngineer.Controls
         /// </summary>
         private async Task LoadTreeDataAsync(int treeType)
         {
-            // A request made while another load is running is dropped, so the tree keeps its
-            // earlier type.
+            // A request made while another load is running is dropped; the initial load then builds
+            // its roots for the type selected when its query finishes.
             if (_isLoading) return;
             _isLoading = true;
             try
@@ -994,9 +995,9 @@ namespace ModularEngineer.Controls
                     }
                 }));
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-
+                GlobalSettings.Logger.Exception(ex, "Load export tree failed");
             }
             finally
             {
@@ -1234,13 +1235,13 @@ namespace ModularEngineer.Controls
                         "externalId")
                         return 0;
                     int j = 0;
-                    // Cells enumerates only the cells that exist, so j counts existing cells, not
-                    // column indexes. A blank column between headers shifts the reported position.
+                    // Cells enumerates only the cells that exist, so a cell whose ColumnIndex is past
+                    // j means column j has no header, and that column is reported.
                     foreach (var cell in headerRow.Cells)
                     {
                         if (j > 0 && cell != null)
                         {
-                            if (!cell.ToString().Contains("--"))
+                            if (cell.ColumnIndex != j || !cell.ToString().Contains("--"))
                             {
                                 // The result is the 1-based position of the first header without
                                 // "--". Example: a third cell "Width" returns 3, which fills the

@@ -48,8 +48,9 @@ namespace ModularEngineer.Controls
 
         private void BtnDefaultViewpoint_Click(object sender, RoutedEventArgs e)
         {
-            // The camera is reset to the first scene tag only; indexing throws if SceneModelTag is
-            // empty, so a scene must be loaded before this button is used.
+            // The camera is reset to the first scene tag only; with no scene loaded there is
+            // nothing to locate, so the click does nothing.
+            if (GlobalSettings.Instance.SceneModelTag.Count == 0) return;
             var sceneId = GlobalSettings.Instance.SceneModelTag[0];
             // The script is sent without waiting, so a failure inside the browser is not reported
             // back here.

@@ -81,9 +81,8 @@ namespace ModularEngineer.Controls
             // 清理定时器
             if (_timer != null)
             {
-                // The timer and the global event subscription are released on Unload. They are
-                // created only in the constructor, so if the same control is loaded again, polling
-                // and status updates do not resume.
+                // The timer and the global event subscription are released on Unload and
+                // restored by ModelListControl_Loaded when the same control is loaded again.
                 _timer.Stop();
                 _timer.Tick -= Timer_Tick;
                 _timer = null;
@@ -95,6 +94,14 @@ namespace ModularEngineer.Controls
 
         private void ModelListControl_Loaded(object sender, RoutedEventArgs e)
         {
+            if (_timer == null)
+            {
+                _timer = new DispatcherTimer();
+                _timer.Interval = TimeSpan.FromSeconds(5);
+                _timer.Tick += Timer_Tick;
+                _timer.Start();
+                GlobalSettings.Instance.ModelStatusUpdated += OnModelStatusUpdated;
+            }
             SearchData();
         }
 
@@ -250,14 +257,11 @@ namespace ModularEngineer.Controls
                     // 删除相关的转换记录
                     foreach (var modelExport in modelExports)
                     {
-                        // DeleteAsync is not awaited here, so the export rows, the model row and
-                        // the folder deletes below run without waiting for each other, and an
-                        // exception inside these calls never reaches the catch below.
-                        _modelExportRepository.DeleteAsync(modelExport.Id);
+                        await _modelExportRepository.DeleteAsync(modelExport.Id);
                     }
 
                     // 从数据库删除
-                    _projectModelRepository.DeleteAsync(model.Id);
+                    await _projectModelRepository.DeleteAsync(model.Id);
 
                     // 删除发布结果
                     string modelOutputPath = Path.Combine(GlobalSettings.ModelOutputPath, GlobalSettings.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalName));
@@ -282,6 +286,9 @@ namespace ModularEngineer.Controls
                 catch (Exception ex)
                 {
                     GlobalSettings.Logger.Error($"删除模型失败: {ex.Message}");
+                    SearchData();
+                    ModelDeleted?.Invoke(this, new ModelActionEventArgs { Models = [model] });
+                    ShowToast((Application.Current.TryFindResource("Language.Failed")?.ToString() ?? "失败") + ": " + ex.Message, 5000);
                 }
             }
         }

@@ -48,9 +48,8 @@ namespace ModularEngineer.Controls
             modelList = repository.AsQueryable().Where(x => x.ProjectId == GlobalSettings.ProjectId && x.Status == 100 && (x.LightweightType == 1 || x.LightweightType == 2) && x.ModelType.ToLower() != "gis").Select<ProjectModelDto>().ToList();
 
             DataContext = this;
-            // The indexer throws if ProjectLoadModel has entries but none for the current
-            // ProjectId; an empty dictionary yields null and skips the preselection.
-            var selectedIds = GlobalSettings.ProjectLoadModel.Count>0? GlobalSettings.ProjectLoadModel[GlobalSettings.ProjectId]:null;
+            // No saved selection for the current ProjectId yields null and skips the preselection.
+            var selectedIds = GlobalSettings.ProjectLoadModel.ContainsKey(GlobalSettings.ProjectId)? GlobalSettings.ProjectLoadModel[GlobalSettings.ProjectId]:null;
             if (modelList != null && modelList.Count > 0&& selectedIds!=null&&selectedIds.Count>0)
             {
                 // Only the first saved model id is preselected; if it is no longer in the filtered
@@ -88,7 +87,7 @@ namespace ModularEngineer.Controls
             ScheduleDataGrid.Items.Clear();
             if (!File.Exists(dbPath))
             {
-              
+                scheduleItems = new List<ModelScheduleDto>();
                 return;
             }
 
@@ -239,9 +238,9 @@ namespace ModularEngineer.Controls
             }
             var name = Path.GetFileNameWithoutExtension(model.OriginalName);
             var sourceFilePath = (Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), name, "schedule", $"{item.fileName}"));
-            // ScheduleView reads the CSV in its constructor, so a missing file only gives an empty
-            // window. It is modeless and owned by the main window, so it stays above it and has no
-            // taskbar entry of its own.
+            // ScheduleView reads the CSV in its constructor, so a missing file gives an empty
+            // window and an error toast. It is modeless and owned by the main window, so it stays
+            // above it and has no taskbar entry of its own.
             ScheduleView scheduleView = new ScheduleView(sourceFilePath);
             scheduleView.Owner = (Window)_mainWindow;
             scheduleView.ShowInTaskbar = false;

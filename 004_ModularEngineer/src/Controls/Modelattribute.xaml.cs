@@ -109,9 +109,9 @@ namespace ModularEngineer.Controls
             _externalId = externalId;
             _modelId = modelId;
             _dbPath = dbPath;
-            // The repository queries and grouped views are built on a thread-pool thread. Only the
-            // ItemsSource assignment is marshalled back to the UI thread. On failure the exception
-            // is only logged, and both grids keep whatever source they had.
+            // The repository queries run on a thread-pool thread. The grouped views and the
+            // ItemsSource assignment are made on the UI thread, which owns the grids. On failure
+            // the exception is only logged, and both grids keep whatever source they had.
             Task.Run(() =>
             {
                 try
@@ -126,15 +126,14 @@ namespace ModularEngineer.Controls
                         propertyname = Application.Current.TryFindResource("Language.FeatureID").ToString(),
                         value = externalId
                     });
-                    var groupedData = CollectionViewSource.GetDefaultView(dbData);
-                    groupedData.GroupDescriptions.Add(new PropertyGroupDescription("propertySetName"));
-
                     var dbCustomData = modelChildRepository.GetCustomModelProperty(externalId, modelId).ToList();
-                    var customGroupedData = CollectionViewSource.GetDefaultView(dbCustomData);
-                    customGroupedData.GroupDescriptions.Add(new PropertyGroupDescription("propertySetName"));
 
                     Application.Current.Dispatcher.Invoke(new Action(() =>
                     {
+                        var groupedData = CollectionViewSource.GetDefaultView(dbData);
+                        groupedData.GroupDescriptions.Add(new PropertyGroupDescription("propertySetName"));
+                        var customGroupedData = CollectionViewSource.GetDefaultView(dbCustomData);
+                        customGroupedData.GroupDescriptions.Add(new PropertyGroupDescription("propertySetName"));
                         dataGrid.ItemsSource = groupedData;
                         CustomAttributes.ItemsSource = customGroupedData;
                     }));
@@ -349,10 +348,11 @@ namespace ModularEngineer.Controls
         private async void UpdateTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
             UpdatePopup.IsOpen = false;
-            // Empty text and unchanged text both close the popup without writing anything.
+            // Empty text, unchanged text and an already written update all close the popup
+            // without writing anything.
             if (UpdateTextBox.Text.IsNullOrEmpty())
                 return;
-            if (UpdateTextBox.Text == this.selectedModel.value)
+            if (this.selectedModel == null || UpdateTextBox.Text == this.selectedModel.value)
                 return;
             // The await covers only the dispatcher operation. The async lambda returns at its
             // first await, so the database update and the reload finish after this handler has
@@ -573,6 +573,7 @@ namespace ModularEngineer.Controls
                     string tip4 = Application.Current.TryFindResource("Language.ExcelImportSucess").ToString();
 
                     _mainWindow.ShowToast(tip4, 5000);
+                    GetDataByExternalId(_dbPath, _externalId, _modelId);
                 }
                 catch (Exception ex)
                 {
@@ -729,6 +730,8 @@ namespace ModularEngineer.Controls
             {
                 // 解析属性集名称和属性名称
                 int separatorIndex = record.PropertyType.IndexOf("--");
+                if (separatorIndex < 0)
+                    continue;
                 string propertySetName = record.PropertyType.Substring(0, separatorIndex);
                 string propertyName = record.PropertyType.Substring(separatorIndex + 2);
                 

@@ -12,16 +12,24 @@ namespace ModularEngineer.Controls
         public event RoutedEventHandler BellClicked;
 
         /// <summary>
-        /// Subscribes to the shared NotificationManager and sets the badge right away, so unread
-        /// notifications that arrived before this control existed are shown.
+        /// Subscribes to the shared NotificationManager while loaded and sets the badge on each
+        /// load, so unread notifications that arrived before this control was shown are shown.
         /// </summary>
         public NotificationBell()
         {
             InitializeComponent();
 
-            NotificationManager.Instance.OnNotificationAdded += OnNotificationAdded;
-            NotificationManager.Instance.OnUnreadCountChanged += OnUnreadCountChanged;
-            UpdateUnreadCount(NotificationManager.Instance.UnreadCount);
+            Loaded += (s, e) =>
+            {
+                NotificationManager.Instance.OnNotificationAdded += OnNotificationAdded;
+                NotificationManager.Instance.OnUnreadCountChanged += OnUnreadCountChanged;
+                UpdateUnreadCount(NotificationManager.Instance.UnreadCount);
+            };
+            Unloaded += (s, e) =>
+            {
+                NotificationManager.Instance.OnNotificationAdded -= OnNotificationAdded;
+                NotificationManager.Instance.OnUnreadCountChanged -= OnUnreadCountChanged;
+            };
         }
 
         private void OnNotificationAdded(TaskNotification notification)

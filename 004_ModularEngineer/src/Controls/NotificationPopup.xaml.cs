@@ -21,7 +21,8 @@ namespace ModularEngineer.Controls
         {
             InitializeComponent();
 
-            NotificationManager.Instance.OnNotificationsCleared += OnNotificationsCleared;
+            Loaded += (s, e) => NotificationManager.Instance.OnNotificationsCleared += OnNotificationsCleared;
+            Unloaded += (s, e) => NotificationManager.Instance.OnNotificationsCleared -= OnNotificationsCleared;
             UpdateNotificationList();
         }
 

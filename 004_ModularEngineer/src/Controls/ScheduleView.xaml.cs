@@ -40,7 +40,7 @@ namespace ModularEngineer.Controls
         /// <summary>
         /// Shows a CSV as an untyped table. Splitting is on every comma and quote characters are
         /// stripped, so quoted fields that contain commas become extra columns. Any read error
-        /// leaves the grid empty.
+        /// leaves the grid empty and is shown in a toast.
         /// </summary>
         private void LoadCsvFile(string filePath)
         {
@@ -94,8 +94,9 @@ namespace ModularEngineer.Controls
 
                 CsvDataGrid.ItemsSource = dataTable.DefaultView;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GlobalSettings.Instance.MainWindow?.ShowToast((Application.Current.TryFindResource("Language.Failed")?.ToString() ?? "失败") + ": " + ex.Message, 5000);
             }
         }
     }

@@ -76,7 +76,7 @@ public partial class ToastMessage : UserControl
         try
         {
             // Ends with TaskCanceledException when the close button cancels the token. The catch
-            // below absorbs it because the button path runs the fade-out itself.
+            // below absorbs it and waits out the 180 ms fade-out the button path runs itself.
             await Task.Delay(_durationMs, _cancellationTokenSource.Token);
             // Checked again after the wait because the close button may have started the fade-out
             // during the delay.
@@ -88,6 +88,7 @@ public partial class ToastMessage : UserControl
         }
         catch (TaskCanceledException)
         {
+            await Task.Delay(180);
         }
     }
     #endregion

@@ -8,13 +8,12 @@ namespace ModularEngineer.Converter
     {
         public object Convert(object[] values, Type targetType, object parameter, CultureInfo culture)
         {
-            if (values.Length != 2)
+            // An unresolved or null status shows no text until the binding has a value.
+            if (values.Length != 2 || values[0] is not int)
                 return "";
 
-            // Both unboxing casts throw if the bound values are null or of another type; values[0]
-            // must be a boxed int and values[1] a boxed double.
-            int? status = (int)values[0];
-            double? progress = (double)values[1];
+            int? status = values[0] as int?;
+            double? progress = values[1] as double?;
             //0 不转换
             //1-99 转换中
             //100 转换完成

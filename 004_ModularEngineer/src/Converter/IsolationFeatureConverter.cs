@@ -45,10 +45,10 @@ namespace ModularEngineer.Converter
 
             if (isolationFeature != null && isolationFeature.Count > 0)
             {
-                // Matches by substring, so an external id that is the tail of another, like "45"
-                // in "12^345", also counts as found.
+                // An entry is one key or a group's keys joined by "#"; only this row's own key
+                // counts.
                 bool found = isolationFeature.Any(featureId =>
-                    featureId.Contains("^" + externalId));
+                    featureId.Split('#').Contains(modelId + "^" + externalId));
                 if (!found)
                     isVisible = false;
             }

@@ -265,7 +265,8 @@ namespace ModularEngineer.Helpers
 
                     var hyperlink = new Hyperlink(new Run(linkText))
                     {
-                        NavigateUri = new Uri(linkUrl),
+                        // A relative path or anchor has nowhere to open; it stays link text.
+                        NavigateUri = Uri.TryCreate(linkUrl, UriKind.Absolute, out var linkUri) ? linkUri : null,
                         Foreground = new BrushConverter().ConvertFromString("#6BB8EA") as SolidColorBrush,
                         TextDecorations = TextDecorations.Underline
                     };

@@ -158,8 +158,8 @@ public class LightweightStatusRefreshService : IDisposable
                         return;
 
                     bool needsUpdate = false;
-                    // Server statuses above 100 are never stored. A status of 100 is stored and
-                    // takes the record out of the in-progress query.
+                    // Server statuses above 100 are never stored. A status of 100 is stored once the
+                    // download below succeeds and takes the record out of the in-progress query.
                     if (status != modelEntity.Status && status <= 100)
                     {
                         modelEntity.Status = status;
@@ -216,9 +216,13 @@ public class LightweightStatusRefreshService : IDisposable
                         // Download and extract the model
                         try
                         {
-                            // This method retries on its own and only logs after the last attempt,
-                            // so reaching the next line does not prove the files exist.
-                            await DownloadAndExtractModel(modelEntity);
+                            // This method retries on its own and returns false after the last failed
+                            // attempt. Nothing is saved then, so the record stays in the in-progress
+                            // query and the download is tried again on the next cycle.
+                            if (!await DownloadAndExtractModel(modelEntity))
+                            {
+                                return;
+                            }
 
                             // 转换完成后，更新文件大小信息
                             var filesInfoPath = Path.Combine(GlobalSettings.ModelOutputPath,
@@ -281,7 +285,7 @@ public class LightweightStatusRefreshService : IDisposable
         }
     }
 
-    private async Task DownloadAndExtractModel(ProjectModel model)
+    private async Task<bool> DownloadAndExtractModel(ProjectModel model)
     {
         // Each attempt rebuilds the paths and re-reads the partial file length, so a failed
         // attempt continues from whatever bytes it wrote.
@@ -297,7 +301,7 @@ public class LightweightStatusRefreshService : IDisposable
                 if (string.IsNullOrEmpty(model.LightweightName))
                 {
                     GlobalSettings.Logger.Warning($"Model {model.ModelName} has no LightweightName, skipping download");
-                    return;
+                    return false;
                 }
 
                 // Construct download URL
@@ -369,6 +373,7 @@ public class LightweightStatusRefreshService : IDisposable
         {
             GlobalSettings.Logger.Error($"Failed to download model {model.ModelName} after {MAX_RETRY_COUNT} attempts");
         }
+        return success;
     }
 
     private async Task DownloadFileWithResume(string url, string filePath, long existingFileSize = 0)
@@ -385,9 +390,23 @@ public class LightweightStatusRefreshService : IDisposable
 
             using (var response = await httpClient.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
+                // A range starting at the end of the file is refused when an earlier attempt already
+                // downloaded all of it, e.g. before a failed extraction; the file is kept as it is.
+                if (response.StatusCode == System.Net.HttpStatusCode.RequestedRangeNotSatisfiable && response.Content.Headers.ContentRange?.Length == existingFileSize)
+                {
+                    return;
+                }
+
                 // Any non-success status throws here, before the file is opened, so the partial
                 // file on disk is left untouched.
                 response.EnsureSuccessStatusCode();
+
+                // A server that ignores the Range header answers 200 with the whole file, which then
+                // replaces the partial file instead of being appended to it.
+                if (response.StatusCode != System.Net.HttpStatusCode.PartialContent)
+                {
+                    existingFileSize = 0;
+                }
 
                 // Get the total file size from content length
                 var totalFileSize = response.Content.Headers.ContentLength;
@@ -651,6 +670,9 @@ public class LightweightStatusRefreshService : IDisposable
                         catch (Exception ex)
                         {
                             GlobalSettings.Logger.Exception(ex, $"Error downloading export {exportEntity.ModelName}");
+                            // Nothing is saved, so the export stays in the in-progress query and the
+                            // download is tried again on the next cycle.
+                            return;
                         }
                     }
 
@@ -715,9 +737,10 @@ public class LightweightStatusRefreshService : IDisposable
         }
         catch (Exception ex)
         {
-            // Failures are logged here and not rethrown, so the caller's catch around this call is
-            // not reached by download errors.
+            // Failures are logged here and rethrown, so the caller does not save the export as
+            // completed.
             GlobalSettings.Logger.Exception(ex, $"Error downloading export: {export.ModelName}", $"DownloadExport_{export.Id}");
+            throw;
         }
     }
 

@@ -42,7 +42,7 @@ namespace ModularEngineer.Services
         public int MaxConcurrency => _maxConcurrency;
         
         // 任务进度统计
-        private volatile int _activeTaskCount;      // 正在运行的任务数
+        private volatile int _activeTaskCount;      // 已出队的任务数（正在运行或等待并发许可）
         public int ActiveTaskCount => _activeTaskCount;
         public int PendingTaskCount => _pendingModels.Count;
         
@@ -263,6 +263,9 @@ namespace ModularEngineer.Services
             ProjectModelDto model = null;
             ModelExport exportRecord = null;
             
+            // 出队即计入活跃任务，等待并发许可期间也不会被视为批次已结束
+            Interlocked.Increment(ref _activeTaskCount);
+
             // 等待并发许可
             await _concurrencyLimiter.WaitAsync(_cts.Token);
             
@@ -271,8 +274,6 @@ namespace ModularEngineer.Services
                 // 从队列中获取任务信息
                 model = task.ProjectModel;
                 exportRecord = task.ExportRecord;
-                
-                Interlocked.Increment(ref _activeTaskCount);
 
                 // 记录轻量化任务开始
                 if (GlobalSettings.IsLoggingEnabled)
@@ -327,10 +328,8 @@ namespace ModularEngineer.Services
                             }
 
                             // 添加配置文件
-                            if (!string.IsNullOrEmpty(model.ConfigJson))
+                            if (!string.IsNullOrEmpty(exportRecord.ConfigJson))
                             {
-                                // The guard tests the model's ConfigJson but writes the export
-                                // record's ConfigJson.
                                 File.WriteAllText(Path.Combine(outputPath, "config.json"), exportRecord.ConfigJson, Encoding.UTF8);
                             }
 
@@ -390,9 +389,6 @@ namespace ModularEngineer.Services
                 // 增加已完成任务计数（无论成功还是失败，因为进度条要基于总数显示）
                 Interlocked.Increment(ref _completedTaskCount);
                 
-                // 触发轻量化任务完成事件
-                OnLightweightCompleted?.Invoke(model);
-                
                 // -1 means the conversion reported failure; details are read from errorLog.error
                 // in the output folder if the file exists.
                 if (progress_res == -1)
@@ -400,6 +396,8 @@ namespace ModularEngineer.Services
                     // eout 类型导出任务没有完成时，异常报警信息存放在
                     string filePath = Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalFilePath), "errorLog.error");
                     TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.FormatConversion;
+                    // 触发轻量化任务失败事件
+                    OnLightweightFailed?.Invoke(model, null);
                     if (File.Exists(filePath))
                     {
                         var jsonArray = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorLogModel>(File.ReadAllText(filePath));
@@ -421,6 +419,8 @@ namespace ModularEngineer.Services
                 }
                 else
                     {
+                    // 触发轻量化任务完成事件
+                    OnLightweightCompleted?.Invoke(model);
                     if (GlobalSettings.IsLoggingEnabled)
                     {
                         GlobalSettings.Logger.Task("Model lightweight processing", $"Model conversion completed successfully", $"Model_{model.Id}");
@@ -441,6 +441,9 @@ namespace ModularEngineer.Services
                     GlobalSettings.Logger.Exception(ex, "Model processing exception: " + model.ModelName, $"Model_{model.Id}");
                 }
                 
+                // 增加已完成任务计数（失败也计入）
+                Interlocked.Increment(ref _completedTaskCount);
+
                 // 触发轻量化任务失败事件
                 OnLightweightFailed?.Invoke(model, ex);
 

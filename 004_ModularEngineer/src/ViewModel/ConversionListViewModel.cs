@@ -105,6 +105,12 @@ namespace ModularEngineer.ViewModel
                     existingItem.ExportFilePath = newItem.ExportFilePath;
                     existingItem.LastModificationTime = newItem.LastModificationTime;
 
+                    // 导出时间变化后移动到新的排序位置，保持列表有序
+                    var oldIndex = _exportData.IndexOf(existingItem);
+                    var newIndex = FindInsertIndex(existingItem);
+                    if (newIndex > oldIndex) newIndex--;
+                    if (newIndex != oldIndex) _exportData.Move(oldIndex, newIndex);
+
                     if (selectedIds.Contains(existingItem.Id))
                     {
                         existingItem.Selected = true;

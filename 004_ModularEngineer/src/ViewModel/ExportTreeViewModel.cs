@@ -163,7 +163,7 @@ namespace ModularEngineer.ViewModel
             if (e.PropertyName == "Selected")
             {
                 // 触发刷新视图（如排序、筛选等操作）
-                OnPropertyChanged(nameof(ModelDataView));
+                _modelDataView.Refresh();
             }
         }
 

@@ -34,6 +34,7 @@ namespace ModularEngineer.Views
 
         private Dictionary<string, BitmapImage> qrCodeMap = new Dictionary<string, BitmapImage>();
         private Dictionary<string, object> objectMap = new Dictionary<string, object>();
+        private int _searchVersion; // 查询序号，只有最新一次查询的结果写入表格
 
         public ConversionList(MainWindow mainWindow)
         {
@@ -105,6 +106,7 @@ namespace ModularEngineer.Views
         /// </summary>
         public async void SearchData()
         {
+            int searchVersion = ++_searchVersion;
             List<ModelExport> searchResults;
             if (string.IsNullOrEmpty(txtSearch.Text))
             {
@@ -115,6 +117,8 @@ namespace ModularEngineer.Views
             else
             {
                 searchResults = await _modelExportRepository.GetByModelNameAsync(txtSearch.Text,GlobalSettings.ProjectId);
+                // 期间已有更新的查询，丢弃这次过期的结果
+                if (searchVersion != _searchVersion) return;
             }
 
             // 获取项目模型数据用于ModelName和模型大小映射
@@ -292,12 +296,6 @@ namespace ModularEngineer.Views
                     }
                 }
 
-                // 显示导出成功窗口
-                var successWindow = new ExportSuccessDialog(targetPath)
-                {
-                    Owner = _mainWindow
-                };
-                successWindow.Show();
                 // 异步执行导出操作
                 Task.Run(() =>
                 {
@@ -344,11 +342,11 @@ namespace ModularEngineer.Views
                                 process.StartInfo = processInfo;
                                 process.Start();
 
-                                // Stdout is read to the end before stderr. If the tool fills the
-                                // stderr pipe first, both processes can block. Reading stdout also
-                                // drains it so the tool cannot stall on a full buffer.
+                                // Stderr is drained in the background while stdout is read, so
+                                // the tool cannot stall on either full pipe buffer.
+                                var errorTask = process.StandardError.ReadToEndAsync();
                                 string output = process.StandardOutput.ReadToEnd();
-                                string error = process.StandardError.ReadToEnd();
+                                string error = errorTask.Result;
                                 process.WaitForExit();
 
                                 // Only a nonzero exit code counts as failure. The captured stderr
@@ -368,6 +366,16 @@ namespace ModularEngineer.Views
                             // 普通的文件夹复制
                             CopyDirectory(exportPath, targetPath);
                         }
+
+                        // 导出完成后显示导出成功窗口
+                        Dispatcher.Invoke(() =>
+                        {
+                            var successWindow = new ExportSuccessDialog(targetPath)
+                            {
+                                Owner = _mainWindow
+                            };
+                            successWindow.Show();
+                        });
                     }
                     catch (Exception ex)
                     {
@@ -450,8 +458,10 @@ namespace ModularEngineer.Views
                     {
                         File.Delete(export.ExportFilePath);
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        GlobalSettings.Logger.Error($"删除文件失败: {ex.Message}", null);
+                        _mainWindow.ShowToast(export.ModelName + ", " + (Application.Current.TryFindResource("Language.DeleteFileFailed")?.ToString() ?? "删除文件失败"), 5000);
                     }
                 }
                 SearchData();

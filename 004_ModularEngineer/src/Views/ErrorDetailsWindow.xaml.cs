@@ -101,10 +101,9 @@ public partial class ErrorDetailsWindow : Window
                 // Set error code
                 if (root.TryGetProperty("code", out var codeElement))
                 {
-                    // GetString throws InvalidOperationException if the value is not a JSON
-                    // string, for example a number such as 500; only JsonException is caught
-                    // below.
-                    ErrorCodeText.Text = codeElement.GetString();
+                    // ToString gives a string's value and any other value's JSON text, for example
+                    // a number such as 500.
+                    ErrorCodeText.Text = codeElement.ToString();
                 }
                 else
                 {
@@ -117,7 +116,7 @@ public partial class ErrorDetailsWindow : Window
                 // Set error message
                 if (root.TryGetProperty("msg", out var msgElement))
                 {
-                    ErrorMessageText.Text = msgElement.GetString();
+                    ErrorMessageText.Text = msgElement.ToString();
                 }
                 else
                 {
@@ -127,7 +126,7 @@ public partial class ErrorDetailsWindow : Window
                 // Set exception message
                 if (root.TryGetProperty("exmsg", out var exMsgElement))
                 {
-                    ExceptionMessageText.Text = exMsgElement.GetString();
+                    ExceptionMessageText.Text = exMsgElement.ToString();
                 }
                 else
                 {

@@ -435,6 +435,13 @@ namespace ModularEngineer.Views
                 return;
             }
 
+            // 手动输入的路径可能指向不存在的文件，提示用户而不是继续读取
+            if (!File.Exists(filePath))
+            {
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Tip76")?.ToString() ?? "源文件丢失", 5000);
+                return;
+            }
+
             ProjectModel dto = new ProjectModel();
             FileInfo fileInfo = new FileInfo(filePath);
             dto.ProjectId = GlobalSettings.ProjectId;
@@ -455,7 +462,7 @@ namespace ModularEngineer.Views
             dto.Suffix = Path.GetExtension(filePath).Replace(".", "");
             dto.ConvertType = Tools.FileSuffixToConvertType(Path.GetExtension(filePath)).ToString();
             // Only these two extensions are marked CAD. Every other extension is treated as BIM.
-            if (fileInfo.Extension == ".dwg" || fileInfo.Extension == ".dxf")
+            if (fileInfo.Extension.ToLower() == ".dwg" || fileInfo.Extension.ToLower() == ".dxf")
             {
                 dto.ModelType = "CAD";
             }
@@ -464,7 +471,7 @@ namespace ModularEngineer.Views
                 dto.ModelType = "BIM";
             }
 
-            if (Path.GetExtension(filePath) == ".glzip")
+            if (Path.GetExtension(filePath).ToLower() == ".glzip")
             {
                 // For a .glzip, size, name and suffix are taken from the extracted content. The
                 // reported size is in KB, not bytes, hence the different unit passed below.
@@ -506,7 +513,8 @@ namespace ModularEngineer.Views
                 configData["srs"] = txt_SpatialReference.Text;
 
                 // 处理零点坐标
-                if (!string.IsNullOrEmpty(txt_ZeroPointCoordinates.Text))
+                if (txt_ZeroPointCoordinates.Visibility == Visibility.Visible &&
+                    !string.IsNullOrEmpty(txt_ZeroPointCoordinates.Text))
                 {
                     // Only exactly three parts replace the template's srsOrigin. Any other count
                     // keeps the template value. A part that does not parse becomes 0, so "1, x,3"

@@ -190,8 +190,8 @@ public partial class ProfessionalStructure : UserControl
             if (!Dispatcher.CheckAccess())
             {
                 // When called off the UI thread, the load re-dispatches itself and returns.
-                // Because _isLoading is still set at that point, the re-dispatched call meets the
-                // guard and returns without loading.
+                // _isLoading is cleared first, so the re-dispatched call passes the guard and loads.
+                _isLoading = false;
                 await Dispatcher.InvokeAsync(LoadDataAsync);
                 return;
             }
@@ -211,8 +211,9 @@ public partial class ProfessionalStructure : UserControl
 
             InitTreeData();
         }
-        catch (Exception)
+        catch (Exception ex)
         {
+            GlobalSettings.Logger.Error("加载树状图数据失败: " + ex.Message, ex);
         }
         finally
         {
@@ -1073,8 +1074,14 @@ public partial class ProfessionalStructure : UserControl
                 if (tree.TreeType == 3 && tree.ParentId == "0")
                 {
                     _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelVisible(tree.ModelId.ToString(), false));
-                    GlobalSettings.Instance.HideModel.Add(tree.ModelId.ToString());
-                    GlobalSettings.Instance.HideNode.Add(tree.Id);
+                    if (!GlobalSettings.Instance.HideModel.Contains(tree.ModelId.ToString()))
+                    {
+                        GlobalSettings.Instance.HideModel.Add(tree.ModelId.ToString());
+                    }
+                    if (!GlobalSettings.Instance.HideNode.Contains(tree.Id))
+                    {
+                        GlobalSettings.Instance.HideNode.Add(tree.Id);
+                    }
                     tree.UpdateHideStatus();
                 }
                 else
@@ -1097,7 +1104,10 @@ public partial class ProfessionalStructure : UserControl
                         // HideFeature alone.
                         if (tree.ExternalId == "0")
                         {
-                            GlobalSettings.Instance.HideNode.Add(tree.Id);
+                            if (!GlobalSettings.Instance.HideNode.Contains(tree.Id))
+                            {
+                                GlobalSettings.Instance.HideNode.Add(tree.Id);
+                            }
                             tree.UpdateHideStatus();
                         }
 
@@ -1108,7 +1118,10 @@ public partial class ProfessionalStructure : UserControl
                         _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetVisible(featureId, false));
                         // The stored key is the whole "#"-joined string of a group. Display must
                         // therefore rebuild exactly the same string for Remove to find it.
-                        GlobalSettings.Instance.HideFeature.Add(featureId);
+                        if (!GlobalSettings.Instance.HideFeature.Contains(featureId))
+                        {
+                            GlobalSettings.Instance.HideFeature.Add(featureId);
+                        }
                     }
                 }
             }
@@ -1116,7 +1129,10 @@ public partial class ProfessionalStructure : UserControl
             {
                 // 直接更新HideModel集合
                 _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelVisible(tree.ModelId.ToString(), false));
-                GlobalSettings.Instance.HideModel.Add(tree.ModelId.ToString());
+                if (!GlobalSettings.Instance.HideModel.Contains(tree.ModelId.ToString()))
+                {
+                    GlobalSettings.Instance.HideModel.Add(tree.ModelId.ToString());
+                }
                 tree.UpdateHideStatus();
             }
         }
@@ -1179,7 +1195,7 @@ public partial class ProfessionalStructure : UserControl
     private void Isolation_Click(object sender, RoutedEventArgs e)
     {
         var tree = ProfessionalStructureViewModel.Instance.SelectTree;
-        if (tree != null)
+        if (tree != null && !(tree.IsNonRootNode && tree.CachedFeatureIds == null))
         {
             if (tree.Id != "-1")
             {
@@ -1217,6 +1233,7 @@ public partial class ProfessionalStructure : UserControl
                 GlobalSettings.Instance.FeatureColor.Clear();
                 GlobalSettings.Instance.FeatureColor.Add(featureId, GlobalSettings.FeatureClickColor);
 
+                GlobalSettings.Instance.IsolationNode.Clear();
                 GlobalSettings.Instance.IsolationFeature.Clear();
                 GlobalSettings.Instance.IsolationFeature.Add(featureId);
                 if (!GlobalSettings.Instance.HideModel.Contains(tree.ModelId.ToString()))
@@ -1226,7 +1243,6 @@ public partial class ProfessionalStructure : UserControl
 
                 if (tree.ExternalId == "0")
                 {
-                    GlobalSettings.Instance.IsolationNode.Clear();
                     GlobalSettings.Instance.IsolationNode.Add(tree.Id);
                     UpdateAllTreeItemsIsolationStatus();
                 }
@@ -1272,7 +1288,7 @@ public partial class ProfessionalStructure : UserControl
     {
         var tree = ProfessionalStructureViewModel.Instance.SelectTree;
 
-        if (tree != null)
+        if (tree != null && !(tree.IsNonRootNode && tree.CachedFeatureIds == null))
         {
             if (tree.Id != "-1")
             {
@@ -1673,9 +1689,9 @@ public partial class ProfessionalStructure : UserControl
                 }
 
                 _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetAlpha(featureId, 1));
-                // Stored alpha entries whose key appears inside the id string are removed, which
-                // covers every part of a cached group.
-                GlobalSettings.Instance.FeatureAlpha.Where(kvp => featureId.Contains(kvp.Key))
+                // Stored alpha entries whose key appears as whole "#"-separated ids inside the id
+                // string are removed, which covers every part of a cached group.
+                GlobalSettings.Instance.FeatureAlpha.Where(kvp => ("#" + featureId + "#").Contains("#" + kvp.Key + "#"))
                     .Select(kvp => kvp.Key).ToList().ForEach(key => GlobalSettings.Instance.FeatureAlpha.Remove(key));
             }
         }
@@ -1916,7 +1932,7 @@ public partial class ProfessionalStructure : UserControl
     private void Color_Click(object sender, RoutedEventArgs e)
     {
         var tree = ProfessionalStructureViewModel.Instance.SelectTree;
-        if (tree != null && tree.Id != "-1" )
+        if (tree != null && tree.Id != "-1" && !(tree.IsNonRootNode && tree.CachedFeatureIds == null))
         {
             if(GlobalSettings.Instance.IsolationFeature.Count() == 0)
             {

@@ -64,8 +64,7 @@ namespace ModularEngineer.Views.Popups
 
             DataContext = this;
             // Suggestion lists are loaded after the window is shown, not in the constructor. Until
-            // initData finishes, allList is null and the property and value handlers would throw
-            // if they ran.
+            // initData finishes, allList is empty and the property and value boxes suggest nothing.
             Loaded += async (sender, e) => await initData();
             Closing += Window_Closing;
         }
@@ -107,7 +106,7 @@ namespace ModularEngineer.Views.Popups
             var models = new SqlSugarRepository<ProjectModel>().AsQueryable().Where(x => x.ProjectId == GlobalSettings.ProjectId).Select<ProjectModelDto>().ToList();
             DataContext = this;
             // A type of 0 or less, or a project with no models, leaves externalIds null.
-            // ProcessBatchAdd then throws, and Submit_Click swallows the error.
+            // ProcessBatchAdd then throws, and Submit_Click reports the error.
             if (models.Count > 0 && type > 0)
             {
                 // FirstOrDefault can return null if _modelId is not in the project. GetList then
@@ -138,8 +137,8 @@ namespace ModularEngineer.Views.Popups
         }
         /// <summary>
         /// Rebuilds the three suggestion sources from every distinct (group, name, value) row in
-        /// the table. It runs on load, after each kept-open submit and on each language change. Any
-        /// failure is swallowed, which leaves the previous lists in place.
+        /// the table. It runs on load, after each kept-open submit and on each language change. A
+        /// failure is reported and leaves the previous lists in place.
         /// </summary>
         private async Task initData()
         {
@@ -180,8 +179,10 @@ namespace ModularEngineer.Views.Popups
                     LocalizationService.Instance.LanguageChanged += OnLanguageChanged;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GlobalSettings.Logger.Exception(ex, "CustomAttribute suggestion load failed");
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Tip81").ToString(), 5000);
             }
         }
         /// <summary>
@@ -522,8 +523,7 @@ namespace ModularEngineer.Views.Popups
         public event EventHandler<DataSubmittedEventArgs> DataSubmitted;
         /// <summary>
         /// Saves, shows a five-second toast, then closes or stays open depending on AddCheckBox.
-        /// Any exception, including one from the toast lookup, is swallowed, so the window stays
-        /// open with no message.
+        /// Any exception is reported, and the window stays open.
         /// </summary>
         private async void Submit_Click(object sender, RoutedEventArgs e)
         {
@@ -553,8 +553,10 @@ namespace ModularEngineer.Views.Popups
                     Close();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GlobalSettings.Logger.Exception(ex, "CustomAttribute save failed");
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Tip81").ToString(), 5000);
             }
         }
 
@@ -669,6 +671,6 @@ namespace ModularEngineer.Views.Popups
             public string ExternalId { get; set; }
             public string dbPath { get; set; }
         }
-        private List<CustomPropertyValueDto> allList;
+        private List<CustomPropertyValueDto> allList = new List<CustomPropertyValueDto>();
     }
 }

@@ -40,6 +40,7 @@ namespace ModularEngineer.Views.Popups
 
         private const uint MF_BYCOMMAND = 0x00000000;
         private const uint MF_GRAYED = 0x00000001;
+        private const uint MF_ENABLED = 0x00000000;
         private const uint SC_CLOSE = 0xF060;
 
         public CustomTree(MainWindow mainWindow)
@@ -120,6 +121,7 @@ namespace ModularEngineer.Views.Popups
         /// </summary>
         private async Task InitOptions()
         {
+            var model = this.model;
             string modelName = System.IO.Path.GetFileNameWithoutExtension(model.OriginalName);
             var dbPath = System.IO.Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), modelName, modelName + ".db");
             if (System.IO.File.Exists(dbPath))
@@ -132,9 +134,9 @@ namespace ModularEngineer.Views.Popups
                 });
 
                 ModelRepository Repository = new ModelRepository(dbPath);
-                PropertySetNameList = Repository.GetPropertySetNameList(model.Id);
+                var propertySetNameList = Repository.GetPropertySetNameList(model.Id);
                 // Distinct property set names make up the first list.
-                var list = PropertySetNameList.GroupBy(p => p.propertySetName).Select(x => x.Key).ToList();
+                var list = propertySetNameList.GroupBy(p => p.propertySetName).Select(x => x.Key).ToList();
 
                 var nodeList = new ObservableCollection<CustomClassifyModel>();
                 foreach (var item in list)
@@ -149,6 +151,9 @@ namespace ModularEngineer.Views.Popups
                 Application.Current.Dispatcher.BeginInvoke(async () =>
                 {
                     DataLoadingPanel.Visibility = Visibility.Collapsed;
+                    // A later model switch has started its own load, so this older result is dropped.
+                    if (this.model != model) return;
+                    PropertySetNameList = propertySetNameList;
                     RightMultiSelectList.ItemsSource = nodeList;
                     await Task.Delay(1);
                 });
@@ -193,9 +198,10 @@ namespace ModularEngineer.Views.Popups
                 }
                 else
                 {
-                    // Assumes every property of the set is already in the list. A missing Content
-                    // would make vm null here.
+                    // Rows differing only in data type share one Content, so a later row may find
+                    // it already removed.
                     var vm = modifiedNodeList.FirstOrDefault(x => x.Content == v);
+                    if (vm == null) continue;
                     if (vm.IsChecked)
                     {
                         nodeList2.Add(vm);
@@ -328,8 +334,11 @@ namespace ModularEngineer.Views.Popups
                 }
                 this.Close();
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                GlobalSettings.Logger.Exception(ex, "CustomTree save failed");
+                EnableMenuItem(GetSystemMenu(new WindowInteropHelper(this).Handle, false), SC_CLOSE, MF_BYCOMMAND | MF_ENABLED);
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.Tip81").ToString(), 5000);
             }
             finally
             {
@@ -427,10 +436,7 @@ namespace ModularEngineer.Views.Popups
                     // further.
                     if (level + 1 < propertyNames.Count)
                     {
-                        // This filter matches on property name and value only, not on property set
-                        // or data type, so it can pick up elements whose same-named property sits
-                        // in another set.
-                        var ids2 = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName && x.value == v.PropValue).GroupBy(x => x.externalId).Select(s => s.Key).ToList();
+                        var ids2 = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName && x.DataType == entity.DataType && x.propertySetName == entity.PName && x.value == v.PropValue).GroupBy(x => x.externalId).Select(s => s.Key).ToList();
                         await InsertTreeAsync(child, ids2, propertyNames, allPropertys, projectId);
                     }
                 }

@@ -132,8 +132,15 @@ namespace ModularEngineer.Views.Popups
 
                         await Task.Delay(1);
                     }));
+                    return;
                 }
             }
+            // No model database yet, or no group result: the overlay comes down and the user is told.
+            Application.Current.Dispatcher.BeginInvoke(new Action(() =>
+            {
+                DataLoadingPanel.Visibility = Visibility.Collapsed;
+                _mainWindow.ShowToast(Application.Current.TryFindResource("Language.NoData").ToString(), 5000);
+            }));
         }
 
         /// <summary>

@@ -450,7 +450,8 @@ public partial class SlideVerify : Window
             closeTimer.Tick += (s, e) =>
             {
                 closeTimer.Stop();
-                Close();
+                // A refresh or a missed drag since the pass clears IsVerified; the window then stays.
+                if (IsVerified) Close();
             };
 
             closeTimer.Start();
