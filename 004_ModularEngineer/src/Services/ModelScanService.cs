@@ -262,6 +262,7 @@ namespace ModularEngineer.Services
         {
             ProjectModelDto model = null;
             ModelExport exportRecord = null;
+            bool counted = false;
             
             // 出队即计入活跃任务，等待并发许可期间也不会被视为批次已结束
             Interlocked.Increment(ref _activeTaskCount);
@@ -388,6 +389,7 @@ namespace ModularEngineer.Services
                 
                 // 增加已完成任务计数（无论成功还是失败，因为进度条要基于总数显示）
                 Interlocked.Increment(ref _completedTaskCount);
+                counted = true;
                 
                 // -1 means the conversion reported failure; details are read from errorLog.error
                 // in the output folder if the file exists.
@@ -396,8 +398,6 @@ namespace ModularEngineer.Services
                     // eout 类型导出任务没有完成时，异常报警信息存放在
                     string filePath = Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalFilePath), "errorLog.error");
                     TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.FormatConversion;
-                    // 触发轻量化任务失败事件
-                    OnLightweightFailed?.Invoke(model, null);
                     if (File.Exists(filePath))
                     {
                         var jsonArray = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorLogModel>(File.ReadAllText(filePath));
@@ -416,6 +416,8 @@ namespace ModularEngineer.Services
                         }
                         NotificationManager.Instance.AddTaskFailedNotification(model, null, taskType);
                     }
+                    // 触发轻量化任务失败事件
+                    OnLightweightFailed?.Invoke(model, null);
                 }
                 else
                     {
@@ -441,8 +443,11 @@ namespace ModularEngineer.Services
                     GlobalSettings.Logger.Exception(ex, "Model processing exception: " + model.ModelName, $"Model_{model.Id}");
                 }
                 
-                // 增加已完成任务计数（失败也计入）
-                Interlocked.Increment(ref _completedTaskCount);
+                // 增加已完成任务计数（失败也计入，已计入的不重复）
+                if (!counted)
+                {
+                    Interlocked.Increment(ref _completedTaskCount);
+                }
 
                 // 触发轻量化任务失败事件
                 OnLightweightFailed?.Invoke(model, ex);
