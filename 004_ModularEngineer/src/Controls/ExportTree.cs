@@ -143,10 +143,11 @@ namespace ModularEngineer.Controls
             _isLoading = true;
             try
             {
-                // If called off the UI thread, the work moves to the dispatcher. That re-entry
-                // returns early, because _isLoading is already set.
+                // If called off the UI thread, the work moves to the dispatcher. _isLoading is
+                // cleared first, so that re-entry passes the guard and loads.
                 if (!Dispatcher.CheckAccess())
                 {
+                    _isLoading = false;
                     await Dispatcher.InvokeAsync(LoadDataAsync);
                     return;
                 }
