@@ -26,9 +26,8 @@ public class ResourceTests
             for (var entry = reader.GetEnumerator(); entry.MoveNext();)
                 built.Add((string)entry.Key);
 
-        string all = Check(root, Path.Combine(root, "004_ModularEngineer", "src"), built,
-            "002_ModularEngineerCommon", "003_ModularEngineer", "004_ModularEngineer");
-        Check(root, Path.Combine(root, "001_UpdateVersion", "src"), null, "001_UpdateVersion");
+        string all = Check(root, Path.Combine(root, "ModularEngineer"), built, "ModularEngineer.Common", "ModularEngineer");
+        Check(root, Path.Combine(root, "UpdateVersion"), null, "UpdateVersion");
 
         // Agreements and the conversion config are read from the output folder at run time.
         foreach (Match m in Regex.Matches(all, @"""(\w+\.md)"""))
