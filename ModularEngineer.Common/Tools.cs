@@ -650,19 +650,19 @@ namespace ModularEngineer.Common
             // The scan stops at 9999. If the loop runs out, 10000 is returned.
             for (; port <= 9999; port++)  
             {  
-                if (!PortIsAvailable(port))  
+                if (!PortIsInUse(port))  
                 {
                     break;
                 }
             }
             return port;  
         }
-        public static bool PortIsAvailable(int port)
+        public static bool PortIsInUse(int port)
         {
             // The result is true when the port appears among active TCP listeners, UDP listeners
             // or TCP connection local ports.
             bool inUse = false;
-            foreach (object o in PortIsUsed())
+            foreach (object o in GetUsedPorts())
             {
                 // The list holds boxed ints, so the unboxing cast must stay (int).
                 if ((int)o == port)
@@ -677,7 +677,7 @@ namespace ModularEngineer.Common
         /// 获取本机所有已占用的端口  
         /// </summary>  
         /// <returns></returns>  
-        private static IList PortIsUsed()
+        private static IList GetUsedPorts()
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] ipTcpEndPoints = ipGlobalProperties.GetActiveTcpListeners();
