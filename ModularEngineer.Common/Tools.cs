@@ -51,8 +51,8 @@ namespace ModularEngineer.Common
 
             // Each call adds another merged dictionary. WPF resolves keys from the last added one,
             // so the newest theme wins.
-            var languageDictionary = new ResourceDictionary() { Source = new Uri(dictionarySource, UriKind.Relative) };
-            Application.Current.Resources.MergedDictionaries.Add(languageDictionary);
+            var themeDictionary = new ResourceDictionary() { Source = new Uri(dictionarySource, UriKind.Relative) };
+            Application.Current.Resources.MergedDictionaries.Add(themeDictionary);
 
             var localizationService = Application.Current.TryFindResource("LocalizationService") as LocalizationService;
             localizationService?.Refresh();
@@ -902,8 +902,8 @@ namespace ModularEngineer.Common
         public static string GetRegistryValue(string hive, string subKeyPath, string valueName, string defaultValue = "")
         {
             RegistryKey rootKey = null;
-            string registryValue = hive.ToUpper();
-            switch (registryValue)
+            string hiveName = hive.ToUpper();
+            switch (hiveName)
             {
                 case "HKEY_CLASSES_ROOT":
                     rootKey = Registry.ClassesRoot;
@@ -1162,8 +1162,8 @@ namespace ModularEngineer.Common
                 // The relative path is made by cutting the source folder plus one separator. For
                 // example, source "C:\a" and dir "C:\a\b\c" give "b\c". This requires a source
                 // path with no trailing separator.
-                string targetDir = dir.Substring(sourceFolder.Length + 1);
-                Directory.CreateDirectory(Path.Combine(targetFolder, targetDir));
+                string relativeDir = dir.Substring(sourceFolder.Length + 1);
+                Directory.CreateDirectory(Path.Combine(targetFolder, relativeDir));
             }
 
 
@@ -1172,8 +1172,8 @@ namespace ModularEngineer.Common
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The same prefix cut as for folders, applied to each file path.
-                string targetFile = file.Substring(sourceFolder.Length + 1);
-                string targetFilePath = Path.Combine(targetFolder, targetFile);
+                string relativeFile = file.Substring(sourceFolder.Length + 1);
+                string targetFilePath = Path.Combine(targetFolder, relativeFile);
 
                 // Recreated per file so copying still works if the folder pass above missed a
                 // directory.
