@@ -31,10 +31,10 @@ public class WebServiceManager
                     {
                         try
                         {
-                            Process p = Process.GetProcessById(pid);
-                            if (p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
+                            Process process = Process.GetProcessById(pid);
+                            if (process.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                             {
-                                string? cmdLine = GetCommandLine(p);
+                                string? cmdLine = GetCommandLine(process);
                                 if (!string.IsNullOrEmpty(cmdLine))
                                 {
                                     // 严格匹配：必须包含 live-server 或 live-server.js
@@ -108,10 +108,10 @@ public class WebServiceManager
                     {
                         try
                         {
-                            Process p = Process.GetProcessById(pid);
-                            if (p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
+                            Process process = Process.GetProcessById(pid);
+                            if (process.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                             {
-                                string? cmdLine = GetCommandLine(p);
+                                string? cmdLine = GetCommandLine(process);
                                 if (!string.IsNullOrEmpty(cmdLine) && cmdLine.Contains("server.js"))
                                 { 
                                     return true;
@@ -301,12 +301,12 @@ public class WebServiceManager
             int pid = GetProcessIdByPort(port);
             if (pid > 0)
             {
-                Process p = Process.GetProcessById(pid);
-                if (!p.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
+                Process process = Process.GetProcessById(pid);
+                if (!process.ProcessName.Equals("node", StringComparison.OrdinalIgnoreCase))
                     return false;
 
-                p.Kill();
-                p.WaitForExit(3000);
+                process.Kill();
+                process.WaitForExit(3000);
                 return true;
             }
             return false;
