@@ -51,8 +51,8 @@ namespace ModularEngineer.Common
 
             // Each call adds another merged dictionary. WPF resolves keys from the last added one,
             // so the newest theme wins.
-            var languageDictionary = new ResourceDictionary() { Source = new Uri(dictionarySource, UriKind.Relative) };
-            Application.Current.Resources.MergedDictionaries.Add(languageDictionary);
+            var themeDictionary = new ResourceDictionary() { Source = new Uri(dictionarySource, UriKind.Relative) };
+            Application.Current.Resources.MergedDictionaries.Add(themeDictionary);
 
             var localizationService = Application.Current.TryFindResource("LocalizationService") as LocalizationService;
             localizationService?.Refresh();
@@ -650,19 +650,19 @@ namespace ModularEngineer.Common
             // The scan stops at 9999. If the loop runs out, 10000 is returned.
             for (; port <= 9999; port++)  
             {  
-                if (!PortIsAvailable(port))  
+                if (!PortIsInUse(port))  
                 {
                     break;
                 }
             }
             return port;  
         }
-        public static bool PortIsAvailable(int port)
+        public static bool PortIsInUse(int port)
         {
             // The result is true when the port appears among active TCP listeners, UDP listeners
             // or TCP connection local ports.
             bool inUse = false;
-            foreach (object o in PortIsUsed())
+            foreach (object o in GetUsedPorts())
             {
                 // The list holds boxed ints, so the unboxing cast must stay (int).
                 if ((int)o == port)
@@ -677,7 +677,7 @@ namespace ModularEngineer.Common
         /// 获取本机所有已占用的端口  
         /// </summary>  
         /// <returns></returns>  
-        private static IList PortIsUsed()
+        private static IList GetUsedPorts()
         {
             IPGlobalProperties ipGlobalProperties = IPGlobalProperties.GetIPGlobalProperties();
             IPEndPoint[] ipTcpEndPoints = ipGlobalProperties.GetActiveTcpListeners();
@@ -902,8 +902,8 @@ namespace ModularEngineer.Common
         public static string GetRegistryValue(string hive, string subKeyPath, string valueName, string defaultValue = "")
         {
             RegistryKey rootKey = null;
-            string registryValue = hive.ToUpper();
-            switch (registryValue)
+            string hiveName = hive.ToUpper();
+            switch (hiveName)
             {
                 case "HKEY_CLASSES_ROOT":
                     rootKey = Registry.ClassesRoot;
@@ -1162,8 +1162,8 @@ namespace ModularEngineer.Common
                 // The relative path is made by cutting the source folder plus one separator. For
                 // example, source "C:\a" and dir "C:\a\b\c" give "b\c". This requires a source
                 // path with no trailing separator.
-                string targetDir = dir.Substring(sourceFolder.Length + 1);
-                Directory.CreateDirectory(Path.Combine(targetFolder, targetDir));
+                string relativeDir = dir.Substring(sourceFolder.Length + 1);
+                Directory.CreateDirectory(Path.Combine(targetFolder, relativeDir));
             }
 
 
@@ -1172,8 +1172,8 @@ namespace ModularEngineer.Common
             {
                 cancellationToken.ThrowIfCancellationRequested();
                 // The same prefix cut as for folders, applied to each file path.
-                string targetFile = file.Substring(sourceFolder.Length + 1);
-                string targetFilePath = Path.Combine(targetFolder, targetFile);
+                string relativeFile = file.Substring(sourceFolder.Length + 1);
+                string targetFilePath = Path.Combine(targetFolder, relativeFile);
 
                 // Recreated per file so copying still works if the folder pass above missed a
                 // directory.
