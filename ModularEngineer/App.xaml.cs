@@ -393,9 +393,9 @@ namespace ModularEngineer
 
         public void InitSettings()
         {
-            var path = Path.Combine(Directory.GetParent(GlobalSettings.ConvertPath)?.FullName, "nodejs");
+            var nodeJsPath = Path.Combine(Directory.GetParent(GlobalSettings.ConvertPath)?.FullName, "nodejs");
             var pathVar = Environment.GetEnvironmentVariable("path") ?? "";
-            var newPath = $"{path};{pathVar}";
+            var newPath = $"{nodeJsPath};{pathVar}";
             Environment.SetEnvironmentVariable("path", newPath);
 
 
@@ -408,43 +408,43 @@ namespace ModularEngineer
             var (config, idMap, configObj) = GetConfiguration();
             GlobalSettings.Configuration = config;
             GlobalSettings.ConfigurationKeyIdMap = idMap;
-            string path2 = string.Empty;
+            string themePath = string.Empty;
             if (GlobalSettings.Configuration["Theme"] == "light")
             {
-                path2 = "Resources/Themes/LightTheme.xaml";
+                themePath = "Resources/Themes/LightTheme.xaml";
             }
             else
             {
-                path2 = "Resources/Themes/DarkTheme.xaml";
+                themePath = "Resources/Themes/DarkTheme.xaml";
             }
             var themeDict = new ResourceDictionary
             {
-                Source = new Uri(path2, UriKind.Relative)
+                Source = new Uri(themePath, UriKind.Relative)
             };
             Application.Current.Resources.MergedDictionaries.Add(themeDict);
 
-            string path3 = string.Empty;
+            string languagePath = string.Empty;
             if (!string.IsNullOrEmpty(GlobalSettings.Configuration["Language"]))
             {
                 switch (GlobalSettings.Configuration["Language"])
                 {
                     case "zh":
-                        path3 = "Resources/Language/zh-CN.xaml";
+                        languagePath = "Resources/Language/zh-CN.xaml";
                         break;
                     case "tw":
-                        path3 = "Resources/Language/zh-TW.xaml";
+                        languagePath = "Resources/Language/zh-TW.xaml";
                         break;
                     case "ja":
-                        path3 = "Resources/Language/ja-JP.xaml";
+                        languagePath = "Resources/Language/ja-JP.xaml";
                         break;
                     case "fr":
-                        path3 = "Resources/Language/fr-FR.xaml";
+                        languagePath = "Resources/Language/fr-FR.xaml";
                         break;
                     case "de":
-                        path3 = "Resources/Language/de-DE.xaml";
+                        languagePath = "Resources/Language/de-DE.xaml";
                         break;
                     default:
-                        path3 = "Resources/Language/en-US.xaml";
+                        languagePath = "Resources/Language/en-US.xaml";
                         break;
                 }
             }
@@ -455,34 +455,34 @@ namespace ModularEngineer
                     switch (language)
                     {
                         case "zh":
-                            path3 = "Resources/Language/zh-CN.xaml";
+                            languagePath = "Resources/Language/zh-CN.xaml";
                             configObj["Language"].Value = "zh";
                             break;
                         case "tw":
-                            path3 = "Resources/Language/zh-TW.xaml";
+                            languagePath = "Resources/Language/zh-TW.xaml";
                             configObj["Language"].Value = "tw";
                             break;
                         case "ja":
-                            path3 = "Resources/Language/ja-JP.xaml";
+                            languagePath = "Resources/Language/ja-JP.xaml";
                             configObj["Language"].Value = "ja";
                             break;
                         case "fr":
-                            path3 = "Resources/Language/fr-FR.xaml";
+                            languagePath = "Resources/Language/fr-FR.xaml";
                             configObj["Language"].Value = "fr";
                             break;
                         case "de":
-                            path3 = "Resources/Language/de-DE.xaml";
+                            languagePath = "Resources/Language/de-DE.xaml";
                             configObj["Language"].Value = "de";
                             break;
                         default:
-                            path3 = "Resources/Language/en-US.xaml";
+                            languagePath = "Resources/Language/en-US.xaml";
                             configObj["Language"].Value = "en";
                             break;
                     }
                 }
                 else
                 {
-                    path3 = "Resources/Language/en-US.xaml";
+                    languagePath = "Resources/Language/en-US.xaml";
                     configObj["Language"].Value = "en";
                 }
                 GlobalSettings.Configuration["Language"] = configObj["Language"].Value;
@@ -490,7 +490,7 @@ namespace ModularEngineer
             }
             var languageDict = new ResourceDictionary
             {
-                Source = new Uri(path3, UriKind.Relative)
+                Source = new Uri(languagePath, UriKind.Relative)
             };
             Application.Current.Resources.MergedDictionaries.Add(languageDict);
 
