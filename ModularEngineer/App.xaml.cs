@@ -641,9 +641,9 @@ namespace ModularEngineer
         /// </summary>
         public void GetComputerInfo()
         {
-            var Filepath = Path.Combine(GlobalSettings.ConvertPath, "hardware_info.json");
+            var hardwareInfoPath = Path.Combine(GlobalSettings.ConvertPath, "hardware_info.json");
 
-            if (!File.Exists(Filepath))
+            if (!File.Exists(hardwareInfoPath))
             {
                 try
                 {
@@ -674,10 +674,10 @@ namespace ModularEngineer
                             Newtonsoft.Json.Formatting.Indented); // 使用缩进格式化，使输出更易读
 
                         // 写入 JSON 文件
-                        File.WriteAllText(Filepath, jsonString);
+                        File.WriteAllText(hardwareInfoPath, jsonString);
                         if (GlobalSettings.IsLoggingEnabled)
                         {
-                            GlobalSettings.Logger.Info($"Hardware info saved to {Filepath}");
+                            GlobalSettings.Logger.Info($"Hardware info saved to {hardwareInfoPath}");
                         }
                     }
                     catch (Exception ex)
