@@ -36,7 +36,7 @@ namespace ModularEngineer
         private TaskbarStatusManager? _taskbarStatusManager;
         private static Dictionary<string, string> parameters;
         private static Mutex? _mutex;
-        private static SqlSugarRepository<SystemConfiguration> conRepository;
+        private static SqlSugarRepository<SystemConfiguration> configRepository;
         private const string EulaVersion = "1.1"; // EULA 版本号，更新 EULA 时改此值以重新要求确认
 
 
@@ -113,7 +113,7 @@ namespace ModularEngineer
                 // InitDB has told the user and shut down when the database could not be set up.
                 if (AppDbContext.Scope == null)
                     return;
-                conRepository = new SqlSugarRepository<SystemConfiguration>();
+                configRepository = new SqlSugarRepository<SystemConfiguration>();
                 InitSettings();
 
                 // 显示启动窗口
@@ -165,7 +165,7 @@ namespace ModularEngineer
             SystemConfiguration? config = null;
             try
             {
-                config = await conRepository.AsQueryable().FirstAsync(p => p.Key == "EulaAcceptedVersion");
+                config = await configRepository.AsQueryable().FirstAsync(p => p.Key == "EulaAcceptedVersion");
                 if (config != null && config.Value == EulaVersion)
                     return true;
             }
@@ -191,11 +191,11 @@ namespace ModularEngineer
                     if (config != null)
                     {
                         config.Value = EulaVersion;
-                        await conRepository.UpdateAsync(config);
+                        await configRepository.UpdateAsync(config);
                     }
                     else
                     {
-                        conRepository.Insert(new SystemConfiguration
+                        configRepository.Insert(new SystemConfiguration
                         {
                             Key = "EulaAcceptedVersion",
                             Value = EulaVersion
@@ -486,7 +486,7 @@ namespace ModularEngineer
                     configObj["Language"].Value = "en";
                 }
                 GlobalSettings.Configuration["Language"] = configObj["Language"].Value;
-                conRepository.UpdateAsync(configObj["Language"]);
+                configRepository.UpdateAsync(configObj["Language"]);
             }
             var languageDict = new ResourceDictionary
             {
@@ -698,7 +698,7 @@ namespace ModularEngineer
         public (Dictionary<string, string> Config, Dictionary<string, int> IdMap, Dictionary<string, SystemConfiguration> ConfigObj) GetConfiguration()
         {
             // 1. 加载系统配置
-            var systemConfigurations = conRepository.GetList();
+            var systemConfigurations = configRepository.GetList();
             var config = systemConfigurations.ToDictionary(
                 x => x.Key,
                 x => x.Value ?? string.Empty,
