@@ -342,7 +342,7 @@ namespace ModularEngineer
 
                 if(GlobalSettings.ClientWebPageProcess != null)
                 {
-                    using var inner = GlobalSettings.ClientWebPageProcess;
+                    using var webPageProcess = GlobalSettings.ClientWebPageProcess;
                     try
                     {
                         if (!GlobalSettings.ClientWebPageProcess.HasExited)
