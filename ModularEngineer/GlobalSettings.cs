@@ -27,12 +27,12 @@ namespace ModularEngineer
             DependencyProperty.RegisterAttached("EnableBy", typeof(string), typeof(GlobalBinder),
                 new PropertyMetadata(null, OnEnableByChanged));
 
-        public static void SetEnableBy(DependencyObject e, string v)
+        public static void SetEnableBy(DependencyObject element, string value)
         {
-            e.SetValue(EnableByProperty, v);
+            element.SetValue(EnableByProperty, value);
         }
 
-        public static string GetEnableBy(DependencyObject o) => (string)o.GetValue(EnableByProperty);
+        public static string GetEnableBy(DependencyObject element) => (string)element.GetValue(EnableByProperty);
 
         // The control's one handler on the singleton, kept so that it can be removed again.
         private static readonly DependencyProperty HandlerProperty =
@@ -79,12 +79,12 @@ namespace ModularEngineer
 
             // An unknown name, a null name or a null value leaves the control disabled. The
             // property must be bool or bool?, because any other type fails the cast.
-            bool flag = (bool?)prop?.GetValue(GlobalSettings.Instance) ?? false;
+            bool enabled = (bool?)prop?.GetValue(GlobalSettings.Instance) ?? false;
 
             if (fe is Control c)
-                c.IsEnabled = flag;
+                c.IsEnabled = enabled;
             if (fe is MenuItem m)
-                m.IsEnabled = flag;
+                m.IsEnabled = enabled;
         }
     }
 
@@ -431,8 +431,8 @@ namespace ModularEngineer
         public static readonly GlobalSettings Instance = new();
 
         public event PropertyChangedEventHandler PropertyChanged;
-        public void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string p = null)
-            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(p));
+        public void OnPropertyChanged([System.Runtime.CompilerServices.CallerMemberName] string propertyName = null)
+            => PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propertyName));
 
         public event EventHandler<ModelStatusUpdatedEventArgs> ModelStatusUpdated;
         /// <summary>
