@@ -247,9 +247,9 @@ namespace ModularEngineer
 
         private void Bell_BellClicked(object sender, RoutedEventArgs e)
         {
-            var list = new NotificationPopup();
-            list.SetParentPopup(NotificationHost);
-            NotificationHost.Child = list;
+            var popup = new NotificationPopup();
+            popup.SetParentPopup(NotificationHost);
+            NotificationHost.Child = popup;
             NotificationHost.IsOpen = true;
         }
 
