@@ -514,19 +514,19 @@ namespace ModularEngineer
                 // A snapshot is taken here too, since an ObservableCollection cannot be changed
                 // while it is being enumerated. Each Remove raises its own collection change.
                 Instance.HideFeature
-                    .Where(kvp => kvp.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
-                    .Select(kvp => kvp)
+                    .Where(featureId => featureId.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
+                    .Select(featureId => featureId)
                     .ToList()
                     .ForEach(key => Instance.HideFeature.Remove(key));
                 Instance.IsolationFeature
-                    .Where(kvp => kvp.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
-                    .Select(kvp => kvp)
+                    .Where(featureId => featureId.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
+                    .Select(featureId => featureId)
                     .ToList()
                     .ForEach(key => Instance.IsolationFeature.Remove(key));
 
                 Instance.AlphaIsolationFeature
-                    .Where(kvp => kvp.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
-                    .Select(kvp => kvp)
+                    .Where(featureId => featureId.StartsWith(modelId + "^", StringComparison.OrdinalIgnoreCase))
+                    .Select(featureId => featureId)
                     .ToList()
                     .ForEach(key => Instance.AlphaIsolationFeature.Remove(key));
             }
