@@ -23,8 +23,7 @@ namespace ModularEngineer.Data.SqlSugar
 
         /// <summary>
         /// Configuration rows and their first values. Language stays empty so that App takes it
-        /// from --language (or en); both addresses point at this machine, where the conversion
-        /// station and interface stand-ins listen.
+        /// from --language (or en); both addresses point at this machine.
         /// </summary>
         public static readonly (string Key, string Value)[] Seed =
         {
