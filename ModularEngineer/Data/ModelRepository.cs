@@ -252,19 +252,19 @@ namespace ModularEngineer.Data
                 }).ToList();
         }
 
-        private static ModelPropertyListDto ReadProperty(SqliteDataReader r)
+        private static ModelPropertyListDto ReadProperty(SqliteDataReader reader)
         {
             return new ModelPropertyListDto
             {
-                externalId = r.GetString(0),
-                propertySetName = Text(r, 1),
-                propertyname = Text(r, 2),
-                value = Text(r, 3),
+                externalId = reader.GetString(0),
+                propertySetName = Text(reader, 1),
+                propertyname = Text(reader, 2),
+                value = Text(reader, 3),
                 DataType = ModelData
             };
         }
 
-        private static string Text(SqliteDataReader r, int i) => r.IsDBNull(i) ? null : r.GetString(i);
+        private static string Text(SqliteDataReader reader, int column) => reader.IsDBNull(column) ? null : reader.GetString(column);
 
         private List<T> Query<T>(string sql, Func<SqliteDataReader, T> read, params string[] args)
         {
