@@ -36,7 +36,7 @@ namespace ModularEngineer
         private TaskbarStatusManager? _taskbarStatusManager;
         private static Dictionary<string, string> parameters;
         private static Mutex? _mutex;
-        private static SqlSugarRepository<SystemConfiguration> conRepository;
+        private static SqlSugarRepository<SystemConfiguration> configRepository;
         private const string EulaVersion = "1.1"; // EULA 版本号，更新 EULA 时改此值以重新要求确认
 
 
@@ -113,7 +113,7 @@ namespace ModularEngineer
                 // InitDB has told the user and shut down when the database could not be set up.
                 if (AppDbContext.Scope == null)
                     return;
-                conRepository = new SqlSugarRepository<SystemConfiguration>();
+                configRepository = new SqlSugarRepository<SystemConfiguration>();
                 InitSettings();
 
                 // 显示启动窗口
@@ -165,7 +165,7 @@ namespace ModularEngineer
             SystemConfiguration? config = null;
             try
             {
-                config = await conRepository.AsQueryable().FirstAsync(p => p.Key == "EulaAcceptedVersion");
+                config = await configRepository.AsQueryable().FirstAsync(p => p.Key == "EulaAcceptedVersion");
                 if (config != null && config.Value == EulaVersion)
                     return true;
             }
@@ -191,11 +191,11 @@ namespace ModularEngineer
                     if (config != null)
                     {
                         config.Value = EulaVersion;
-                        await conRepository.UpdateAsync(config);
+                        await configRepository.UpdateAsync(config);
                     }
                     else
                     {
-                        conRepository.Insert(new SystemConfiguration
+                        configRepository.Insert(new SystemConfiguration
                         {
                             Key = "EulaAcceptedVersion",
                             Value = EulaVersion
@@ -342,7 +342,7 @@ namespace ModularEngineer
 
                 if(GlobalSettings.ClientWebPageProcess != null)
                 {
-                    using var inner = GlobalSettings.ClientWebPageProcess;
+                    using var webPageProcess = GlobalSettings.ClientWebPageProcess;
                     try
                     {
                         if (!GlobalSettings.ClientWebPageProcess.HasExited)
@@ -393,9 +393,9 @@ namespace ModularEngineer
 
         public void InitSettings()
         {
-            var path = Path.Combine(Directory.GetParent(GlobalSettings.ConvertPath)?.FullName, "nodejs");
+            var nodeJsPath = Path.Combine(Directory.GetParent(GlobalSettings.ConvertPath)?.FullName, "nodejs");
             var pathVar = Environment.GetEnvironmentVariable("path") ?? "";
-            var newPath = $"{path};{pathVar}";
+            var newPath = $"{nodeJsPath};{pathVar}";
             Environment.SetEnvironmentVariable("path", newPath);
 
 
@@ -408,43 +408,43 @@ namespace ModularEngineer
             var (config, idMap, configObj) = GetConfiguration();
             GlobalSettings.Configuration = config;
             GlobalSettings.ConfigurationKeyIdMap = idMap;
-            string path2 = string.Empty;
+            string themePath = string.Empty;
             if (GlobalSettings.Configuration["Theme"] == "light")
             {
-                path2 = "Resources/Themes/LightTheme.xaml";
+                themePath = "Resources/Themes/LightTheme.xaml";
             }
             else
             {
-                path2 = "Resources/Themes/DarkTheme.xaml";
+                themePath = "Resources/Themes/DarkTheme.xaml";
             }
             var themeDict = new ResourceDictionary
             {
-                Source = new Uri(path2, UriKind.Relative)
+                Source = new Uri(themePath, UriKind.Relative)
             };
             Application.Current.Resources.MergedDictionaries.Add(themeDict);
 
-            string path3 = string.Empty;
+            string languagePath = string.Empty;
             if (!string.IsNullOrEmpty(GlobalSettings.Configuration["Language"]))
             {
                 switch (GlobalSettings.Configuration["Language"])
                 {
                     case "zh":
-                        path3 = "Resources/Language/zh-CN.xaml";
+                        languagePath = "Resources/Language/zh-CN.xaml";
                         break;
                     case "tw":
-                        path3 = "Resources/Language/zh-TW.xaml";
+                        languagePath = "Resources/Language/zh-TW.xaml";
                         break;
                     case "ja":
-                        path3 = "Resources/Language/ja-JP.xaml";
+                        languagePath = "Resources/Language/ja-JP.xaml";
                         break;
                     case "fr":
-                        path3 = "Resources/Language/fr-FR.xaml";
+                        languagePath = "Resources/Language/fr-FR.xaml";
                         break;
                     case "de":
-                        path3 = "Resources/Language/de-DE.xaml";
+                        languagePath = "Resources/Language/de-DE.xaml";
                         break;
                     default:
-                        path3 = "Resources/Language/en-US.xaml";
+                        languagePath = "Resources/Language/en-US.xaml";
                         break;
                 }
             }
@@ -455,42 +455,42 @@ namespace ModularEngineer
                     switch (language)
                     {
                         case "zh":
-                            path3 = "Resources/Language/zh-CN.xaml";
+                            languagePath = "Resources/Language/zh-CN.xaml";
                             configObj["Language"].Value = "zh";
                             break;
                         case "tw":
-                            path3 = "Resources/Language/zh-TW.xaml";
+                            languagePath = "Resources/Language/zh-TW.xaml";
                             configObj["Language"].Value = "tw";
                             break;
                         case "ja":
-                            path3 = "Resources/Language/ja-JP.xaml";
+                            languagePath = "Resources/Language/ja-JP.xaml";
                             configObj["Language"].Value = "ja";
                             break;
                         case "fr":
-                            path3 = "Resources/Language/fr-FR.xaml";
+                            languagePath = "Resources/Language/fr-FR.xaml";
                             configObj["Language"].Value = "fr";
                             break;
                         case "de":
-                            path3 = "Resources/Language/de-DE.xaml";
+                            languagePath = "Resources/Language/de-DE.xaml";
                             configObj["Language"].Value = "de";
                             break;
                         default:
-                            path3 = "Resources/Language/en-US.xaml";
+                            languagePath = "Resources/Language/en-US.xaml";
                             configObj["Language"].Value = "en";
                             break;
                     }
                 }
                 else
                 {
-                    path3 = "Resources/Language/en-US.xaml";
+                    languagePath = "Resources/Language/en-US.xaml";
                     configObj["Language"].Value = "en";
                 }
                 GlobalSettings.Configuration["Language"] = configObj["Language"].Value;
-                conRepository.UpdateAsync(configObj["Language"]);
+                configRepository.UpdateAsync(configObj["Language"]);
             }
             var languageDict = new ResourceDictionary
             {
-                Source = new Uri(path3, UriKind.Relative)
+                Source = new Uri(languagePath, UriKind.Relative)
             };
             Application.Current.Resources.MergedDictionaries.Add(languageDict);
 
@@ -641,9 +641,9 @@ namespace ModularEngineer
         /// </summary>
         public void GetComputerInfo()
         {
-            var Filepath = Path.Combine(GlobalSettings.ConvertPath, "hardware_info.json");
+            var hardwareInfoPath = Path.Combine(GlobalSettings.ConvertPath, "hardware_info.json");
 
-            if (!File.Exists(Filepath))
+            if (!File.Exists(hardwareInfoPath))
             {
                 try
                 {
@@ -674,10 +674,10 @@ namespace ModularEngineer
                             Newtonsoft.Json.Formatting.Indented); // 使用缩进格式化，使输出更易读
 
                         // 写入 JSON 文件
-                        File.WriteAllText(Filepath, jsonString);
+                        File.WriteAllText(hardwareInfoPath, jsonString);
                         if (GlobalSettings.IsLoggingEnabled)
                         {
-                            GlobalSettings.Logger.Info($"Hardware info saved to {Filepath}");
+                            GlobalSettings.Logger.Info($"Hardware info saved to {hardwareInfoPath}");
                         }
                     }
                     catch (Exception ex)
@@ -698,7 +698,7 @@ namespace ModularEngineer
         public (Dictionary<string, string> Config, Dictionary<string, int> IdMap, Dictionary<string, SystemConfiguration> ConfigObj) GetConfiguration()
         {
             // 1. 加载系统配置
-            var systemConfigurations = conRepository.GetList();
+            var systemConfigurations = configRepository.GetList();
             var config = systemConfigurations.ToDictionary(
                 x => x.Key,
                 x => x.Value ?? string.Empty,
