@@ -43,7 +43,7 @@ public record ConvertTask
     /// <summary>
     /// 快速模式转换进度
     /// </summary>
-    public int Process { get; set; }
+    public int Progress { get; set; }
     /// <summary>
     /// 线程任务
     /// </summary>

@@ -346,7 +346,7 @@ namespace ModularEngineer.Common
             // that use it leave the status update to ConvertRoutineAsync's failure branch.
             if (File.Exists(errorLog) || _taskMap[fileName].Stop)
             {
-                _taskMap[fileName].Process = -1;
+                _taskMap[fileName].Progress = -1;
                 return true;
             }
             return false;
@@ -363,7 +363,7 @@ namespace ModularEngineer.Common
                 // the status row receives an empty error text.
                 var text = File.Exists(errorLog) ? File.ReadAllText(errorLog) : string.Empty;
                 var error = JsonConvert.DeserializeObject<ErrorLogModel>(text);
-                _taskMap[fileName].Process = -1;
+                _taskMap[fileName].Progress = -1;
 
                 GlobalSettings.Logger.Error($"Model conversion failed: ModelID={modelId}, File={fileName}, Type={convertType}, OutputType={outputType}, Error={error?.exmsg}");
                 // This overload also writes status -1 and the raw log text to the database. The
@@ -428,7 +428,7 @@ namespace ModularEngineer.Common
         {
             // An unknown key reports 0, the same as a task that has not advanced. Failed or
             // stopped tasks report -1.
-            return (_taskMap.TryGetValue(fileName, out var task) ? task.Process : 0);
+            return (_taskMap.TryGetValue(fileName, out var task) ? task.Progress : 0);
 
         }
 
@@ -436,7 +436,7 @@ namespace ModularEngineer.Common
         {
             if (_taskMap.TryGetValue(fileName, out var task))
             {
-                task.Process = 0;
+                task.Progress = 0;
             }
         }
 
@@ -525,7 +525,7 @@ namespace ModularEngineer.Common
 
             if (!bResult)//failure
             {
-                param.Process = -1;
+                param.Progress = -1;
                 GlobalSettings.Logger.Error($"Conversion routine failed: ProjectID={param.projectId}, ModelID={param.modelId}, Type={param.Type}");
                 string errorPath = Path.Combine(param.ConvertPath, "input", param.projectId.ToString(), fileName, "errorLog.error");
                 ErrorLogModel error = new ErrorLogModel();
@@ -701,7 +701,7 @@ namespace ModularEngineer.Common
                     // path.
                     if (File.Exists(errorLog) || _taskMap[fileName].Stop)
                     {
-                        _taskMap[fileName].Process = -1;
+                        _taskMap[fileName].Progress = -1;
                         return false;
                     }
                 }
@@ -1830,7 +1830,7 @@ namespace ModularEngineer.Common
             // row is written.
             if (File.Exists(errorLog) || _taskMap[fileName].Stop)
             {
-                _taskMap[fileName].Process = -1;
+                _taskMap[fileName].Progress = -1;
                 return false;
             }
 
@@ -1842,7 +1842,7 @@ namespace ModularEngineer.Common
 
             if (File.Exists(errorLog) || _taskMap[fileName].Stop)
             {
-                _taskMap[fileName].Process = -1;
+                _taskMap[fileName].Progress = -1;
                 return false;
             }
 
