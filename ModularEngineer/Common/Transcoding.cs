@@ -148,15 +148,15 @@ namespace ModularEngineer.Common
                 }
 
                 var json = File.ReadAllText(jsonPath);
-                var obj = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(json);
+                var probeResult = System.Text.Json.JsonSerializer.Deserialize<Dictionary<string, object>>(json);
 
                 // The value is compared as an integer, so "1" or 1 in the JSON both pass. A
                 // non-numeric value throws FormatException, which is caught below and returned in
                 // info.
-                if (obj != null && obj.TryGetValue("result", out var resultObj) &&
+                if (probeResult != null && probeResult.TryGetValue("result", out var resultObj) &&
                     Convert.ToInt32(resultObj?.ToString()) == 1)
                 {
-                    info = obj.TryGetValue("info", out var infoObj) ? infoObj.ToString() : string.Empty;
+                    info = probeResult.TryGetValue("info", out var infoObj) ? infoObj.ToString() : string.Empty;
                     return true;
                 }
             }
@@ -593,17 +593,17 @@ namespace ModularEngineer.Common
                 {
                     Directory.CreateDirectory(outputPath);
                 }
-                string files = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(param.FilePath));
+                string targetDir = Path.Combine(outputPath, Path.GetFileNameWithoutExtension(param.FilePath));
                 // Directory.Move fails if the target already exists, so the previous output for
                 // the same file name is deleted first. A reconversion therefore replaces the old
                 // output instead of merging with it.
-                if (Directory.Exists(files))
+                if (Directory.Exists(targetDir))
                 {
-                    Directory.Delete(files, true);
+                    Directory.Delete(targetDir, true);
                 }
                 // Directory.Move renames and does not copy, so the working directory and
                 // ModelOutputPath must be on the same volume.
-                Directory.Move(inputOutputPath, files);
+                Directory.Move(inputOutputPath, targetDir);
 
             }
             else
@@ -614,12 +614,12 @@ namespace ModularEngineer.Common
                 {
                     Directory.CreateDirectory(exportPath);
                 }
-                string files = Path.Combine(exportPath, Path.GetFileNameWithoutExtension(param.FilePath));
-                if (Directory.Exists(files))
+                string targetDir = Path.Combine(exportPath, Path.GetFileNameWithoutExtension(param.FilePath));
+                if (Directory.Exists(targetDir))
                 {
-                    Directory.Delete(files, true);
+                    Directory.Delete(targetDir, true);
                 }
-                Directory.Move(inputOutputPath, files);
+                Directory.Move(inputOutputPath, targetDir);
             }
 
             GlobalSettings.Logger.Info($"Conversion routine completed: ProjectID={param.projectId}, ModelID={param.modelId}, File moved to output directory");
@@ -650,12 +650,12 @@ namespace ModularEngineer.Common
             {
                 GlobalSettings.Logger.Info($"Starting Glzip file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
                 //Exponential special unzip
-                string str = "--input||" + Path.GetFileName(filePath) + "||--glzipInputDir||" + Path.GetDirectoryName(filePath).ToString() + "||--output||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+                string arguments = "--input||" + Path.GetFileName(filePath) + "||--glzipInputDir||" + Path.GetDirectoryName(filePath).ToString() + "||--output||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
 
                 // All tool arguments are joined with "||" and passed as one encrypted string
                 // through DES.EncryptDES. Any new argument must follow the same "flag||value"
                 // pairing that the tool splits on.
-                string cmd = "node \"" + Path.Combine(convertPath, "pluginEncode", "pluginEncode.min.js") + "\" --arguments=" + DES.EncryptDES(str);
+                string cmd = "node \"" + Path.Combine(convertPath, "pluginEncode", "pluginEncode.min.js") + "\" --arguments=" + DES.EncryptDES(arguments);
                 ExecuteShellAsync(fileName, cmd).Wait();
 
                 if (CheckError(modelId, fileName, errorLog, ConvertType.eGlzip, exportType))
@@ -755,9 +755,9 @@ namespace ModularEngineer.Common
 
             GlobalSettings.Logger.Info($"Starting Rvt file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
-            string str = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+            string arguments = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
 
-            string cmd = "\"" + convertPath + "\\Revit2ObjNew\\client.exe\" --arguments " + DES.EncryptDES(str) + " \"";
+            string cmd = "\"" + convertPath + "\\Revit2ObjNew\\client.exe\" --arguments " + DES.EncryptDES(arguments) + " \"";
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eRvt, exportType))
@@ -791,8 +791,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Rfa file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
-            string cmd = "\"" + convertPath + "\\Revit2ObjNew\\client.exe\" --arguments " + DES.EncryptDES(str);
+            string arguments = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+            string cmd = "\"" + convertPath + "\\Revit2ObjNew\\client.exe\" --arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eRfa, exportType))
@@ -820,8 +820,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Dgn file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\BentleyExporter\\IPCNetClient.exe\" --arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\BentleyExporter\\IPCNetClient.exe\" --arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eDgn, exportType))
@@ -850,8 +850,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Cel file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\BentleyExporter\\IPCNetClient.exe\" --arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\BentleyExporter\\IPCNetClient.exe\" --arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eCel, exportType))
@@ -880,8 +880,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Skp file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\Su2Obj\\Su2Obj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\Su2Obj\\Su2Obj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eSkp, exportType))
@@ -910,8 +910,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Nwd file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = filePath + "||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName) + "||100000||1||100000";
-            string cmd = "\"" + convertPath + "\\NavToObj\\NavToObj.exe\" " + DES.EncryptDES(str);
+            string arguments = filePath + "||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName) + "||100000||1||100000";
+            string cmd = "\"" + convertPath + "\\NavToObj\\NavToObj.exe\" " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eNwd, exportType))
@@ -940,8 +940,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Nwc file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = filePath + "||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName) + "||100000||1||100000";
-            string cmd = $"\"{convertPath}\\NavToObj\\NavToObj.exe\" {DES.EncryptDES(str)}";
+            string arguments = filePath + "||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName) + "||100000||1||100000";
+            string cmd = $"\"{convertPath}\\NavToObj\\NavToObj.exe\" {DES.EncryptDES(arguments)}";
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eNwc, exportType))
@@ -964,8 +964,8 @@ namespace ModularEngineer.Common
             string errorLog = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "errorLog.error";
 
             GlobalSettings.Logger.Info($"Starting 3dxml file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\3dxml2Obj\\3dxmlParse.exe\" --arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||--logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\3dxml2Obj\\3dxmlParse.exe\" --arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             // The nested fileName folder is removed before the error check, so it is cleared even
@@ -999,8 +999,8 @@ namespace ModularEngineer.Common
             GlobalSettings.Logger.Info($"Starting Ifc file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
             // The converter writes a single fileName.obj straight into the working directory,
             // which is the layout ProcessObj expects.
-            string str = "-j||8||--convert-back-units||--input-file||" + filePath + "||--output-file||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName, fileName + ".obj");
-            string cmd = "\"" + convertPath + "\\IfcTool\\IfcConvert.exe\" --arguments " + DES.EncryptDES(str);
+            string arguments = "-j||8||--convert-back-units||--input-file||" + filePath + "||--output-file||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName, fileName + ".obj");
+            string cmd = "\"" + convertPath + "\\IfcTool\\IfcConvert.exe\" --arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eIfc, exportType))
@@ -1029,8 +1029,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Fbx file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = "-input||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
-            string cmd = "\"" + Path.Combine(convertPath, "FbxToObj", "FbxToObj.exe") + "\" -arguments " + DES.EncryptDES(str);
+            string arguments = "-input||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+            string cmd = "\"" + Path.Combine(convertPath, "FbxToObj", "FbxToObj.exe") + "\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eFbx, exportType))
@@ -1060,13 +1060,13 @@ namespace ModularEngineer.Common
                 string parentDir = Directory.GetParent(convertPath)?.FullName; // Get Physical
 
                 // Source path: ModelOutputPath/projectId/fileName
-                var optFileNameWithouExtension = Path.Combine(GlobalSettings.ModelOutputPath, projectId.ToString(), fileName);
+                var optSourcePath = Path.Combine(GlobalSettings.ModelOutputPath, projectId.ToString(), fileName);
                 // Target path: convertPath/input/projectId/fileName
                 var optInputPath = Path.Combine(convertPath, "input", projectId.ToString(), fileName);
 
-                if (!Directory.Exists(optFileNameWithouExtension))
+                if (!Directory.Exists(optSourcePath))
                 {
-                    GlobalSettings.Logger.Error($"Opt source model directory not found: {optFileNameWithouExtension}");
+                    GlobalSettings.Logger.Error($"Opt source model directory not found: {optSourcePath}");
                     return false;
                 }
 
@@ -1079,7 +1079,7 @@ namespace ModularEngineer.Common
                 }
 
                 // Recursively copy directory contents
-                CopyDirectoryRecursive(optFileNameWithouExtension, optInputPath);
+                CopyDirectoryRecursive(optSourcePath, optInputPath);
 
                 // Update conversion progress
                 DbQueue.Enqueue("updateprogress", modelId, 30, ConvertType.eOpt, exportType);
@@ -1285,8 +1285,8 @@ namespace ModularEngineer.Common
             }
 
             GlobalSettings.Logger.Info($"Starting Stl file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\Su2Obj\\stlToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\Su2Obj\\stlToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eStl, exportType))
@@ -1311,8 +1311,8 @@ namespace ModularEngineer.Common
             // Unlike most converters, there is no source-file existence check here. A missing
             // input surfaces only as a tool error log or a failed later step.
             GlobalSettings.Logger.Info($"Starting Iges file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\StepToObj\\igesToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\StepToObj\\igesToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eIges, exportType))
@@ -1334,8 +1334,8 @@ namespace ModularEngineer.Common
             string fileName = Path.GetFileNameWithoutExtension(filePath);
             string errorLog = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "errorLog.error";
             GlobalSettings.Logger.Info($"Starting Igs file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\StepToObj\\igesToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\StepToObj\\igesToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eIgs, exportType))
@@ -1357,8 +1357,8 @@ namespace ModularEngineer.Common
             string fileName = Path.GetFileNameWithoutExtension(filePath);
             string errorLog = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "errorLog.error";
             GlobalSettings.Logger.Info($"Starting Gim file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\StepToObj\\GimToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\StepToObj\\GimToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eGim, exportType))
@@ -1380,8 +1380,8 @@ namespace ModularEngineer.Common
             string fileName = Path.GetFileNameWithoutExtension(filePath);
             string errorLog = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "errorLog.error";
             GlobalSettings.Logger.Info($"Starting Stp file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            string cmd = "\"" + convertPath + "\\StepToObj\\StepToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            string cmd = "\"" + convertPath + "\\StepToObj\\StepToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eStp, exportType))
@@ -1406,8 +1406,8 @@ namespace ModularEngineer.Common
             GlobalSettings.Logger.Info($"Starting Step file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
             string cmd;
-            string str = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
-            cmd = "\"" + convertPath + "\\StepToObj\\StepToObj.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = $"-i||{filePath}||-o||{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}||-logDir||{Path.Combine(convertPath, "Log")}";
+            cmd = "\"" + convertPath + "\\StepToObj\\StepToObj.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eStep, exportType))
@@ -1436,8 +1436,8 @@ namespace ModularEngineer.Common
             // absent, the method returns false without writing any status or error log.
             if (File.Exists(cgrpath))
             {
-                var str = "-i||" + cgrpath + "||--logDir||" + Path.Combine(convertPath, "Log");
-                string cmd = "\"" + convertPath + "\\3dxml2Obj\\3dxmlParse.exe\" -arguments " + DES.EncryptDES(str);
+                var arguments = "-i||" + cgrpath + "||--logDir||" + Path.Combine(convertPath, "Log");
+                string cmd = "\"" + convertPath + "\\3dxml2Obj\\3dxmlParse.exe\" -arguments " + DES.EncryptDES(arguments);
                 ExecuteShellAsync(fileName, cmd).Wait();
 
                 if (CheckError(modelId, fileName, errorLog, ConvertType.eCatiaV6, exportType))
@@ -1471,8 +1471,8 @@ namespace ModularEngineer.Common
             GlobalSettings.Logger.Info($"Starting Dwg file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
             string cmd;
-            string str = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
-            cmd = "\"" + convertPath + "\\cadtools\\CadIOTranscoding.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+            cmd = "\"" + convertPath + "\\cadtools\\CadIOTranscoding.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eDwg, exportType))
@@ -1480,11 +1480,11 @@ namespace ModularEngineer.Common
                 return false;
             }
 
-            var engineByGisSingleJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGis.json";
-            var engineByGisJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGisSingle.json";
+            var engineByGisJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGis.json";
+            var engineByGisSingleJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGisSingle.json";
 
             //If a Json file exists, call this program for batch processing
-            if (File.Exists(engineByGisSingleJsonFile))
+            if (File.Exists(engineByGisJsonFile))
             {
                 List<String> dirs = new List<string>();
                 Tools.GetAllDirs(path, dirs);
@@ -1548,11 +1548,11 @@ namespace ModularEngineer.Common
                 // ConvertRoutineAsync moves.
                 return true;
             }
-            else if (File.Exists(engineByGisJsonFile))
+            else if (File.Exists(engineByGisSingleJsonFile))
             {
                 // The marker file is deleted before the next step runs on the same directory, so
                 // it does not reach the output.
-                Tools.RemoveFile(engineByGisJsonFile);
+                Tools.RemoveFile(engineByGisSingleJsonFile);
 
                 cmd = "node --max_old_space_size=20480 \"" + convertPath + "\\cadtools\\EntityJsonToObj.js\" -i \"" + convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\"";
                 ExecuteShellAsync(fileName, cmd).Wait();
@@ -1568,8 +1568,8 @@ namespace ModularEngineer.Common
             {
                 // Fallback when neither marker file exists. The result of this step is recorded
                 // only through CheckError, and the method returns false whatever the outcome.
-                str = $"--input||{fileName}||--glzipInputDir||{Path.Combine(convertPath, "input", projectId.ToString())}";
-                cmd = $"node \"{convertPath}\\pluginEncode\\pluginEncode.min.js\" -arguments {DES.EncryptDES(str)}";
+                arguments = $"--input||{fileName}||--glzipInputDir||{Path.Combine(convertPath, "input", projectId.ToString())}";
+                cmd = $"node \"{convertPath}\\pluginEncode\\pluginEncode.min.js\" -arguments {DES.EncryptDES(arguments)}";
                 ExecuteShellAsync(fileName, cmd).Wait();
 
                 CheckError(modelId, fileName, errorLog, ConvertType.eDwg, exportType);
@@ -1593,8 +1593,8 @@ namespace ModularEngineer.Common
 
             GlobalSettings.Logger.Info($"Starting Dxf file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
             string cmd;
-            string str = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
-            cmd = "\"" + convertPath + "\\cadtools\\CadIOTranscoding.exe\" -arguments " + DES.EncryptDES(str);
+            string arguments = "-i||" + filePath + "||-o||" + Path.Combine(convertPath, "input", projectId.ToString(), fileName);
+            cmd = "\"" + convertPath + "\\cadtools\\CadIOTranscoding.exe\" -arguments " + DES.EncryptDES(arguments);
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eDxf, exportType))
@@ -1602,11 +1602,11 @@ namespace ModularEngineer.Common
                 return false;
             }
 
-            var engineByGisSingleJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGis.json";
-            var engineByGisJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGisSingle.json";
+            var engineByGisJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGis.json";
+            var engineByGisSingleJsonFile = convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\\" + "EngineByGisSingle.json";
 
             //If a Json file exists, call this program for batch processing
-            if (File.Exists(engineByGisSingleJsonFile))
+            if (File.Exists(engineByGisJsonFile))
             {
                 List<String> dirs = new List<string>();
                 Tools.GetAllDirs(path, dirs);
@@ -1653,9 +1653,9 @@ namespace ModularEngineer.Common
                 return true;
             }
             // Processed at outer layer
-            else if (File.Exists(engineByGisJsonFile))
+            else if (File.Exists(engineByGisSingleJsonFile))
             {
-                Tools.RemoveFile(engineByGisJsonFile);
+                Tools.RemoveFile(engineByGisSingleJsonFile);
 
                 cmd = "node --max_old_space_size=20480 \"" + convertPath + "\\cadtools\\EntityJsonToObj.js\" -i \"" + convertPath + "\\input\\" + projectId.ToString() + "\\" + fileName + "\"";
                 ExecuteShellAsync(fileName, cmd).Wait();
@@ -1669,8 +1669,8 @@ namespace ModularEngineer.Common
             }
             else
             {
-                str = $"--input||{fileName}||--glzipInputDir||{Path.Combine(convertPath, "input", projectId.ToString())}";
-                cmd = $"node \"{convertPath}\\pluginEncode\\pluginEncode.min.js\" --arguments {DES.EncryptDES(str)}";
+                arguments = $"--input||{fileName}||--glzipInputDir||{Path.Combine(convertPath, "input", projectId.ToString())}";
+                cmd = $"node \"{convertPath}\\pluginEncode\\pluginEncode.min.js\" --arguments {DES.EncryptDES(arguments)}";
                 ExecuteShellAsync(fileName, cmd).Wait();
 
                 CheckError(modelId, fileName, errorLog, ConvertType.eDxf, exportType);
@@ -1697,8 +1697,8 @@ namespace ModularEngineer.Common
             // Unlike the other converters, these arguments are passed in plain text. ConvertScene
             // writes fileName.fbx into the working directory, and ProcessFbx then converts it with
             // the same fileName, so both steps share one working directory and one error log.
-            string str = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .dae";
-            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + str;
+            string arguments = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .dae";
+            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + arguments;
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eDae, exportType))
@@ -1726,8 +1726,8 @@ namespace ModularEngineer.Common
             GlobalSettings.Logger.Info($"Starting 3ds file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
             string cmd;
-            string str = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .3ds";
-            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + str;
+            string arguments = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .3ds";
+            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + arguments;
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.e3ds, exportType))
@@ -1753,8 +1753,8 @@ namespace ModularEngineer.Common
             GlobalSettings.Logger.Info($"Starting Max file processing: ProjectID={projectId}, ModelID={modelId}, File={fileName}");
 
             string cmd;
-            string str = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .max";
-            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + str;
+            string arguments = $"-i \"{filePath}\" -o \"{Path.Combine(convertPath, "input", projectId.ToString(), fileName)}\" -t 0 -e .max";
+            cmd = "\"" + convertPath + "\\objto3dtile\\ConvertScene\\ConvertScene.exe\" " + arguments;
             ExecuteShellAsync(fileName, cmd).Wait();
 
             if (CheckError(modelId, fileName, errorLog, ConvertType.eMax, exportType))
@@ -1874,10 +1874,10 @@ namespace ModularEngineer.Common
             try
             {
                 // Delete model material type file, recalculate and create after LOD creation
-                string materialTypeFunctionsTxt = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "materialType.json");
-                if (File.Exists(materialTypeFunctionsTxt))
+                string materialTypeJsonPath = Path.Combine(convertPath, "input", projectId.ToString(), fileName, "materialType.json");
+                if (File.Exists(materialTypeJsonPath))
                 {
-                    Tools.RemoveFile(materialTypeFunctionsTxt);
+                    Tools.RemoveFile(materialTypeJsonPath);
                 }
 
                 string cmd = "";
@@ -2013,9 +2013,9 @@ namespace ModularEngineer.Common
                             result = (value.ToString() == "1");
                             // !result == true means the probe did not report 1. Only then is the
                             // version text copied into info.
-                            if (!result == true && jObject.TryGetValue("fileVersion", StringComparison.OrdinalIgnoreCase, out JToken? value1))
+                            if (!result == true && jObject.TryGetValue("fileVersion", StringComparison.OrdinalIgnoreCase, out JToken? infoValue))
                             {
-                                info = value1.ToString();
+                                info = infoValue.ToString();
                             }
                         }
                         File.Delete(path);
@@ -2041,9 +2041,9 @@ namespace ModularEngineer.Common
                         if (jObject.TryGetValue("result", StringComparison.OrdinalIgnoreCase, out JToken? value))
                         {
                             result = (value.ToString() == "1");
-                            if (!result == true && jObject.TryGetValue("softwareVersion", StringComparison.OrdinalIgnoreCase, out JToken? value1))
+                            if (!result == true && jObject.TryGetValue("softwareVersion", StringComparison.OrdinalIgnoreCase, out JToken? infoValue))
                             {
-                                info = value1.ToString();
+                                info = infoValue.ToString();
                             }
                         }
                         File.Delete(path);
@@ -2068,9 +2068,9 @@ namespace ModularEngineer.Common
                         {
                             if (value.ToString() != "1")
                             {
-                                if (jObject.TryGetValue("info", StringComparison.OrdinalIgnoreCase, out JToken? value1))
+                                if (jObject.TryGetValue("info", StringComparison.OrdinalIgnoreCase, out JToken? infoValue))
                                 {
-                                    info = value1.ToString();
+                                    info = infoValue.ToString();
                                 }
                             }
                         }
