@@ -640,11 +640,11 @@ public class EngineCommand
     /// 切换剖切广平面平移状态
     /// </summary>
     /// <param name="callbackId"></param>
-    /// <param name="enableBoxTranstateslate"></param>
+    /// <param name="enableBoxTranslate"></param>
     /// <returns></returns>
-    public static string setClippingCtrlState(string callbackId, bool enableBoxTranstateslate)
+    public static string setClippingCtrlState(string callbackId, bool enableBoxTranslate)
     {
-        return $@"window.api.Plugin.setCtrlState({{functionID: ""{JsString(callbackId)}"",state: {enableBoxTranstateslate.ToString().ToLower()}}});";
+        return $@"window.api.Plugin.setCtrlState({{functionID: ""{JsString(callbackId)}"",state: {enableBoxTranslate.ToString().ToLower()}}});";
     }
 
     /// <summary>
@@ -740,9 +740,9 @@ public class EngineCommand
     ///  启动场景Fxaa抗锯齿
     /// </summary>
     /// <returns></returns>
-    public static string EnableEffect(bool result)
+    public static string EnableEffect(bool enabled)
     {
-        return $@"window.api.Effect.enableEffect({{enabled: {result.ToString().ToLower()},enhanced: {result.ToString().ToLower()},hueSaturation: {{    enabled: false,    hue: 1.0,    saturation: 3}},brightness: {{    enabled: false,    brightness: 0.1,    contrast: 0.1}}}})";
+        return $@"window.api.Effect.enableEffect({{enabled: {enabled.ToString().ToLower()},enhanced: {enabled.ToString().ToLower()},hueSaturation: {{    enabled: false,    hue: 1.0,    saturation: 3}},brightness: {{    enabled: false,    brightness: 0.1,    contrast: 0.1}}}})";
     }
 
     /// <summary>
@@ -1004,7 +1004,7 @@ public class EngineCommand
     /// <param name="id"></param>
     /// <param name="html"></param>
     /// <returns></returns>
-    public static string UpdateHtmlLable(string id, string html)
+    public static string UpdateHtmlLabel(string id, string html)
     {
         return $"api.Label.updateHtmlLable({{ id: \"{JsString(id)}\", innerHTML: \"{JsString(html)}\" }});";
     }
