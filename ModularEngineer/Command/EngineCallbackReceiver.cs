@@ -23,7 +23,7 @@ namespace ModularEngineer.Command
             // used.
             GlobalSettings.LoadEndModelNum++;
             _ = GlobalSettings.Instance.MainWindow.browser.ExecuteScriptAsync("window.hideLoading();");
-            var HasShowNum = GlobalSettings.LoadEndModelNum;
+            var loadedNum = GlobalSettings.LoadEndModelNum;
             var totalNum = GlobalSettings.Instance.SceneModelTag.Count;
             if (GlobalSettings.Instance.ModelColor.ContainsKey(modelTag))
             {
@@ -88,8 +88,8 @@ namespace ModularEngineer.Command
         {
             var resultStr = jsonData?.ToString() ?? "";
             // Null data becomes an empty string, which JObject.Parse rejects with an exception.
-            var obj = Newtonsoft.Json.Linq.JObject.Parse(resultStr);
-            if (obj.TryGetValue("id", StringComparison.OrdinalIgnoreCase, out var id))
+            var featureObj = Newtonsoft.Json.Linq.JObject.Parse(resultStr);
+            if (featureObj.TryGetValue("id", StringComparison.OrdinalIgnoreCase, out var id))
             {
                 // The previously clicked feature is reset to white only when it is not hidden,
                 // isolated or alpha-isolated, so those states are not overwritten.
@@ -107,7 +107,7 @@ namespace ModularEngineer.Command
                 {
                     // CurrentFeatureObj is assigned on the UI thread, and the next click reads it
                     // as the previous feature.
-                    GlobalSettings.Instance.CurrentFeatureObj = obj;
+                    GlobalSettings.Instance.CurrentFeatureObj = featureObj;
                 }); if (GlobalSettings.Instance.MainWindow._viewToControl.ContainsKey("FeatureAttribute"))
                 {
                     if (GlobalSettings.Instance.MainWindow._viewToControl["FeatureAttribute"] is ModelAttribute attrBase)
