@@ -131,13 +131,13 @@ namespace ModularEngineer.Services
                     // 轻量化状态等于等待，导出状态等于等待
                     var modelExports = _modelExportRepository.GetByStatus([0]);
                     var waitingModelExports = modelExports.Where(e =>
-                        e.ProjectId == GlobalSettings.ProjectId && (e.LightweightType != 2 || e.ExportType == "eOutOpt")).ToList();
+                        e.ProjectId == GlobalSettings.ProjectId && (e.LightweightType != (int)LightweightType.InProgress || e.ExportType == "eOutOpt")).ToList();
                     var waitingModelIds = waitingModelExports.Select(e => e.ModelId).ToHashSet();
                     var modelExportMap = waitingModelExports.DistinctBy(e => e.ModelId).ToDictionary(e => e.ModelId);
 
 
                     // 导出状态等于等待，并且模型的轻量化状态等于完成
-                    var modelExport = _projectModelRepository.GetByStatus([100]).ToList()
+                    var modelsToExport = _projectModelRepository.GetByStatus([100]).ToList()
                         .Where(m => waitingModelIds.Contains(m.Id)).ToList();
 
 
@@ -152,7 +152,7 @@ namespace ModularEngineer.Services
                     lock (_lock)
                     {
                         // 第二步：去重过滤
-                        newModels = modelExport
+                        newModels = modelsToExport
                             .Where(item => !_exists.Contains(item))
                             .ToList();
                         // 第三步：添加新对象到历史记录
@@ -166,7 +166,7 @@ namespace ModularEngineer.Services
                     int newPendingCount = 0;
                     foreach (var model in newModels)
                     {
-                        // Safe key lookup: modelExport was filtered to ids present in the map.
+                        // Safe key lookup: modelsToExport was filtered to ids present in the map.
                         var export = modelExportMap[model.Id];
                         var modelExportTask = new ModelExportTask
                         {
@@ -371,7 +371,7 @@ namespace ModularEngineer.Services
 
 
                     await Transcoding.StartTrans(
-                        (int)model.ProjectId,
+                        model.ProjectId,
                         model.Id,
                         model.OriginalFilePath,
                         GlobalSettings.ConvertPath,
@@ -385,7 +385,7 @@ namespace ModularEngineer.Services
                 }
 
                 // 通过文件夹名称来查询进度
-                var progress_res = Transcoding.QueryProgress(Path.GetFileNameWithoutExtension(model.OriginalFilePath));
+                var progress = Transcoding.QueryProgress(Path.GetFileNameWithoutExtension(model.OriginalFilePath));
                 
                 // 增加已完成任务计数（无论成功还是失败，因为进度条要基于总数显示）
                 Interlocked.Increment(ref _completedTaskCount);
@@ -393,20 +393,20 @@ namespace ModularEngineer.Services
                 
                 // -1 means the conversion reported failure; details are read from errorLog.error
                 // in the output folder if the file exists.
-                if (progress_res == -1)
+                if (progress == -1)
                 {
                     // eout 类型导出任务没有完成时，异常报警信息存放在
                     string filePath = Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalFilePath), "errorLog.error");
                     TaskType taskType = exportRecord == null ? TaskType.Lightweight : TaskType.FormatConversion;
                     if (File.Exists(filePath))
                     {
-                        var jsonArray = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorLogModel>(File.ReadAllText(filePath));
+                        var errorLog = Newtonsoft.Json.JsonConvert.DeserializeObject<ErrorLogModel>(File.ReadAllText(filePath));
                         if (GlobalSettings.IsLoggingEnabled)
                         {
-                            GlobalSettings.Logger.Error($"[Model_{model.Id}] Model conversion failed: {jsonArray.msg}");
+                            GlobalSettings.Logger.Error($"[Model_{model.Id}] Model conversion failed: {errorLog.msg}");
                         }
                         
-                        NotificationManager.Instance.AddTaskFailedNotification(model, new Exception(jsonArray.msg), taskType);
+                        NotificationManager.Instance.AddTaskFailedNotification(model, new Exception(errorLog.msg), taskType);
                     }
                     else
                     {
