@@ -68,8 +68,8 @@ public class DbUpdateQueue : IDisposable
             {
                 // Blocks until an item arrives or _cts is cancelled. Cancellation throws
                 // OperationCanceledException, which ends the loop.
-                var task = _queue.Take(_cts.Token);
-                var (type, modelId, status, convertType, outputType, msg) = task;
+                var item = _queue.Take(_cts.Token);
+                var (type, modelId, status, convertType, outputType, msg) = item;
 
                 // 更新进度
                 if (type == "updateprogress")
@@ -82,7 +82,7 @@ public class DbUpdateQueue : IDisposable
                         // In the export table, a row with LightweightType 2 takes progress only
                         // from eOutOpt, the one export of such rows that runs here. Other exports
                         // are skipped.
-                        if (modelExport.LightweightType==2&&outputType!= OutputType.eOutOpt) continue;
+                        if (modelExport.LightweightType==(int)Data.Models.LightweightType.InProgress&&outputType!= OutputType.eOutOpt) continue;
 
                         modelExport.Status = status;
                         await _exportRepository.UpdateAsync(modelExport);
@@ -95,7 +95,7 @@ public class DbUpdateQueue : IDisposable
                         if (model == null) continue;
                         // Models with LightweightType 2 never get progress or status written
                         // through the normal-mode path.
-                        if(model.LightweightType==2) continue;
+                        if(model.LightweightType==(int)Data.Models.LightweightType.InProgress) continue;
 
                         model.LightweightProgress = status;
                         await _modelRepository.UpdateAsync(model);
@@ -111,7 +111,7 @@ public class DbUpdateQueue : IDisposable
                     {
                         var modelExport = _exportRepository.GetById(modelId);
                         if (modelExport == null) continue;
-                        if (modelExport.LightweightType==2&&outputType!=OutputType.eOutOpt) continue;
+                        if (modelExport.LightweightType==(int)Data.Models.LightweightType.InProgress&&outputType!=OutputType.eOutOpt) continue;
 
                         modelExport.Status = status;
                         // An empty msg leaves any earlier ErrMsg in place instead of clearing it.
@@ -125,7 +125,7 @@ public class DbUpdateQueue : IDisposable
                         // 根据id更新模型状态
                         var model = _modelRepository.GetById(modelId);
                         if (model == null) continue;
-                        if(model.LightweightType==2) continue;
+                        if(model.LightweightType==(int)Data.Models.LightweightType.InProgress) continue;
 
                         model.Status = status;
                         // 如果是失败需要有description
