@@ -531,9 +531,9 @@ public class EngineCommand
     /// 初始化裁切模型
     /// </summary>
     /// <returns></returns>
-    public static string appendClippingModel(List<string> Models)
+    public static string appendClippingModel(List<string> models)
     {
-        string modelsJson = "[" + string.Join(",", Models.Select(m => $"\"{JsString(m)}\"")) + "]";
+        string modelsJson = "[" + string.Join(",", models.Select(m => $"\"{JsString(m)}\"")) + "]";
 
         return $@"window.api.Plugin.appendClippingModel({{ modelIds: {modelsJson} }})";
     }
@@ -626,14 +626,14 @@ public class EngineCommand
     /// 剖切盒初始化控制
     /// </summary>
     /// <param name="callbackId"></param>
-    /// <param name="enableclip"></param>
+    /// <param name="enableClip"></param>
     /// <param name="enableBoxTranslate"></param>
     /// <param name="enableBoxRotate"></param>
     /// <param name="enableBoxScale"></param>
     /// <returns></returns>
-    public static string setClippingBoxConfig(string callbackId,bool enableclip,bool enableBoxTranslate,bool enableBoxRotate,bool enableBoxScale)
+    public static string setClippingBoxConfig(string callbackId,bool enableClip,bool enableBoxTranslate,bool enableBoxRotate,bool enableBoxScale)
     {
-        return @$"(async () => {{try {{window.api.Plugin.setClippingBoxConfig({{functionID: ""{JsString(callbackId)}"",enableClip: {enableclip.ToString().ToLower()},enableBoxTranslate: {enableBoxTranslate.ToString().ToLower()},enableBoxRotate: {enableBoxRotate.ToString().ToLower()},enableBoxScale: {enableBoxScale.ToString().ToLower()}   }});}} catch (error) {{    console.error(error)}}}})();";
+        return @$"(async () => {{try {{window.api.Plugin.setClippingBoxConfig({{functionID: ""{JsString(callbackId)}"",enableClip: {enableClip.ToString().ToLower()},enableBoxTranslate: {enableBoxTranslate.ToString().ToLower()},enableBoxRotate: {enableBoxRotate.ToString().ToLower()},enableBoxScale: {enableBoxScale.ToString().ToLower()}   }});}} catch (error) {{    console.error(error)}}}})();";
     }
 
     /// <summary>
