@@ -225,16 +225,16 @@ public class LightweightStatusRefreshService : IDisposable
                             }
 
                             // 转换完成后，更新文件大小信息
-                            var filesInfoPath = Path.Combine(GlobalSettings.ModelOutputPath,
+                            var convertInfoPath = Path.Combine(GlobalSettings.ModelOutputPath,
                                 model.ProjectId.ToString(), Path.GetFileNameWithoutExtension(model.OriginalName), "convertInfo.json");
-                            if (File.Exists(filesInfoPath))
+                            if (File.Exists(convertInfoPath))
                             {
-                                var fileInfo = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(filesInfoPath));
+                                var convertInfo = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(convertInfoPath));
                                 // The size in convertInfo.json is converted from KB to MB before
                                 // it is stored. It is stored only when positive.
-                                if ((double)fileInfo["size"] > 0)
+                                if ((double)convertInfo["size"] > 0)
                                 {
-                                    modelEntity.ModelSize = Tools.FileSizeConvert((double)fileInfo["size"], "KB", "MB");
+                                    modelEntity.ModelSize = Tools.FileSizeConvert((double)convertInfo["size"], "KB", "MB");
                                 }
                             }
 
