@@ -125,7 +125,7 @@ namespace ModularEngineer.Services
                     // Status 0 is waiting; only LightweightType 1 models become lightweight jobs.
                     var pendingModels = _projectModelRepository.GetByStatus([0]);
 
-                    var modellightweights =
+                    var lightweightModels =
                         pendingModels.Where(p => p.LightweightType == 1).ToList();
 
                     // 轻量化状态等于等待，导出状态等于等待
@@ -143,7 +143,7 @@ namespace ModularEngineer.Services
 
                     // Lightweight jobs are merged before export jobs, so within one poll they are
                     // started first.
-                    MergeListToQueue(modellightweights);
+                    MergeListToQueue(lightweightModels);
 
                     // 由于这里和上面调用了不同的方法，所以需要使用lock锁代码块来同时执行
                     List<ProjectModelDto> newModels;
