@@ -253,7 +253,7 @@ namespace ModularEngineer.Views
                     {
                         string url = @"https://www.plugin-vendor.example/3d-bim-plugin";
                         var tip = string.Empty;
-                        var tip1 = string.Empty;
+                        var topTip = string.Empty;
                         if (!string.IsNullOrEmpty(errorMessage))
                         {
                             tip = string.Format(Application.Current.TryFindResource("Language.Tip10").ToString(), errorMessage, url);
@@ -264,16 +264,16 @@ namespace ModularEngineer.Views
                                 || errorMessage == "Autodesk Revit 2018" || errorMessage == "Autodesk Revit 2019"
                                 || errorMessage == "Autodesk Revit 2020" || errorMessage == "Autodesk Revit 2021")
                             {
-                                tip1 = string.Format(Application.Current.TryFindResource("Language.Tip41").ToString(), ext, errorMessage);
+                                topTip = string.Format(Application.Current.TryFindResource("Language.Tip41").ToString(), ext, errorMessage);
                             }
                             else
                             {
-                                tip1 = string.Format(Application.Current.TryFindResource("Language.PluginTip").ToString(), ext);
+                                topTip = string.Format(Application.Current.TryFindResource("Language.PluginTip").ToString(), ext);
                             }
                             // This dialog is closed before the popup is shown, so the popup is
                             // owned by the main window rather than by this one.
                             ClosePage();
-                            var window = new Popups.UploadFile(_mainWindow, tip1, tip, url, openFileDialog.FileName, convertType, _directoryId)
+                            var window = new Popups.UploadFile(_mainWindow, topTip, tip, url, openFileDialog.FileName, convertType, _directoryId)
                             {
                                 Owner = _mainWindow,
                                 ShowInTaskbar = false
@@ -300,10 +300,10 @@ namespace ModularEngineer.Views
 
                         var tip = Application.Current.TryFindResource("Language.Tip40").ToString();
                         string url = @"https://www.plugin-vendor.example/3d-bim-plugin";
-                        string tip1 = string.Format(tip, ext, "Microstation CE Update10.6-10.17");
+                        string topTip = string.Format(tip, ext, "Microstation CE Update10.6-10.17");
                         tip = string.Format(Application.Current.TryFindResource("Language.Tip10").ToString(), "Microstation CE Update10.6-10.17");
                         ClosePage();
-                        var window = new Popups.UploadFile(_mainWindow, tip1, tip, url, openFileDialog.FileName, convertType, _directoryId)
+                        var window = new Popups.UploadFile(_mainWindow, topTip, tip, url, openFileDialog.FileName, convertType, _directoryId)
                         {
                             Owner = _mainWindow,
                             ShowInTaskbar = false
@@ -329,10 +329,10 @@ namespace ModularEngineer.Views
                     {
                         var tip = Application.Current.TryFindResource("Language.Tip40").ToString();
                         string url = @"https://www.plugin-vendor.example/3d-bim-plugin";
-                        string tip1 = string.Format(tip, ext, "Navisworks Manage 2017-2023");
+                        string topTip = string.Format(tip, ext, "Navisworks Manage 2017-2023");
                         tip = string.Format(Application.Current.TryFindResource("Language.Tip10").ToString(), "Navisworks Manage 2017-2023");
                         ClosePage();
-                        var window = new Popups.UploadFile(_mainWindow, tip1, tip, url, openFileDialog.FileName, convertType, _directoryId)
+                        var window = new Popups.UploadFile(_mainWindow, topTip, tip, url, openFileDialog.FileName, convertType, _directoryId)
                         {
                             Owner = _mainWindow,
                             ShowInTaskbar = false
@@ -344,23 +344,23 @@ namespace ModularEngineer.Views
                 else if (exts.Contains(Path.GetExtension(openFileDialog.FileName).ToLower()))
                 {
                     // FileSuffixToSoftware falls back to "Unknown" for unmapped extensions.
-                    var _software = FileSuffixToSoftware(Path.GetExtension(openFileDialog.FileName));
+                    var software = FileSuffixToSoftware(Path.GetExtension(openFileDialog.FileName));
                     var tip = Application.Current.TryFindResource("Language.PluginTip").ToString();
                     string url = @"https://www.plugin-vendor.example/3d-bim-plugin";
-                    var tip1 = string.Format(tip, ext);
+                    var topTip = string.Format(tip, ext);
 
                     tip = Application.Current.TryFindResource("Language.Tip10").ToString();
                     // For these two, the message names different software from the one
                     // FileSuffixToSoftware returns.
-                    if (_software.ToLower() == "pdms" || _software.ToLower() == "sp3d")
+                    if (software.ToLower() == "pdms" || software.ToLower() == "sp3d")
                     {
                         tip = string.Format(tip, "Navisworks Manage");
                     } else
                     {
-                        tip = string.Format(tip, _software);
+                        tip = string.Format(tip, software);
                     }
                     ClosePage();
-                    var window = new Popups.UploadFile(_mainWindow, tip1, tip, url, openFileDialog.FileName, convertType, _directoryId)
+                    var window = new Popups.UploadFile(_mainWindow, topTip, tip, url, openFileDialog.FileName, convertType, _directoryId)
                     {
                         Owner = _mainWindow,
                         ShowInTaskbar = false
@@ -475,15 +475,15 @@ namespace ModularEngineer.Views
             {
                 // For a .glzip, size, name and suffix are taken from the extracted content. The
                 // reported size is in KB, not bytes, hence the different unit passed below.
-                var resule = Tools.ExtractZip(filePath);
-                if (resule.code == 1)
+                var result = Tools.ExtractZip(filePath);
+                if (result.code == 1)
                 {
-                    double fileSize = Tools.FileSizeConvert(resule.fileSize, "KB", "MB", 4);
+                    double fileSize = Tools.FileSizeConvert(result.fileSize, "KB", "MB", 4);
                     dto.ModelSize = fileSize;
-                    dto.ModelName = Path.GetFileNameWithoutExtension(filePath) + "." + resule.suffix;
-                    dto.Suffix = resule.suffix;
+                    dto.ModelName = Path.GetFileNameWithoutExtension(filePath) + "." + result.suffix;
+                    dto.Suffix = result.suffix;
                     // A .glzip holding dwg or dxf content is rejected before anything is saved.
-                    if (resule.suffix.ToLower() == "dxf" || resule.suffix.ToLower() == "dwg")
+                    if (result.suffix.ToLower() == "dxf" || result.suffix.ToLower() == "dwg")
                     {
                         string tip = Application.Current.TryFindResource("Language.Tip88").ToString();// 使用Toast或其他方式通知用户
                         _mainWindow.ShowToast(tip, 5000);
@@ -524,8 +524,8 @@ namespace ModularEngineer.Views
                     {
                         configData["srsOrigin"] = new JArray(srsOrigin.Select<string, object>(c => 
                         {
-                            if (double.TryParse(c.Trim(), out double num))
-                                return num;
+                            if (double.TryParse(c.Trim(), out double value))
+                                return value;
                             return 0; // 默认值
                         }).ToArray());
                     }
@@ -543,21 +543,21 @@ namespace ModularEngineer.Views
 
             // An existing record is matched by original file name within the current project. A
             // re-import updates that record under the same Id instead of adding a duplicate.
-            var _model = _repository.GetEqualToOriginalNameData(dto.OriginalName, GlobalSettings.ProjectId).FirstOrDefault();
-            if (_model != null)
+            var existingModel = _repository.GetEqualToOriginalNameData(dto.OriginalName, GlobalSettings.ProjectId).FirstOrDefault();
+            if (existingModel != null)
             {
                 // 判断是否已上传转换中的模型 正在转换的提示用户不能重复上传轻量化
-                if (_model.Status > 0 && _model.Status < 100 || (_model.LightweightProgress > 0 && _model.LightweightProgress < 100 && _model.Status >= 0))
+                if (existingModel.Status > 0 && existingModel.Status < 100 || (existingModel.LightweightProgress > 0 && existingModel.LightweightProgress < 100 && existingModel.Status >= 0))
                 {
-                    string tip10 = Application.Current.TryFindResource("Language.Tip18").ToString();// 使用Toast或其他方式通知用户
-                    _mainWindow.ShowToast(tip10, 5000);
+                    string tip = Application.Current.TryFindResource("Language.Tip18").ToString();// 使用Toast或其他方式通知用户
+                    _mainWindow.ShowToast(tip, 5000);
 
                     return;
                 }
                 else
                 {
 
-                    dto.Id = _model.Id;
+                    dto.Id = existingModel.Id;
                     await _repository.UpdateAsync(dto);
                 }
             }
@@ -650,8 +650,8 @@ namespace ModularEngineer.Views
                     {
                         configData["srsOrigin"] = new JArray(srsOrigin.Select<string, object>(c =>
                         {
-                            if (double.TryParse(c.Trim(), out double num))
-                                return num;
+                            if (double.TryParse(c.Trim(), out double value))
+                                return value;
                             return 0; // 默认值
                         }).ToArray());
                     }
