@@ -123,9 +123,9 @@ namespace ModularEngineer.Views
 
             // 获取项目模型数据用于ModelName和模型大小映射
             var projectModels = _projectModelRepository.GetByProjectId(GlobalSettings.ProjectId);
-            // ToDictionary throws on duplicate model ids. The md5Map built next is not read below.
+            // ToDictionary throws on duplicate model ids. The convertTypeMap built next is not read below.
             var modelMap = projectModels.ToDictionary(m => m.Id, m => m.ModelName);
-            var md5Map = projectModels.ToDictionary(m => m.Id, m => m.ConvertType);
+            var convertTypeMap = projectModels.ToDictionary(m => m.Id, m => m.ConvertType);
             var sizeMap = projectModels.ToDictionary(m => m.Id, m => m.ModelSize);
 
             // 将ModelExport转换为ModelExportDto
