@@ -122,7 +122,7 @@ namespace ModularEngineer.Views
                 if (GlobalSettings.Configuration.ContainsKey("Accuracy"))
                 {
                     var accuracy = int.Parse(GlobalSettings.Configuration["Accuracy"]);
-                    Precisions.Value = (double)accuracy;
+                    Precisions.Value = accuracy;
                     PrecisionValue.Text = accuracy.ToString();
                 }
             }
@@ -200,7 +200,7 @@ namespace ModularEngineer.Views
         /// <summary>
         /// 首页退出按钮点击
         /// </summary>
-        private void Button_Click(object sender, RoutedEventArgs e)
+        private void CloseButton_Click(object sender, RoutedEventArgs e)
         {
             if (_mainWindow != null)
             {
