@@ -751,7 +751,7 @@ public partial class ProfessionalStructure : UserControl
             {
                 if (string.IsNullOrEmpty(selectedTreeOption.CachedFeatureIds))
                 {
-                    if (selectedTreeOption.CustormTreeType == 1)
+                    if (selectedTreeOption.CustomTreeType == 1)
                     {
                         if (File.Exists(dbFilePath))
                         {
@@ -761,7 +761,7 @@ public partial class ProfessionalStructure : UserControl
                             selectedTreeOption.CachedFeatureIds = string.Join("#", featureIds);
                         }
                     }
-                    else if (selectedTreeOption.CustormTreeType == 2)
+                    else if (selectedTreeOption.CustomTreeType == 2)
                     {
                         List<string> featureIds = customTreePartRepository.GetList().Where(p => p.CustomTreeId.ToString() == selectedTreeOption.Id).Select(p => selectedTreeOption.ModelId + "^" + p.ExternalId).ToList();
                         selectedTreeOption.CachedFeatureIds = string.Join("#", featureIds);

@@ -50,7 +50,7 @@ namespace ModularEngineer.Views
         public string DbPath { get; set; } = string.Empty;
         public int ModelId { get; set; }
         public int TreeType { get; set; }
-        public int CustormTreeType { get; set; }
+        public int CustomTreeType { get; set; }
         public string? PropertyName { get; set; }
         public string? PropertyValue { get; set; }
         public bool IsPlaceholder { get; set; } = false;
@@ -440,7 +440,7 @@ namespace ModularEngineer.Views
                                 IsSceneLoad = this.IsSceneLoad,
                                 PropertyName = node.PropertyName,
                                 PropertyValue = node.PropertyValue,
-                                CustormTreeType = node.Type.Value,
+                                CustomTreeType = node.Type.Value,
                             };
                             treeOption.UpdateSceneLoadStatus();
                             treeOption.UpdateHideStatus();
