@@ -202,7 +202,7 @@ public partial class ProfessionalStructure : UserControl
             // 加载数据（在UI线程上）
             if (!_isScene)
             {
-                InitCustomeTree();
+                InitCustomTree();
             }
 
             // Floor is always the starting tree type after a reload, whatever the user had
@@ -225,7 +225,7 @@ public partial class ProfessionalStructure : UserControl
     /// Custom trees use option Type 3 and store the root row's Id as the option name. Old Type 3
     /// entries are removed first, so repeated calls never add the same tree twice.
     /// </summary>
-    public void InitCustomeTree()
+    public void InitCustomTree()
     {           
         var removeTrees = ProfessionalStructureViewModel.Instance.ComboBoxOptions.Where(x => x.Type == 3).ToList();
         foreach (var tree in removeTrees)
@@ -498,9 +498,9 @@ public partial class ProfessionalStructure : UserControl
     }
 
 
-    private void BtmMore_Click(object sender, RoutedEventArgs e)
+    private void BtnMore_Click(object sender, RoutedEventArgs e)
     {
-        OpenSetMorePopupBelowElement(BtmMore);
+        OpenSetMorePopupBelowElement(BtnMore);
     }
 
     /// <summary>在指定控件下方定位 SetMoreButtonPopup（与属性详情「更多」菜单方式一致，使用容器根）。</summary>

@@ -330,7 +330,7 @@ namespace ModularEngineer.Views.Popups
                 // Refreshes the object tree view, if it is open, so the new custom tree shows up.
                 if (_mainWindow._viewToControl.ContainsKey("objectTree"))
                 {
-                    (_mainWindow._viewToControl["objectTree"] as ProfessionalStructure).InitCustomeTree();
+                    (_mainWindow._viewToControl["objectTree"] as ProfessionalStructure).InitCustomTree();
                 }
                 this.Close();
             }
