@@ -806,11 +806,11 @@ public partial class ProfessionalStructure : UserControl
 
             if (GlobalSettings.Instance.ModelColor.Count > 0)
             {
-                foreach (var modelId in GlobalSettings.Instance.ModelColor)
+                foreach (var modelColor in GlobalSettings.Instance.ModelColor)
                 {
-                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelId.Key))
+                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelColor.Key))
                     {
-                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelColor(modelId.Key, modelId.Value));
+                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelColor(modelColor.Key, modelColor.Value));
                     }
                 }
             }
@@ -826,11 +826,11 @@ public partial class ProfessionalStructure : UserControl
 
             if (GlobalSettings.Instance.ModelAlpha.Count > 0)
             {
-                foreach (var modelId in GlobalSettings.Instance.ModelAlpha)
+                foreach (var modelAlpha in GlobalSettings.Instance.ModelAlpha)
                 {
-                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelId.Key))
+                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelAlpha.Key))
                     {
-                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelAlpha(modelId.Key, modelId.Value));
+                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelAlpha(modelAlpha.Key, modelAlpha.Value));
                     }
                 }
             }
@@ -992,14 +992,14 @@ public partial class ProfessionalStructure : UserControl
             // The path is built from the output root, the project id and the original file name
             // without its extension, e.g. "Tower.rvt" in project 3 gives "<out>/3/Tower/Tower.db".
             string rootPath = Path.Combine(GlobalSettings.ModelOutputPath, projectModel.ProjectId.ToString(), Path.GetFileNameWithoutExtension(projectModel.OriginalName));
-            string dbFilPath = Path.Combine(rootPath, Path.GetFileNameWithoutExtension(projectModel.OriginalName) + ".db");
+            string dbFilePath = Path.Combine(rootPath, Path.GetFileNameWithoutExtension(projectModel.OriginalName) + ".db");
 
             var model = new TreeOption
             {
                 Id = "-1",
                 ParentId = "0",
                 Name = projectModel.ModelName,
-                DbPath = dbFilPath,
+                DbPath = dbFilePath,
                 IsLoadChildren = false,
                 TreeType = ProfessionalStructureViewModel.Instance.SelectedComboBoxItem.Type,
                 ModelId = projectModel.Id
@@ -1728,8 +1728,8 @@ public partial class ProfessionalStructure : UserControl
         // general tip instead.
         if (tree != null && tree.ModelId > 0)
         {
-            var catalogueWindow = new Popups.PartExport(_mainWindow, tree.ModelId.ToString(), tree.Id, tree.TreeType);
-            catalogueWindow.Show();
+            var partExportWindow = new Popups.PartExport(_mainWindow, tree.ModelId.ToString(), tree.Id, tree.TreeType);
+            partExportWindow.Show();
         }
         else
         {
