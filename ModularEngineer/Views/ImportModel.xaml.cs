@@ -1,5 +1,6 @@
 using ModularEngineer.Common;
 using ModularEngineer.Data;
+using ModularEngineer.Data.Entity;
 using ModularEngineer.Data.Models;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -509,7 +510,7 @@ namespace ModularEngineer.Views
                 // defaults to 5 and locationType to 3 when they are not configured.
                 JObject configData = JsonConvert.DeserializeObject<JObject>(File.ReadAllText(configPath, System.Text.Encoding.UTF8));
                 configData["accuracy"] = GlobalSettings.Configuration.ContainsKey("Accuracy") ? int.Parse(GlobalSettings.Configuration["Accuracy"]) : 5;
-                configData["locationType"] = GlobalSettings.Configuration.ContainsKey("LocationType") ? int.Parse(GlobalSettings.Configuration["LocationType"]) : 3;
+                configData["locationType"] = GlobalSettings.Configuration.ContainsKey("LocationType") ? int.Parse(GlobalSettings.Configuration["LocationType"]) : (int)ExportFileLocationTypeEnum.DatumPointToDatumPoint;
                 configData["srs"] = txt_SpatialReference.Text;
 
                 // 处理零点坐标
