@@ -322,8 +322,8 @@ namespace ModularEngineer.Views
             {
                 List<ModelTree> treeChildList = new List<ModelTree>();
                 List<ModelType> typeChildList = new List<ModelType>();
-                List<CustomTreeEntity> cTreeList = new List<CustomTreeEntity>();
-                SqlSugarRepository<CustomTreeEntity> customTree = new SqlSugarRepository<CustomTreeEntity>();
+                List<CustomTreeEntity> customTreeList = new List<CustomTreeEntity>();
+                SqlSugarRepository<CustomTreeEntity> customTreeRepository = new SqlSugarRepository<CustomTreeEntity>();
                 // "-1" is the model root; its children are the top-level entries, whose parent id
                 // is "0".
                 if (Id == "-1")
@@ -343,7 +343,7 @@ namespace ModularEngineer.Views
                         {
                             // Root of a custom tree is the entry selected in the combo box;
                             // int.Parse throws if that item's Name is not numeric.
-                            cTreeList = customTree.GetList().Where(p => p.ProjectModelId == ModelId && p.Id == int.Parse(ProfessionalStructureViewModel.Instance.SelectedComboBoxItem.Name)).ToList();
+                            customTreeList = customTreeRepository.GetList().Where(p => p.ProjectModelId == ModelId && p.Id == int.Parse(ProfessionalStructureViewModel.Instance.SelectedComboBoxItem.Name)).ToList();
                         }
                     }
                 }
@@ -365,7 +365,7 @@ namespace ModularEngineer.Views
                         {
                             // Child custom-tree entries match by parent id compared as text with
                             // this node's id.
-                            cTreeList = customTree.GetList().Where(p => p.ProjectModelId == ModelId && p.ParentId.ToString() == Id).ToList();
+                            customTreeList = customTreeRepository.GetList().Where(p => p.ProjectModelId == ModelId && p.ParentId.ToString() == Id).ToList();
                         }
                     }
                 }
@@ -425,7 +425,7 @@ namespace ModularEngineer.Views
                     }
                     else if (TreeType == 3)
                     {
-                        foreach (var node in cTreeList)
+                        foreach (var node in customTreeList)
                         {
                             var treeOption = new TreeOption
                             {
