@@ -202,7 +202,7 @@ public partial class ProfessionalStructure : UserControl
             // 加载数据（在UI线程上）
             if (!_isScene)
             {
-                InitCustomeTree();
+                InitCustomTree();
             }
 
             // Floor is always the starting tree type after a reload, whatever the user had
@@ -225,7 +225,7 @@ public partial class ProfessionalStructure : UserControl
     /// Custom trees use option Type 3 and store the root row's Id as the option name. Old Type 3
     /// entries are removed first, so repeated calls never add the same tree twice.
     /// </summary>
-    public void InitCustomeTree()
+    public void InitCustomTree()
     {           
         var removeTrees = ProfessionalStructureViewModel.Instance.ComboBoxOptions.Where(x => x.Type == 3).ToList();
         foreach (var tree in removeTrees)
@@ -498,9 +498,9 @@ public partial class ProfessionalStructure : UserControl
     }
 
 
-    private void BtmMore_Click(object sender, RoutedEventArgs e)
+    private void BtnMore_Click(object sender, RoutedEventArgs e)
     {
-        OpenSetMorePopupBelowElement(BtmMore);
+        OpenSetMorePopupBelowElement(BtnMore);
     }
 
     /// <summary>在指定控件下方定位 SetMoreButtonPopup（与属性详情「更多」菜单方式一致，使用容器根）。</summary>
@@ -751,7 +751,7 @@ public partial class ProfessionalStructure : UserControl
             {
                 if (string.IsNullOrEmpty(selectedTreeOption.CachedFeatureIds))
                 {
-                    if (selectedTreeOption.CustormTreeType == 1)
+                    if (selectedTreeOption.CustomTreeType == 1)
                     {
                         if (File.Exists(dbFilePath))
                         {
@@ -761,7 +761,7 @@ public partial class ProfessionalStructure : UserControl
                             selectedTreeOption.CachedFeatureIds = string.Join("#", featureIds);
                         }
                     }
-                    else if (selectedTreeOption.CustormTreeType == 2)
+                    else if (selectedTreeOption.CustomTreeType == 2)
                     {
                         List<string> featureIds = customTreePartRepository.GetList().Where(p => p.CustomTreeId.ToString() == selectedTreeOption.Id).Select(p => selectedTreeOption.ModelId + "^" + p.ExternalId).ToList();
                         selectedTreeOption.CachedFeatureIds = string.Join("#", featureIds);
@@ -806,11 +806,11 @@ public partial class ProfessionalStructure : UserControl
 
             if (GlobalSettings.Instance.ModelColor.Count > 0)
             {
-                foreach (var modelId in GlobalSettings.Instance.ModelColor)
+                foreach (var modelColor in GlobalSettings.Instance.ModelColor)
                 {
-                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelId.Key))
+                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelColor.Key))
                     {
-                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelColor(modelId.Key, modelId.Value));
+                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelColor(modelColor.Key, modelColor.Value));
                     }
                 }
             }
@@ -826,11 +826,11 @@ public partial class ProfessionalStructure : UserControl
 
             if (GlobalSettings.Instance.ModelAlpha.Count > 0)
             {
-                foreach (var modelId in GlobalSettings.Instance.ModelAlpha)
+                foreach (var modelAlpha in GlobalSettings.Instance.ModelAlpha)
                 {
-                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelId.Key))
+                    if (GlobalSettings.Instance.SceneModelTag.Contains(modelAlpha.Key))
                     {
-                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelAlpha(modelId.Key, modelId.Value));
+                        _ = _mainWindow.browser.ExecuteScriptAsync(EngineCommand.SetModelAlpha(modelAlpha.Key, modelAlpha.Value));
                     }
                 }
             }
@@ -992,14 +992,14 @@ public partial class ProfessionalStructure : UserControl
             // The path is built from the output root, the project id and the original file name
             // without its extension, e.g. "Tower.rvt" in project 3 gives "<out>/3/Tower/Tower.db".
             string rootPath = Path.Combine(GlobalSettings.ModelOutputPath, projectModel.ProjectId.ToString(), Path.GetFileNameWithoutExtension(projectModel.OriginalName));
-            string dbFilPath = Path.Combine(rootPath, Path.GetFileNameWithoutExtension(projectModel.OriginalName) + ".db");
+            string dbFilePath = Path.Combine(rootPath, Path.GetFileNameWithoutExtension(projectModel.OriginalName) + ".db");
 
             var model = new TreeOption
             {
                 Id = "-1",
                 ParentId = "0",
                 Name = projectModel.ModelName,
-                DbPath = dbFilPath,
+                DbPath = dbFilePath,
                 IsLoadChildren = false,
                 TreeType = ProfessionalStructureViewModel.Instance.SelectedComboBoxItem.Type,
                 ModelId = projectModel.Id
@@ -1728,8 +1728,8 @@ public partial class ProfessionalStructure : UserControl
         // general tip instead.
         if (tree != null && tree.ModelId > 0)
         {
-            var catalogueWindow = new Popups.PartExport(_mainWindow, tree.ModelId.ToString(), tree.Id, tree.TreeType);
-            catalogueWindow.Show();
+            var partExportWindow = new Popups.PartExport(_mainWindow, tree.ModelId.ToString(), tree.Id, tree.TreeType);
+            partExportWindow.Show();
         }
         else
         {
