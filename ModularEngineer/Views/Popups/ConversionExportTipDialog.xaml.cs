@@ -88,16 +88,16 @@ namespace ModularEngineer.Views.Popups
         {
             if(string.IsNullOrWhiteSpace(txtEmail.Text))
             {
-                string text1 = Application.Current.TryFindResource("Language.Tip1")?.ToString() ?? "请先输入邮箱";
-                _mainWindow.ShowToast(text1, 5000);
+                string emailRequiredMessage = Application.Current.TryFindResource("Language.Tip1")?.ToString() ?? "请先输入邮箱";
+                _mainWindow.ShowToast(emailRequiredMessage, 5000);
                 return;
             }
             //使用正则表达式验证电子邮箱
             var emailRegex = @"^[\w-]+(\.[\w-]+)*@([\w-]+\.)+[a-zA-Z]{2,7}$";
             if(!Regex.IsMatch(txtEmail.Text, emailRegex))
             {
-                string text2 = Application.Current.TryFindResource("Language.Tip63")?.ToString() ?? "邮箱格式不正确";
-                _mainWindow.ShowToast(text2, 5000);
+                string invalidEmailMessage = Application.Current.TryFindResource("Language.Tip63")?.ToString() ?? "邮箱格式不正确";
+                _mainWindow.ShowToast(invalidEmailMessage, 5000);
                 return;
             }
 
@@ -118,8 +118,8 @@ namespace ModularEngineer.Views.Popups
                 if (result.code == 200)
                 {
                     //告知用户，销售人员稍后会带着兑换码通过邮箱联系用户
-                    string text3 = Application.Current.TryFindResource("Language.RecordSuccess")?.ToString() ?? "记录成功，销售人员稍后通过邮箱联系您。";
-                    _mainWindow.ShowToast(text3, 5000);
+                    string recordSuccessMessage = Application.Current.TryFindResource("Language.RecordSuccess")?.ToString() ?? "记录成功，销售人员稍后通过邮箱联系您。";
+                    _mainWindow.ShowToast(recordSuccessMessage, 5000);
                     this.Close();
                 }
                 return;
