@@ -133,8 +133,8 @@ namespace ModularEngineer.Views.Popups
                     await Task.Delay(1);
                 });
 
-                ModelRepository Repository = new ModelRepository(dbPath);
-                var propertySetNameList = Repository.GetPropertySetNameList(model.Id);
+                ModelRepository modelRepository = new ModelRepository(dbPath);
+                var propertySetNameList = modelRepository.GetPropertySetNameList(model.Id);
                 // Distinct property set names make up the first list.
                 var list = propertySetNameList.GroupBy(p => p.propertySetName).Select(x => x.Key).ToList();
 
@@ -181,10 +181,10 @@ namespace ModularEngineer.Views.Popups
                 // Content is built as "set -- property". UpdateCheckBoxState and
                 // EditIcon_MouseLeftButtonUp rebuild the same string to find the entry again, so
                 // the format must stay the same in all three places.
-                var v = item.propertySetName + " -- " + item.propertyname;
+                var content = item.propertySetName + " -- " + item.propertyname;
                 if (isAdd)
                 {
-                    if (!modifiedNodeList.Any(x => x.Content == v))
+                    if (!modifiedNodeList.Any(x => x.Content == content))
                     {
                         modifiedNodeList.Add(new CustomClassifyModel
                         {
@@ -200,7 +200,7 @@ namespace ModularEngineer.Views.Popups
                 {
                     // Rows differing only in data type share one Content, so a later row may find
                     // it already removed.
-                    var vm = modifiedNodeList.FirstOrDefault(x => x.Content == v);
+                    var vm = modifiedNodeList.FirstOrDefault(x => x.Content == content);
                     if (vm == null) continue;
                     if (vm.IsChecked)
                     {
@@ -350,10 +350,10 @@ namespace ModularEngineer.Views.Popups
 
         private List<CustomTreeModel> GetTreeName(ObservableCollection<CustomTreeModel> list)
         {
-            var obj = new List<CustomTreeModel>();
+            var nodes = new List<CustomTreeModel>();
             foreach (var item in list)
             {
-                obj.Add(new CustomTreeModel()
+                nodes.Add(new CustomTreeModel()
                 {
                     Name = item.Name,
                     PName = item.PName,
@@ -361,10 +361,10 @@ namespace ModularEngineer.Views.Popups
                 });
                 if (item.Children != null && item.Children.Count > 0)
                 {
-                    obj.AddRange(GetTreeName(item.Children));
+                    nodes.AddRange(GetTreeName(item.Children));
                 }
             }
-            return obj;
+            return nodes;
         }
 
         /// <summary>
@@ -375,8 +375,8 @@ namespace ModularEngineer.Views.Popups
         public async Task CreateCustomizeTree(ProjectModelDto model, List<CustomTreeModel> propertyNames)
         {
             string modelName = Path.GetFileNameWithoutExtension(model.OriginalName);
-            ModelRepository Repository = new ModelRepository(System.IO.Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), modelName, modelName + ".db"));
-            var allPropertys = Repository.GetOtherModelProperty(model.Id);
+            ModelRepository modelRepository = new ModelRepository(System.IO.Path.Combine(GlobalSettings.ModelOutputPath, model.ProjectId.ToString(), modelName, modelName + ".db"));
+            var allProperties = modelRepository.GetOtherModelProperty(model.Id);
 
             var root = new CustomTreeEntity();
             root.ParentId = 0;
@@ -387,10 +387,10 @@ namespace ModularEngineer.Views.Popups
             // name.
             root.Name = propertyNames[0]?.Name;
             // ExtCount on the root is the number of distinct elements that have any property row.
-            root.ExtCount = allPropertys.GroupBy(x => x.externalId).Count();
+            root.ExtCount = allProperties.GroupBy(x => x.externalId).Count();
             root.Type = 1;
             root.Id = await this.Repository.InsertReturnIdentityAsync(root);
-            await InsertTreeAsync(root, null, propertyNames, allPropertys, model.ProjectId);
+            await InsertTreeAsync(root, null, propertyNames, allProperties, model.ProjectId);
         }
 
         /// <summary>
@@ -398,7 +398,7 @@ namespace ModularEngineer.Views.Popups
         /// propertyNames[parent.Level + 1]. A null or empty ids means no element filter, so the
         /// first level looks at every element.
         /// </summary>
-        private async Task InsertTreeAsync(CustomTreeEntity parent, List<string> ids, List<CustomTreeModel> propertyNames, List<ModelPropertyListDto> allPropertys, int projectId)
+        private async Task InsertTreeAsync(CustomTreeEntity parent, List<string> ids, List<CustomTreeModel> propertyNames, List<ModelPropertyListDto> allProperties, int projectId)
         {
             var level = parent.Level + 1;
             var entity = propertyNames[level];
@@ -406,7 +406,7 @@ namespace ModularEngineer.Views.Popups
             // Groups the matching property rows by value. If two elements share the value "Steel",
             // one child is made with PropCount 2. Elements that lack the property are not counted
             // here.
-            List<PropDto> valueList = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId))
+            List<PropDto> valueList = allProperties.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId))
                 .Where(x => x.propertyname == propName && x.DataType == entity.DataType && x.propertySetName == entity.PName)
                 .GroupBy(x => x.value)
                 .Select(s => new PropDto
@@ -436,20 +436,20 @@ namespace ModularEngineer.Views.Popups
                     // further.
                     if (level + 1 < propertyNames.Count)
                     {
-                        var ids2 = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName && x.DataType == entity.DataType && x.propertySetName == entity.PName && x.value == v.PropValue).GroupBy(x => x.externalId).Select(s => s.Key).ToList();
-                        await InsertTreeAsync(child, ids2, propertyNames, allPropertys, projectId);
+                        var valueIds = allProperties.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName && x.DataType == entity.DataType && x.propertySetName == entity.PName && x.value == v.PropValue).GroupBy(x => x.externalId).Select(s => s.Key).ToList();
+                        await InsertTreeAsync(child, valueIds, propertyNames, allProperties, projectId);
                     }
                 }
                 // Collects the elements in scope that do have the current property. Everything
                 // else in scope goes into the catch-all node below.
-                var existIds = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName
+                var existIds = allProperties.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => x.propertyname == propName
                 && x.DataType == entity.DataType && x.propertySetName == entity.PName)
                 .GroupBy(x => x.externalId).Select(s => s.Key).ToArray();
                 // Elements in scope that lack the property. They are recorded as one Type 2
                 // "Untitled" node, and their external ids are stored in CustomTreePart rows
                 // because no property value identifies them. For example, with 10 elements in
                 // scope and 7 carrying the property, ExtCount is 3.
-                var otherIds = allPropertys.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => !existIds.Contains(x.externalId)).GroupBy(x => x.externalId).Select(s => s.Key).ToArray();
+                var otherIds = allProperties.WhereIF(ids != null && ids.Count > 0, x => ids.Contains(x.externalId)).Where(x => !existIds.Contains(x.externalId)).GroupBy(x => x.externalId).Select(s => s.Key).ToArray();
 
                 // This block runs only when valueList is non-empty. If no element in scope has the
                 // property, neither the value nodes nor the catch-all node are written.
@@ -475,8 +475,8 @@ namespace ModularEngineer.Views.Popups
                             ExternalId = id
                         });
                     }
-                    SqlSugarRepository<CustomTreePart> Repository1 = new SqlSugarRepository<CustomTreePart>();
-                    await Repository1.InsertRangeAsync(parts);
+                    SqlSugarRepository<CustomTreePart> partRepository = new SqlSugarRepository<CustomTreePart>();
+                    await partRepository.InsertRangeAsync(parts);
                 }
             }
         }
@@ -788,9 +788,9 @@ namespace ModularEngineer.Views.Popups
 
             RightMultiSelectList.Items.Filter = item =>
             {
-                if (item is CustomClassifyModel tabItem)
+                if (item is CustomClassifyModel option)
                 {
-                    return tabItem.Content.ToLower().Contains(searchText);
+                    return option.Content.ToLower().Contains(searchText);
                 }
                 return false;
             };
@@ -807,9 +807,9 @@ namespace ModularEngineer.Views.Popups
 
             RightMultiSelectList2.Items.Filter = item =>
             {
-                if (item is CustomClassifyModel tabItem)
+                if (item is CustomClassifyModel option)
                 {
-                    return tabItem.Content.ToLower().Contains(searchText);
+                    return option.Content.ToLower().Contains(searchText);
                 }
                 return false;
             };
