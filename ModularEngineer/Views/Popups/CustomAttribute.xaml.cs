@@ -191,18 +191,18 @@ namespace ModularEngineer.Views.Popups
         /// </summary>
         private List<CustomPropertyValueDto> initBasicData()
         {
-            List<CustomPropertyValueDto> allList = new List<CustomPropertyValueDto>();
+            List<CustomPropertyValueDto> builtInGroups = new List<CustomPropertyValueDto>();
             var installSet = System.Windows.Application.Current.TryFindResource("Language.InstallationRecord").ToString();
             var ExamSet = System.Windows.Application.Current.TryFindResource("Language.InspectionRecord").ToString();
             var HistorySet = System.Windows.Application.Current.TryFindResource("Language.MaintenanceHistory").ToString();
             var MaterialSet = System.Windows.Application.Current.TryFindResource("Language.MaterialAgingCoefficient").ToString();
 
-            allList.Add(new CustomPropertyValueDto { propertySetName = installSet, propertyname = "", value = "" });
-            allList.Add(new CustomPropertyValueDto { propertySetName = ExamSet, propertyname = "", value = "" });
-            allList.Add(new CustomPropertyValueDto { propertySetName = HistorySet, propertyname = "", value = "" });
-            allList.Add(new CustomPropertyValueDto { propertySetName = MaterialSet, propertyname = "", value = "" });
+            builtInGroups.Add(new CustomPropertyValueDto { propertySetName = installSet, propertyname = "", value = "" });
+            builtInGroups.Add(new CustomPropertyValueDto { propertySetName = ExamSet, propertyname = "", value = "" });
+            builtInGroups.Add(new CustomPropertyValueDto { propertySetName = HistorySet, propertyname = "", value = "" });
+            builtInGroups.Add(new CustomPropertyValueDto { propertySetName = MaterialSet, propertyname = "", value = "" });
 
-            return allList;
+            return builtInGroups;
         }
         #region 类型下拉框
         private void TxtType_TextChanged(object sender, TextChangedEventArgs e)
