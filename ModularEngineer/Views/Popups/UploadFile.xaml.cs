@@ -111,10 +111,10 @@ namespace ModularEngineer.Views.Popups
                     break;
             }
 
-            string originalFileName = Tools.FileSuffixToDistinguishCategories(oldFilePath);
+            string fileCategory = Tools.FileSuffixToDistinguishCategories(oldFilePath);
             // The spatial reference and origin inputs appear only for files classed as BIM or CAD.
             // GetConfigJson reads them only when their panels are visible.
-            if (originalFileName=="BIM"|| originalFileName=="CAD")
+            if (fileCategory=="BIM"|| fileCategory=="CAD")
             {
                 SpatialReferencePanel.Visibility = Visibility.Visible;
                 ZeroPointCoordinatesPanel.Visibility = Visibility.Visible;
@@ -223,16 +223,16 @@ namespace ModularEngineer.Views.Popups
             string originalName = Path.GetFileNameWithoutExtension(selectedFilePath);
             //判断文件名称是否存在
             var list = repo.GetAll().Where(p => p.OriginalName.contains(originalName) && p.ProjectId == GlobalSettings.ProjectId).ToList();
-            bool isName = false;
-            foreach (var aa in list)
+            bool nameExists = false;
+            foreach (var existingModel in list)
             {
-                if (originalName == Path.GetFileNameWithoutExtension(aa.OriginalName))
+                if (originalName == Path.GetFileNameWithoutExtension(existingModel.OriginalName))
                 {
-                    isName = true;
+                    nameExists = true;
                     break;
                 }
             }
-            if (isName)
+            if (nameExists)
             {
                 string tip84 = (Application.Current.TryFindResource("Language.Tip84")).ToString(); //请改成文件名后再上传
                 _mainWindow.ShowToast(tip84, 3000);
@@ -349,8 +349,8 @@ namespace ModularEngineer.Views.Popups
             
             // 开始上传前先显示初始进度
             UpdateProgress(0, (Application.Current.TryFindResource("Language.StartUploading")).ToString());        //开始上传文件...
-            double FileSizeText = Tools.FileSizeConvert(fileInfo.Length, "B", "MB");
-            UpdateProgress(0, string.Format((Application.Current.TryFindResource("Language.PrepareToUploadTip")).ToString(), FileSizeText));         //准备上传，文件大小:
+            double fileSizeMB = Tools.FileSizeConvert(fileInfo.Length, "B", "MB");
+            UpdateProgress(0, string.Format((Application.Current.TryFindResource("Language.PrepareToUploadTip")).ToString(), fileSizeMB));         //准备上传，文件大小:
 
             // 流式读取和上传
             using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -377,7 +377,7 @@ namespace ModularEngineer.Views.Popups
                             // 更新进度
                             int progress = (int)((chunkIndex + 1) / totalChunks * 90);
                             double chunkProgress = Tools.FileSizeConvert(Math.Min((long)(chunkIndex + 1) * chunkSize, fileInfo.Length), "B", "MB");
-                            UpdateProgress(progress, string.Format((Application.Current.TryFindResource("Language.Uploading")).ToString(), (chunkIndex + 1) + "/" + totalChunks, $"{chunkProgress:F2}MB/{FileSizeText:F2}MB"));         //正在上传分片:   1 / 255 分片:
+                            UpdateProgress(progress, string.Format((Application.Current.TryFindResource("Language.Uploading")).ToString(), (chunkIndex + 1) + "/" + totalChunks, $"{chunkProgress:F2}MB/{fileSizeMB:F2}MB"));         //正在上传分片:   1 / 255 分片:
 
                             // 发送当前块
                             var response = await UploadChunk(buffer, chunkIndex, (int)totalChunks, inputJson, lightweightName, fileName);
@@ -539,8 +539,7 @@ namespace ModularEngineer.Views.Popups
                     jsonData["srsOrigin"] = new JArray(coordinates.Select(c => double.TryParse(c.Trim(), out double result) ? (object)result : 0).ToArray());
                 }
             }
-            dynamic temJson = jsonData;
-            return temJson;
+            return jsonData;
         }
 
         private string CreateUploadInputJson(string fileName, object jsonData)
