@@ -274,7 +274,7 @@ namespace ModularEngineer.Views.Popups
                         ConfigJson = JsonConvert.SerializeObject(jsonData),
                         LightweightProgress = 0,
                         LightweightName = lightweightName,
-                        LightweightType = 2,
+                        LightweightType = (int)LightweightType.InProgress,
                         OriginalFilePath = selectedFilePath,
                         ModelType = "BIM"
                     };
