@@ -49,26 +49,26 @@ namespace ModularEngineer.Views.Popups
             _directoryId = directoryId;
 
             // For INI conversion a linked file is required, so the yes/no choice is hidden and
-            // linkType is fixed at 1. textName1 is shown and then hidden again, so it ends
+            // linkType is fixed at 1. textSelectLinkedFile is shown and then hidden again, so it ends
             // collapsed.
             if (convertType== ConvertType.eDb1)
             {
                 //需，弹出是否建立关系，并展示选择文件的功能  ini
                 linkType = 1;
                 selectFileGrid.Visibility = Visibility.Visible;
-                textName1.Visibility = Visibility.Visible;
+                textSelectLinkedFile.Visibility = Visibility.Visible;
                 isLinkName.Visibility = Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
-                textName2.Visibility = Visibility.Collapsed;
-                textName3.Visibility = Visibility.Visible;//建立关系的文字提示
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
+                textLinkQuestion.Visibility = Visibility.Collapsed;
+                textLinkFileTip.Visibility = Visibility.Visible;//建立关系的文字提示
             }
             else if (convertType == ConvertType.eNwc || convertType == ConvertType.eNwd)
             {
                 //默认，2个都是默认文件
                 linkType = 0;
                 isLinkName.Visibility =Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
-                textName2.Visibility = Visibility.Collapsed;
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
+                textLinkQuestion.Visibility = Visibility.Collapsed;
             }
             else if (convertType == ConvertType.eCatpart || convertType == ConvertType.eCatproduct)
             {
@@ -133,7 +133,7 @@ namespace ModularEngineer.Views.Popups
             {
                 // 显示 selectFileGrid
                 selectFileGrid.Visibility = Visibility.Visible;
-                textName1.Visibility = Visibility.Visible;
+                textSelectLinkedFile.Visibility = Visibility.Visible;
                 linkType = 1;
                 // 强制重新计算窗口大小和布局
                 this.InvalidateMeasure();
@@ -148,7 +148,7 @@ namespace ModularEngineer.Views.Popups
             {
                 // 隐藏 selectFileGrid
                 selectFileGrid.Visibility = Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
                 linkType = 0;
                 // 强制重新计算窗口大小和布局
                 this.InvalidateMeasure();
