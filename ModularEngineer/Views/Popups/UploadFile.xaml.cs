@@ -49,26 +49,26 @@ namespace ModularEngineer.Views.Popups
             _directoryId = directoryId;
 
             // For INI conversion a linked file is required, so the yes/no choice is hidden and
-            // linkType is fixed at 1. textName1 is shown and then hidden again, so it ends
+            // linkType is fixed at 1. textSelectLinkedFile is shown and then hidden again, so it ends
             // collapsed.
             if (convertType== ConvertType.eDb1)
             {
                 //需，弹出是否建立关系，并展示选择文件的功能  ini
                 linkType = 1;
                 selectFileGrid.Visibility = Visibility.Visible;
-                textName1.Visibility = Visibility.Visible;
+                textSelectLinkedFile.Visibility = Visibility.Visible;
                 isLinkName.Visibility = Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
-                textName2.Visibility = Visibility.Collapsed;
-                textName3.Visibility = Visibility.Visible;//建立关系的文字提示
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
+                textLinkQuestion.Visibility = Visibility.Collapsed;
+                textLinkFileTip.Visibility = Visibility.Visible;//建立关系的文字提示
             }
             else if (convertType == ConvertType.eNwc || convertType == ConvertType.eNwd)
             {
                 //默认，2个都是默认文件
                 linkType = 0;
                 isLinkName.Visibility =Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
-                textName2.Visibility = Visibility.Collapsed;
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
+                textLinkQuestion.Visibility = Visibility.Collapsed;
             }
             else if (convertType == ConvertType.eCatpart || convertType == ConvertType.eCatproduct)
             {
@@ -111,10 +111,10 @@ namespace ModularEngineer.Views.Popups
                     break;
             }
 
-            string originalFileName = Tools.FileSuffixToDistinguishCategories(oldFilePath);
+            string fileCategory = Tools.FileSuffixToDistinguishCategories(oldFilePath);
             // The spatial reference and origin inputs appear only for files classed as BIM or CAD.
             // GetConfigJson reads them only when their panels are visible.
-            if (originalFileName=="BIM"|| originalFileName=="CAD")
+            if (fileCategory=="BIM"|| fileCategory=="CAD")
             {
                 SpatialReferencePanel.Visibility = Visibility.Visible;
                 ZeroPointCoordinatesPanel.Visibility = Visibility.Visible;
@@ -133,7 +133,7 @@ namespace ModularEngineer.Views.Popups
             {
                 // 显示 selectFileGrid
                 selectFileGrid.Visibility = Visibility.Visible;
-                textName1.Visibility = Visibility.Visible;
+                textSelectLinkedFile.Visibility = Visibility.Visible;
                 linkType = 1;
                 // 强制重新计算窗口大小和布局
                 this.InvalidateMeasure();
@@ -148,7 +148,7 @@ namespace ModularEngineer.Views.Popups
             {
                 // 隐藏 selectFileGrid
                 selectFileGrid.Visibility = Visibility.Collapsed;
-                textName1.Visibility = Visibility.Collapsed;
+                textSelectLinkedFile.Visibility = Visibility.Collapsed;
                 linkType = 0;
                 // 强制重新计算窗口大小和布局
                 this.InvalidateMeasure();
@@ -223,16 +223,16 @@ namespace ModularEngineer.Views.Popups
             string originalName = Path.GetFileNameWithoutExtension(selectedFilePath);
             //判断文件名称是否存在
             var list = repo.GetAll().Where(p => p.OriginalName.contains(originalName) && p.ProjectId == GlobalSettings.ProjectId).ToList();
-            bool isName = false;
-            foreach (var aa in list)
+            bool nameExists = false;
+            foreach (var existingModel in list)
             {
-                if (originalName == Path.GetFileNameWithoutExtension(aa.OriginalName))
+                if (originalName == Path.GetFileNameWithoutExtension(existingModel.OriginalName))
                 {
-                    isName = true;
+                    nameExists = true;
                     break;
                 }
             }
-            if (isName)
+            if (nameExists)
             {
                 string tip84 = (Application.Current.TryFindResource("Language.Tip84")).ToString(); //请改成文件名后再上传
                 _mainWindow.ShowToast(tip84, 3000);
@@ -274,7 +274,7 @@ namespace ModularEngineer.Views.Popups
                         ConfigJson = JsonConvert.SerializeObject(jsonData),
                         LightweightProgress = 0,
                         LightweightName = lightweightName,
-                        LightweightType = 2,
+                        LightweightType = (int)LightweightType.InProgress,
                         OriginalFilePath = selectedFilePath,
                         ModelType = "BIM"
                     };
@@ -349,8 +349,8 @@ namespace ModularEngineer.Views.Popups
             
             // 开始上传前先显示初始进度
             UpdateProgress(0, (Application.Current.TryFindResource("Language.StartUploading")).ToString());        //开始上传文件...
-            double FileSizeText = Tools.FileSizeConvert(fileInfo.Length, "B", "MB");
-            UpdateProgress(0, string.Format((Application.Current.TryFindResource("Language.PrepareToUploadTip")).ToString(), FileSizeText));         //准备上传，文件大小:
+            double fileSizeMB = Tools.FileSizeConvert(fileInfo.Length, "B", "MB");
+            UpdateProgress(0, string.Format((Application.Current.TryFindResource("Language.PrepareToUploadTip")).ToString(), fileSizeMB));         //准备上传，文件大小:
 
             // 流式读取和上传
             using (var fileStream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
@@ -377,7 +377,7 @@ namespace ModularEngineer.Views.Popups
                             // 更新进度
                             int progress = (int)((chunkIndex + 1) / totalChunks * 90);
                             double chunkProgress = Tools.FileSizeConvert(Math.Min((long)(chunkIndex + 1) * chunkSize, fileInfo.Length), "B", "MB");
-                            UpdateProgress(progress, string.Format((Application.Current.TryFindResource("Language.Uploading")).ToString(), (chunkIndex + 1) + "/" + totalChunks, $"{chunkProgress:F2}MB/{FileSizeText:F2}MB"));         //正在上传分片:   1 / 255 分片:
+                            UpdateProgress(progress, string.Format((Application.Current.TryFindResource("Language.Uploading")).ToString(), (chunkIndex + 1) + "/" + totalChunks, $"{chunkProgress:F2}MB/{fileSizeMB:F2}MB"));         //正在上传分片:   1 / 255 分片:
 
                             // 发送当前块
                             var response = await UploadChunk(buffer, chunkIndex, (int)totalChunks, inputJson, lightweightName, fileName);
@@ -539,8 +539,7 @@ namespace ModularEngineer.Views.Popups
                     jsonData["srsOrigin"] = new JArray(coordinates.Select(c => double.TryParse(c.Trim(), out double result) ? (object)result : 0).ToArray());
                 }
             }
-            dynamic temJson = jsonData;
-            return temJson;
+            return jsonData;
         }
 
         private string CreateUploadInputJson(string fileName, object jsonData)
