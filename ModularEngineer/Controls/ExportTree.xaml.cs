@@ -58,9 +58,9 @@ namespace ModularEngineer.Controls
             customTreeRepository = new SqlSugarRepository<CustomTreeEntity>();
             customTreePartRepository = new SqlSugarRepository<CustomTreePart>();
             modelCustomPropertyRepository = new SqlSugarRepository<ModelCustomProperty>();
-            Loaded += ProfessionalStructure_Loaded;
-            Unloaded += ProfessionalStructure_Unloaded;
-            // This second Loaded handler runs after ProfessionalStructure_Loaded. It re-binds to
+            Loaded += ExportTree_Loaded;
+            Unloaded += ExportTree_Unloaded;
+            // This second Loaded handler runs after ExportTree_Loaded. It re-binds to
             // the GlobalSettings events and collections on every load.
             Loaded += async (sender, e) =>
             {
@@ -108,7 +108,7 @@ namespace ModularEngineer.Controls
                     OnCurrentTransparencyIsolationFeatureCollectionChanged;
         }
 
-        private void ProfessionalStructure_Loaded(object sender, RoutedEventArgs e)
+        private void ExportTree_Loaded(object sender, RoutedEventArgs e)
         {
             _isInitialized = true;
             // The combo box options are rebuilt on each load and removed again in Unloaded.
@@ -153,7 +153,7 @@ namespace ModularEngineer.Controls
                 }
 
                 ExportTreeViewModel.Instance.TreeData.Clear();
-                InitCustomeTree();
+                InitCustomTree();
                 // Setting the selection back to the floor tree can fire SelectionChanged.
                 // LoadTreeDataAsync then sees _isLoading and returns without doing anything.
                 ExportTreeViewModel.Instance.SelectedComboBoxName = "FloorTree";
@@ -211,7 +211,7 @@ namespace ModularEngineer.Controls
         /// <summary>
         /// 初始化自定义树
         /// </summary>
-        public void InitCustomeTree()
+        public void InitCustomTree()
         {
             // Old custom-tree options (Type 3) are removed first so that reloads do not add them
             // twice.
@@ -394,7 +394,7 @@ namespace ModularEngineer.Controls
             }
         }
 
-        private void ProfessionalStructure_Unloaded(object sender, RoutedEventArgs e)
+        private void ExportTree_Unloaded(object sender, RoutedEventArgs e)
         {
             ExportTreeViewModel.Instance.TreeData.Clear();
             ExportTreeViewModel.Instance.ComboBoxOptions.Clear();
@@ -629,13 +629,13 @@ namespace ModularEngineer.Controls
                                 }
                                 else
                                 {
-                                    var check = new ModelAttribute(_mainWindow, treeOption.DbPath,
+                                    var attributeView = new ModelAttribute(_mainWindow, treeOption.DbPath,
                                         treeOption.ExternalId, treeOption.ModelId);
                                     var toolBar = _mainWindow.GetMainToolBar();
                                     if (toolBar != null)
                                     {
                                         _mainWindow.SwitchButtonActiveStyle(toolBar.BtnAttribute,
-                                            "FeatureAttribute", (UserControl)check,
+                                            "FeatureAttribute", attributeView,
                                             false, _mainWindow.RightDockContainer, width: 400,dock:Dock.Left);
                                     }
                                 }
@@ -812,24 +812,24 @@ namespace ModularEngineer.Controls
                                     {
                                         if (treeOption.CustormTreeType == 1 && File.Exists(queryPath))
                                         {
-                                            var cht = new ModelRepository(queryPath)
+                                            var featureIds = new ModelRepository(queryPath)
                                                 .GetCustomizeTreeExtId(treeOption.PropertyName,
                                                     treeOption.PropertyValue, treeOption.ModelId);
                                             // Custom property trees return bare external IDs, so
                                             // the model prefix is added here. Floor and discipline
                                             // queries return IDs without this step.
-                                            cht = cht.Select(p => treeOption.ModelId + "^" + p).ToList();
-                                            treeOption.CachedFeatureIds = string.Join("#", cht);
+                                            featureIds = featureIds.Select(p => treeOption.ModelId + "^" + p).ToList();
+                                            treeOption.CachedFeatureIds = string.Join("#", featureIds);
                                         }
                                         else if (treeOption.CustormTreeType == 2)
                                         {
                                             // Manually assigned custom nodes read their parts from
                                             // the project database by CustomTreeId.
-                                            var cht = customTreePartRepository.GetList()
+                                            var featureIds = customTreePartRepository.GetList()
                                                 .Where(p => p.CustomTreeId.ToString() == treeOption.Id)
                                                 .Select(p => treeOption.ModelId + "^" + p.ExternalId)
                                                 .ToList();
-                                            treeOption.CachedFeatureIds = string.Join("#", cht);
+                                            treeOption.CachedFeatureIds = string.Join("#", featureIds);
                                         }
                                     }
                                 }
@@ -1107,14 +1107,14 @@ namespace ModularEngineer.Controls
                         var importedProperties = ConvertExcelDataToList(excelData);
                         // 将导入的属性数据添加到数据库中
                         await ProcessImportedData(importedProperties, item.ModelId);
-                        var succesDesc = Application.Current.TryFindResource("Language.ExcelImportSucess").ToString();
-                        _mainWindow.ShowToast(succesDesc, 5000);
+                        var successDesc = Application.Current.TryFindResource("Language.ExcelImportSucess").ToString();
+                        _mainWindow.ShowToast(successDesc, 5000);
                     }
                     catch (Exception exception)
                     {
                         GlobalSettings.Logger.Exception(exception, "Import operation failed");
-                        var faliedDesc = Application.Current.TryFindResource("Language.ImportFailed").ToString();
-                        _mainWindow.ShowToast(faliedDesc, 5000);
+                        var failedDesc = Application.Current.TryFindResource("Language.ImportFailed").ToString();
+                        _mainWindow.ShowToast(failedDesc, 5000);
                     }
                 }
             }
@@ -1136,9 +1136,9 @@ namespace ModularEngineer.Controls
             using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
             {
                 IWorkbook workbook = new XSSFWorkbook(fs);
-                ISheet worksheet1 = workbook.GetSheetAt(0);
+                ISheet worksheet = workbook.GetSheetAt(0);
                 // 获取第一行头部属性名称，并存储为变量数组
-                IRow headerRow = worksheet1.GetRow(0);
+                IRow headerRow = worksheet.GetRow(0);
                 var propertyNames = new List<string>();
                 // Column 0 holds the external ID, so property names start at column 1. LastCellNum
                 // is one past the last cell index.
@@ -1149,9 +1149,9 @@ namespace ModularEngineer.Controls
                 }
 
                 // 遍历第一列所有值，找到对应外部ID后开始遍历该行所有属性值
-                for (int row = 1; row <= worksheet1.LastRowNum; row++)
+                for (int row = 1; row <= worksheet.LastRowNum; row++)
                 {
-                    IRow currentRow = worksheet1.GetRow(row);
+                    IRow currentRow = worksheet.GetRow(row);
                     if (currentRow != null)
                     {
                         // An empty or missing first cell gives an empty-string key, and its row is
@@ -1222,13 +1222,13 @@ namespace ModularEngineer.Controls
         {
             try
             {
-                int flag = -1;
+                int result = -1;
                 using (var fs = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     IWorkbook workbook = new XSSFWorkbook(fs);
-                    ISheet worksheet1 = workbook.GetSheetAt(0);
+                    ISheet worksheet = workbook.GetSheetAt(0);
                     // 获取第一行头部属性名称，并存储为变量数组
-                    IRow headerRow = worksheet1.GetRow(0);
+                    IRow headerRow = worksheet.GetRow(0);
                     // The first header cell must read exactly "externalId". A missing header row,
                     // or any exception while reading, returns 0, which the caller shows as the
                     // generic format tip.
@@ -1248,7 +1248,7 @@ namespace ModularEngineer.Controls
                                 // "--". Example: a third cell "Width" returns 3, which fills the
                                 // placeholder in the Tip87 message. A result of -1 means every
                                 // property header passed.
-                                flag = j + 1;
+                                result = j + 1;
                                 break;
                             }
                         }
@@ -1256,7 +1256,7 @@ namespace ModularEngineer.Controls
                         j++;
                     }
 
-                    return flag;
+                    return result;
                 }
             }
             catch
@@ -1301,15 +1301,15 @@ namespace ModularEngineer.Controls
             var records = await modelCustomPropertyRepository.AsQueryable()
                 .Where(x => x.ModelId == modelId)
                 .Select<ModelCustomProperty>().ToListAsync();
-            List<ModelCustomProperty> models = new List<ModelCustomProperty>();
+            List<ModelCustomProperty> newProperties = new List<ModelCustomProperty>();
             foreach (var item in importedData)
             {
                 // A header with no "--" gives IndexOf -1, so Substring throws and aborts the whole
                 // import. ValidateImportDataFormat is meant to reject such headers before this
                 // runs. Example: "Pset--Width" gives set "Pset" and name "Width".
-                var lastP = item.PropertyType.IndexOf("--");
-                var propertySetName = item.PropertyType.Substring(0, lastP);
-                var propertyName = item.PropertyType.Substring(lastP + 2);
+                var separatorIndex = item.PropertyType.IndexOf("--");
+                var propertySetName = item.PropertyType.Substring(0, separatorIndex);
+                var propertyName = item.PropertyType.Substring(separatorIndex + 2);
                 // 创建一个新的ModelCustomProperty对象以用于比较或插入
                 var newProperty = new ModelCustomProperty
                 {
@@ -1336,15 +1336,15 @@ namespace ModularEngineer.Controls
                 else
                 {
                     // 批量插入
-                    models.Add(newProperty);
+                    newProperties.Add(newProperty);
                 }
             }
 
             // The bulk insert runs only after every update, so a failure partway leaves the
             // earlier updates already saved.
-            if (models.Count > 0)
+            if (newProperties.Count > 0)
             {
-                await modelCustomPropertyRepository.InsertRangeAsync(models);
+                await modelCustomPropertyRepository.InsertRangeAsync(newProperties);
             }
         }
     }
