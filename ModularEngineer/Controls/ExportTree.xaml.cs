@@ -810,7 +810,7 @@ namespace ModularEngineer.Controls
                                 {
                                     if (string.IsNullOrEmpty(treeOption.CachedFeatureIds))
                                     {
-                                        if (treeOption.CustormTreeType == 1 && File.Exists(queryPath))
+                                        if (treeOption.CustomTreeType == 1 && File.Exists(queryPath))
                                         {
                                             var featureIds = new ModelRepository(queryPath)
                                                 .GetCustomizeTreeExtId(treeOption.PropertyName,
@@ -821,7 +821,7 @@ namespace ModularEngineer.Controls
                                             featureIds = featureIds.Select(p => treeOption.ModelId + "^" + p).ToList();
                                             treeOption.CachedFeatureIds = string.Join("#", featureIds);
                                         }
-                                        else if (treeOption.CustormTreeType == 2)
+                                        else if (treeOption.CustomTreeType == 2)
                                         {
                                             // Manually assigned custom nodes read their parts from
                                             // the project database by CustomTreeId.

@@ -84,7 +84,7 @@ namespace ModularEngineer.ViewModel
         /// <summary>
         /// 自定义树类型
         /// </summary>
-        public int CustormTreeType { get; set; }
+        public int CustomTreeType { get; set; }
 
 
         /// <summary>
@@ -279,10 +279,10 @@ namespace ModularEngineer.ViewModel
         /// </summary>
         public void UpdateIsolationStatus()
         {
-            bool shouldHide = false;
+            bool shouldIsolate = false;
 
             var isolationFeatures = GlobalSettings.Instance.IsolationFeature;
-            var AlphaisolationFeatures = GlobalSettings.Instance.AlphaIsolationFeature;
+            var alphaIsolationFeatures = GlobalSettings.Instance.AlphaIsolationFeature;
             if (!IsPlaceholder)
             {
                 string key = string.Empty;
@@ -295,10 +295,10 @@ namespace ModularEngineer.ViewModel
                     key = $"{ModelId}^{ExternalId}";
                 }
 
-                shouldHide = (isolationFeatures != null && isolationFeatures.Contains(key)) || (AlphaisolationFeatures != null && AlphaisolationFeatures.Contains(key));
+                shouldIsolate = (isolationFeatures != null && isolationFeatures.Contains(key)) || (alphaIsolationFeatures != null && alphaIsolationFeatures.Contains(key));
             }
 
-            IsIsolated = shouldHide;
+            IsIsolated = shouldIsolate;
 
             // 向下传播  
             foreach (var child in Children)
@@ -450,7 +450,7 @@ namespace ModularEngineer.ViewModel
                                 IsSceneLoad = this.IsSceneLoad, //继承当前树结构的节点状态
                                 PropertyName = child.PropertyName,
                                 PropertyValue = child.PropertyValue,
-                                CustormTreeType = child.Type.Value
+                                CustomTreeType = child.Type.Value
                             };
                             dto.UpdateSceneLoadStatus(); // 关键！新建时同步当前模型的加载状态
                             dto.UpdateHideStatus();
