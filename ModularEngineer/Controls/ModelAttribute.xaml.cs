@@ -93,13 +93,13 @@ namespace ModularEngineer.Controls
             _mainWindow.RemoveView("FeatureAttribute", _mainWindow._viewToControl["FeatureAttribute"]);
 
             // 更新按钮状态
-            MainToolBar _mainToolBar = _mainWindow.GetMainToolBar();
-            if (_mainToolBar != null)
+            MainToolBar mainToolBar = _mainWindow.GetMainToolBar();
+            if (mainToolBar != null)
             {
                 // The toolbar keeps its toggle state as the string "false" or "true" in Tag.
-                _mainToolBar.BtnAttribute.Tag = "false";
-                _mainToolBar.BtnAttribute.Background = new SolidColorBrush(Colors.Transparent);
-                _mainToolBar.InvalidateVisual();
+                mainToolBar.BtnAttribute.Tag = "false";
+                mainToolBar.BtnAttribute.Background = new SolidColorBrush(Colors.Transparent);
+                mainToolBar.InvalidateVisual();
             }
             Closed();
         }
@@ -145,7 +145,7 @@ namespace ModularEngineer.Controls
             });
         }
 
-        private void BtmMore_Click(object sender, RoutedEventArgs e)
+        private void BtnMore_Click(object sender, RoutedEventArgs e)
         {
             SetMoreButtonPopup.IsOpen = true;
         }
@@ -260,18 +260,18 @@ namespace ModularEngineer.Controls
                     .ToList();
                 if (data.Count > 0)
                 {
-                    foreach (var item in modelIds)
+                    foreach (var modelId in modelIds)
                     {
-                        var modelList = data.Where(x => x.ModelId.ToString() == item)
-                            .Select(x => item + "^" + x.externalId).ToList();
+                        var featureIds = data.Where(x => x.ModelId.ToString() == modelId)
+                            .Select(x => modelId + "^" + x.externalId).ToList();
                         if (isHighlighted)
                         {
-                            _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", modelList),
+                            _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", featureIds),
                                 GlobalSettings.HighlightCustomColor));
                         }
                         else
                         {
-                            _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", modelList),
+                            _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", featureIds),
                                 "rgb(255, 255, 255)"));
                         }
                     }
@@ -305,11 +305,11 @@ namespace ModularEngineer.Controls
                 .ToList();
             if (data.Count > 0)
             {
-                foreach (var item in modelIds)
+                foreach (var modelId in modelIds)
                 {
-                    var modelList = data.Where(x => x.ModelId.ToString() == item)
-                        .Select(x => item + "^" + x.externalId).ToList();
-                    _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", modelList),
+                    var featureIds = data.Where(x => x.ModelId.ToString() == modelId)
+                        .Select(x => modelId + "^" + x.externalId).ToList();
+                    _mainWindow.browser.ExecuteScriptAsync(EngineCommand.FeatureSetColor(String.Join("#", featureIds),
                         "rgb(255, 255, 255)"));
                 }
             }
@@ -318,11 +318,11 @@ namespace ModularEngineer.Controls
         private async void UpdateCustomAttribute_Click(object sender, RoutedEventArgs e)
         {
             SetMoreButtonPopup.IsOpen = false;
-            var selectedModel = CustomAttributes.SelectedItem;
-            if (selectedModel != null)
+            var selectedItem = CustomAttributes.SelectedItem;
+            if (selectedItem != null)
             {
-                this.selectedModel = selectedModel as ModelPropertyListDto;
-                UpdateTextBox.Text = this.selectedModel.value;
+                this.selectedProperty = selectedItem as ModelPropertyListDto;
+                UpdateTextBox.Text = this.selectedProperty.value;
                 UpdatePopup.IsOpen = true;
             }
         }
@@ -330,10 +330,10 @@ namespace ModularEngineer.Controls
         private async void DeleteCustomAttribute_Click(object sender, RoutedEventArgs e)
         {
             SetMoreButtonPopup.IsOpen = false;
-            var selectedModel = CustomAttributes.SelectedItem;
-            if (selectedModel != null)
+            var selectedItem = CustomAttributes.SelectedItem;
+            if (selectedItem != null)
             {
-                var customModelProperty = selectedModel as ModelPropertyListDto;
+                var customModelProperty = selectedItem as ModelPropertyListDto;
                 // The row is deleted by its id. The feature id row inserted at the top has no id.
                 await Repository.DeleteByIdAsync(customModelProperty.id);
                 string tip = Application.Current.TryFindResource("Language.DeleteSuccess").ToString();
@@ -343,7 +343,7 @@ namespace ModularEngineer.Controls
             }
         }
 
-        private ModelPropertyListDto selectedModel;
+        private ModelPropertyListDto selectedProperty;
 
         private async void UpdateTextBox_LostFocus(object sender, RoutedEventArgs e)
         {
@@ -352,20 +352,20 @@ namespace ModularEngineer.Controls
             // without writing anything.
             if (UpdateTextBox.Text.IsNullOrEmpty())
                 return;
-            if (this.selectedModel == null || UpdateTextBox.Text == this.selectedModel.value)
+            if (this.selectedProperty == null || UpdateTextBox.Text == this.selectedProperty.value)
                 return;
             // The await covers only the dispatcher operation. The async lambda returns at its
             // first await, so the database update and the reload finish after this handler has
             // returned.
             await this.Dispatcher.BeginInvoke(new Action(async () =>
             {
-                if (selectedModel != null)
+                if (selectedProperty != null)
                 {
                     // The update is keyed by the row id captured when the popup opened, so later
                     // selection changes do not redirect it.
                     await Repository.Context.Updateable<ModelCustomProperty>()
                         .SetColumns(it => it.value == UpdateTextBox.Text)
-                        .Where(it => it.id == selectedModel.id)
+                        .Where(it => it.id == selectedProperty.id)
                         .ExecuteCommandAsync();
 
                     string tip = Application.Current.TryFindResource("Language.UpdateSuccess").ToString();
@@ -373,7 +373,7 @@ namespace ModularEngineer.Controls
                     _mainWindow.ShowToast(tip, 5000);
                     // The selection is cleared so that a second LostFocus cannot repeat the
                     // update.
-                    selectedModel = null;
+                    selectedProperty = null;
                     // There is a short pause before reloading the grids from the database.
                     await Task.Delay(100);
                     GetDataByExternalId(_dbPath, _externalId, _modelId);
@@ -466,8 +466,8 @@ namespace ModularEngineer.Controls
                     }
 
                     await Repository.DeleteByIdAsync(customModelProperty.id);
-                    string tip2 = Application.Current.TryFindResource("Language.DeleteSuccess").ToString();
-                    _mainWindow.ShowToast(tip2, 3000);
+                    string successTip = Application.Current.TryFindResource("Language.DeleteSuccess").ToString();
+                    _mainWindow.ShowToast(successTip, 3000);
                     GetDataByExternalId(_dbPath, _externalId, _modelId);
                 }
             }
@@ -535,8 +535,8 @@ namespace ModularEngineer.Controls
             // opens.
             if (_modelId == 0)
             {
-                string tip2 = Application.Current.TryFindResource("Language.PublishWebSite_Tip2").ToString();
-                _mainWindow.ShowToast(tip2, 3000);
+                string noModelTip = Application.Current.TryFindResource("Language.PublishWebSite_Tip2").ToString();
+                _mainWindow.ShowToast(noModelTip, 3000);
                 return;
             }
 
@@ -553,9 +553,9 @@ namespace ModularEngineer.Controls
                 
                 if (!ValidateImportDataFormat(filePath))
                 {
-                    string tip2 = Application.Current.TryFindResource("Language.InvalidFileFormat").ToString();
+                    string invalidFormatTip = Application.Current.TryFindResource("Language.InvalidFileFormat").ToString();
 
-                    _mainWindow.ShowToast(tip2, 5000);
+                    _mainWindow.ShowToast(invalidFormatTip, 5000);
                     return;
                 }
 
@@ -570,17 +570,17 @@ namespace ModularEngineer.Controls
                     // 处理导入的数据
                     await ProcessImportedData(importedData);
 
-                    string tip4 = Application.Current.TryFindResource("Language.ExcelImportSucess").ToString();
+                    string successTip = Application.Current.TryFindResource("Language.ExcelImportSucess").ToString();
 
-                    _mainWindow.ShowToast(tip4, 5000);
+                    _mainWindow.ShowToast(successTip, 5000);
                     GetDataByExternalId(_dbPath, _externalId, _modelId);
                 }
                 catch (Exception ex)
                 {
                     GlobalSettings.Logger.Exception(ex, "Import operation failed");
-                    string tip3 = Application.Current.TryFindResource("Language.ImportFailed").ToString();
+                    string failedTip = Application.Current.TryFindResource("Language.ImportFailed").ToString();
 
-                    _mainWindow.ShowToast(tip3, 5000);
+                    _mainWindow.ShowToast(failedTip, 5000);
                 }
             }
         }
@@ -696,14 +696,14 @@ namespace ModularEngineer.Controls
                 foreach (var property in entry.Value)
                 {
                     // 假设列标题格式为 "PropertySetName--PropertyName"
-                    var importedModel = new ImportedPropertyDto
+                    var importedProperty = new ImportedPropertyDto
                     {
                         ExternalId = externalId,
                         PropertyType = property.Key,
                         PropertyValue = property.Value
                     };
                     
-                    importedData.Add(importedModel);
+                    importedData.Add(importedProperty);
                 }
             }
             
@@ -724,7 +724,7 @@ namespace ModularEngineer.Controls
                 .ToListAsync();
 
             // 准备批量插入的数据
-            var models = new List<ModelCustomProperty>();
+            var newProperties = new List<ModelCustomProperty>();
             
             foreach (var record in importedData)
             {
@@ -764,15 +764,15 @@ namespace ModularEngineer.Controls
                 else
                 {
                     // 不存在则添加到新增列表
-                    models.Add(newProperty);
+                    newProperties.Add(newProperty);
                 }
             }
             
             // 批量插入新记录
-            if (models.Count > 0)
+            if (newProperties.Count > 0)
             {
                 // Every row is inserted with propertyTypeName "properties".
-                await Repository.InsertRangeAsync(models);
+                await Repository.InsertRangeAsync(newProperties);
             }
         }
         #endregion
