@@ -116,8 +116,8 @@ namespace ModularEngineer.Controls
 
         private void ModelComboBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            var combox = sender as ComboBox;
-            if (combox.SelectedItem is ProjectModelDto item)
+            var comboBox = sender as ComboBox;
+            if (comboBox.SelectedItem is ProjectModelDto item)
             {
                 model = item;
                 GetList();
@@ -142,8 +142,8 @@ namespace ModularEngineer.Controls
 
             if (String.IsNullOrEmpty(sourceFilePath))
             {
-                string logAo = Application.Current.TryFindResource("Language.Tip22").ToString();
-                _mainWindow.ShowToast(logAo, 5000);
+                string notFound = Application.Current.TryFindResource("Language.Tip22").ToString();
+                _mainWindow.ShowToast(notFound, 5000);
                 return;
             }
             else
@@ -170,14 +170,14 @@ namespace ModularEngineer.Controls
                     // source, ends in the Tip24 toast.
                     File.Copy(sourceFilePath, saveFileDialog.FileName, true);
 
-                    string succed = Application.Current.TryFindResource("Language.Tip23").ToString();
-                    _mainWindow.ShowToast(succed, 5000);
+                    string succeeded = Application.Current.TryFindResource("Language.Tip23").ToString();
+                    _mainWindow.ShowToast(succeeded, 5000);
                 }
             }
             catch (Exception)
             {
-                string log = Application.Current.TryFindResource("Language.Tip24").ToString();
-                _mainWindow.ShowToast(log, 5000);
+                string failed = Application.Current.TryFindResource("Language.Tip24").ToString();
+                _mainWindow.ShowToast(failed, 5000);
             }
         }
 
@@ -195,15 +195,15 @@ namespace ModularEngineer.Controls
         {
             // 获取所有数据
             if (scheduleItems != null)
-            {var Items = Tools.DeepClone(scheduleItems);
+            {var items = Tools.DeepClone(scheduleItems);
                 // 如果搜索文本为空，直接显示所有数据
                 if (string.IsNullOrWhiteSpace(searchText))
                 {
-                    ScheduleDataGrid.ItemsSource = Items;
+                    ScheduleDataGrid.ItemsSource = items;
                     return;
                 }
 
-                var filteredItems = Items.Where(item =>
+                var filteredItems = items.Where(item =>
                 {
                     // 使用反射检查是否存在 name 属性
                     var nameProperty = item.GetType().GetProperty("name");
@@ -242,7 +242,7 @@ namespace ModularEngineer.Controls
             // window and an error toast. It is modeless and owned by the main window, so it stays
             // above it and has no taskbar entry of its own.
             ScheduleView scheduleView = new ScheduleView(sourceFilePath);
-            scheduleView.Owner = (Window)_mainWindow;
+            scheduleView.Owner = _mainWindow;
             scheduleView.ShowInTaskbar = false;
             scheduleView.Show();
         }
