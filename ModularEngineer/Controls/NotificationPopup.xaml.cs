@@ -134,7 +134,7 @@ namespace ModularEngineer.Controls
             // 打开详情窗口
             var detailsWindow = new NotificationDetailsWindow(notification);
 
-            detailsWindow.Owner = (Window)GlobalSettings.Instance.MainWindow;
+            detailsWindow.Owner = GlobalSettings.Instance.MainWindow;
 
             detailsWindow.ShowDialog();
         }
