@@ -20,15 +20,15 @@ namespace ModularEngineer.ViewModel
         }
         public ProjectDto SelectProject
         {
-            get { return _SelectProject; }
-            set { _SelectProject = value; OnPropertyChanged(nameof(SelectProject)); }
+            get { return _selectProject; }
+            set { _selectProject = value; OnPropertyChanged(nameof(SelectProject)); }
         }
         public event PropertyChangedEventHandler PropertyChanged;
-        protected void OnPropertyChanged([CallerMemberName] string p = null)
+        protected void OnPropertyChanged([CallerMemberName] string name = null)
         {
             if (PropertyChanged != null)
             {
-                PropertyChanged(this, new PropertyChangedEventArgs(p));
+                PropertyChanged(this, new PropertyChangedEventArgs(name));
             }
         }
 
@@ -36,7 +36,7 @@ namespace ModularEngineer.ViewModel
         /// <summary>
         /// A blank ProjectDto, not null, until a project is chosen.
         /// </summary>
-        ProjectDto _SelectProject = new ProjectDto();
+        ProjectDto _selectProject = new ProjectDto();
         /// <summary>
         /// Created eagerly when the type is first used, unlike the Lazy singletons.
         /// </summary>
