@@ -18,19 +18,19 @@ namespace ModularEngineer.Converter
             //1-99 转换中
             //100 转换完成
             //-1 失败
-            string statusText = string.Empty;
+            string resourceKey = string.Empty;
             // Anything outside 0..100, such as -1, shows as failed.
             if (status == 0)
-                statusText = "Language.Waiting";
+                resourceKey = "Language.Waiting";
             else if (status >= 1 && status <= 99)
-                statusText = "Language.Converting";
+                resourceKey = "Language.Converting";
             else if (status == 100)
-                statusText = "Language.ConvertSuccess";
+                resourceKey = "Language.ConvertSuccess";
             else
-                statusText = "Language.Failed";
+                resourceKey = "Language.Failed";
             // Falls back to the resource key itself when no localized string is found, so a
             // missing key is visible in the UI.
-            return Application.Current.TryFindResource(statusText) ?? statusText;
+            return Application.Current.TryFindResource(resourceKey) ?? resourceKey;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, CultureInfo culture)

@@ -23,7 +23,7 @@ namespace ModularEngineer.Converter
             // exist.
             int modelId = values[1] is int ? (int)values[1] : 0;
             var isolationFeature = values[2] as ObservableCollection<string>;
-            var AlphaIsolationFeature = values[3] as ObservableCollection<string>;
+            var alphaIsolationFeature = values[3] as ObservableCollection<string>;
             // Isolation keys have the form "modelId^externalId", e.g. "12^345" belongs to model
             // 12.
             var count = isolationFeature.Where(p=>p.StartsWith(modelId+"^")).ToList().Count();
