@@ -215,22 +215,22 @@ namespace ModularEngineer.Controls
         {
             // Old custom-tree options (Type 3) are removed first so that reloads do not add them
             // twice.
-            foreach (var cb in ExportTreeViewModel.Instance.ComboBoxOptions.Where(o => o.Type == 3)
+            foreach (var option in ExportTreeViewModel.Instance.ComboBoxOptions.Where(o => o.Type == 3)
                          .ToList())
             {
-                ExportTreeViewModel.Instance.ComboBoxOptions.Remove(cb);
+                ExportTreeViewModel.Instance.ComboBoxOptions.Remove(option);
             }
 
             // Top-level custom tree entries (ParentId 0) for the current project each become their
             // own tree option.
-            foreach (var project in customTreeRepository
+            foreach (var customTree in customTreeRepository
                          .GetList().Where(p => p.ParentId == 0 && p.ProjectId == GlobalSettings.ProjectId)
                          .ToList())
             {
                 ExportTreeViewModel.Instance.ComboBoxOptions.Add(new ExportComboBoxOption()
                 {
-                    Name = project.Id.ToString(),
-                    Display = project.Name,
+                    Name = customTree.Id.ToString(),
+                    Display = customTree.Name,
                     Type = 3
                 });
             }
