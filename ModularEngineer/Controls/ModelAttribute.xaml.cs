@@ -55,17 +55,17 @@ namespace ModularEngineer.Controls
             {
                 // The feature id is expected as "modelId^externalId". For example, "12^abc" gives
                 // the map key and model id "12" (parsed to 12) and the external id "abc".
-                string[] data = id.ToString()?.Split("^");
+                string[] idParts = id.ToString()?.Split("^");
                 // The output path lookup happens at construction time, so a model id missing from
                 // the map throws KeyNotFoundException here, before the control is ever loaded.
-                var modelOutputPath = GlobalSettings.ModelOutputModelPathMap[data[0]];
+                var modelOutputPath = GlobalSettings.ModelOutputModelPathMap[idParts[0]];
                 // This second Loaded handler is subscribed after ModelAttribute_Loaded, so the
                 // language subscription runs before the data load starts.
                 Loaded += async (sender, e) =>
                 {
                     await loadData(
                         Path.Combine(modelOutputPath, Path.GetFileName(modelOutputPath) + ".db"),
-                        data[1], int.Parse(data[0]));
+                        idParts[1], int.Parse(idParts[0]));
                 };
             }
         }
